@@ -1,0 +1,161 @@
+using System.Diagnostics;
+using System.IO;
+using System.IO.Pipes;
+using System.Security.AccessControl;
+using System.Security.Principal;
+using System.Text.Json;
+
+namespace ObvoLia.NetBoost.Boost;
+
+/// <summary>
+/// NetBoost.exe の実体。ゲームが起動している間だけ動く常駐プロセスです。
+///   UI(アプリ)との通信 = 名前付きパイプ。1行1メッセージのJSON。
+///   同時起動防止 = Global\ObvoLiaBoost の Mutex。
+///   トレイ常駐 = Tray。
+/// </summary>
+public static class BoostHost
+{
+    public const string PipeName = "ObvoLiaBoost";
+    public const string MutexName = "Global\\ObvoLiaBoost";
+    // アプリが動いているかを見るための目印。開けるかどうかだけを見る。
+    public const string AppMutexName = "Global\\ObvoLiaRunning";
+
+    public static bool Running()
+    {
+        try { using var m = Mutex.OpenExisting(MutexName); return true; } catch { return false; }
+    }
+
+    public static async Task<int> RunAsync()
+    {
+        // Owning the named mutex marks this process as the one boost host; Running() only checks
+        // whether it can be opened.
+        using var mutex = new Mutex(true, MutexName, out var fresh);
+        if (!fresh) return 0; // 二重起動は静かに終了する。
+
+        // Shared with the pipe loop and the tray, so a stop from any of them ends the engine run.
+        var stop = new CancellationTokenSource();
+        var gate = new object();
+        // client is replaced and cleared from the pipe thread, so every write and reset goes
+        // through gate.
+        StreamWriter? client = null;
+        BoostStart? start = null;
+        BoostEngine? engine = null;
+        Task<SessionRecord>? run = null;
+
+        void Send(PipeMessage m)
+        {
+            lock (gate)
+            {
+                try { client?.WriteLine(JsonSerializer.Serialize(m, BoostJson.Default.PipeMessage)); }
+                catch { client = null; } // 相手がいなくても走り続ける。
+            }
+        }
+
+        var tray = new Tray(() => stop.Cancel(), () => OpenApp(start?.AppPath));
+        try
+        {
+            tray.Start();
+
+            // 接続を受ける側。アプリがあとから開くかもしれないので、接続していない間は黙って集める。
+            _ = Task.Run(async () =>
+            {
+                // Only one client is served at a time; after it disconnects a new pipe instance is
+                // created and waits for the next one.
+                while (!stop.IsCancellationRequested)
+                {
+                    var pipe = CreatePipe();
+                    try
+                    {
+                        await pipe.WaitForConnectionAsync(stop.Token);
+                        using var reader = new StreamReader(pipe);
+                        // The writer wraps the same pipe as the reader; clearing it in finally
+                        // stops Send from writing to a disposed pipe.
+                        lock (gate) client = new StreamWriter(pipe) { AutoFlush = true };
+                        // A client joining mid-session gets the current state right away instead
+                        // of waiting for the next change.
+                        if (engine != null) Send(new PipeMessage { Cmd = "status", Status = engine.Status });
+                        while (true)
+                        {
+                            var line = await reader.ReadLineAsync();
+                            if (line == null) break;
+                            PipeMessage? m;
+                            try { m = JsonSerializer.Deserialize(line, BoostJson.Default.PipeMessage); }
+                            catch { continue; }
+                            // Only the first start is accepted; run stays non-null, so later start
+                            // messages are ignored.
+                            if (m?.Cmd == "start" && m.Start != null && run == null)
+                            {
+                                start = m.Start;
+                                engine = new BoostEngine(start, st => { tray.SetTip(Tray.TipFor(st)); Send(new PipeMessage { Cmd = "status", Status = st }); });
+                                run = engine.RunAsync(stop.Token);
+                            }
+                            else if (m?.Cmd == "stop") stop.Cancel();
+                            else if (m?.Cmd == "status" && engine != null) Send(new PipeMessage { Cmd = "status", Status = engine.Status });
+                        }
+                    }
+                    catch { /* 繋がらなくればloopの先頭でPipeが作り直される */ }
+                    finally { lock (gate) client = null; pipe.Dispose(); }
+                }
+            });
+
+            // If no start arrives within 60 seconds the host exits with code 1; the loop polls
+            // every 100 ms.
+            var deadline = DateTime.UtcNow.AddSeconds(60);
+            while (run == null)
+            {
+                if (DateTime.UtcNow > deadline) return 1; // 起動されたのに開始の指示が来なかった
+                await Task.Delay(100);
+            }
+
+            var record = await run;
+            SessionStore.Append(record);
+            // Sends the final status before the closing delay, so a connected app sees the verdict
+            // before the pipe goes away.
+            Send(new PipeMessage { Cmd = "bye", Status = engine!.Status });
+
+            // Only these verdicts show the engine's message as a tray balloon.
+            if (record.Verdict is "direct_faster" or "fell_back" or "no_data" or "off")
+            {
+                var note = engine!.Status.Message;
+                if (note != null) tray.Balloon("ObvoLia Boost", note);
+            }
+
+            // つないでいればUIが同じ記録を読める。つないでいない間(ゲーム中にアプリを閉じた等)は
+            // 次の起動で見せてよいかを SessionRecord.NeedsSurvey が判断する。
+            // 評価を頼める回だけ、アプリが動いていなければ開く。
+            if (record.NeedsSurvey && !AppRunning()) OpenApp(start?.AppPath);
+
+            // 結果を見る猶予。取れなかった回は少し余計に見せる。
+            await Task.Delay(record.Verdict == "kept" ? 500 : 6000);
+            // Returning disposes the mutex, which lets a later boost host start.
+            return 0;
+        }
+        finally { tray.Dispose(); }
+    }
+
+    private static NamedPipeServerStream CreatePipe()
+    {
+        // 管理者とシステムだけがつなげるように権限を付ける。
+        var security = new PipeSecurity();
+        // Only Administrators and LocalSystem get access rules, so other accounts cannot open the
+        // pipe.
+        security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null), PipeAccessRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
+        security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null), PipeAccessRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
+        // maxInstances is 1, so a second client cannot connect while one is attached; 0 buffer
+        // sizes leave buffering to the system default.
+        return NamedPipeServerStreamAcl.Create(PipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 0, 0, security);
+    }
+
+    public static bool AppRunning()
+    {
+        try { using var m = Mutex.OpenExisting(AppMutexName); return true; } catch { return false; }
+    }
+
+    private static void OpenApp(string? path)
+    {
+        // Does nothing without an existing app path, or when the app's mutex already exists, so it
+        // never starts a second copy.
+        if (string.IsNullOrEmpty(path) || !File.Exists(path) || AppRunning()) return;
+        try { Process.Start(new ProcessStartInfo(path) { UseShellExecute = false }); } catch { }
+    }
+}
