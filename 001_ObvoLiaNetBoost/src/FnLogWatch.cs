@@ -21,3 +21,6 @@ public sealed record DatacenterPing(string Code, string Region, int Ok, int Sent
 {
     public string Place => FortniteLog.DatacenterPlace(Code);
 }
+
+// One burst of Fortnite's datacenter pings, as logged at At.
+public sealed record QosSnapshot(DateTimeOffset At, IEnumerable<DatacenterPing> Datacenters);

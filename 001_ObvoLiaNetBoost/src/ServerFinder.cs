@@ -100,3 +100,9 @@ public static class ServerFinder
         return sb.ToString();
     }
 }
+
+/// <summary>A match from the logs and the cloud its server address belongs to, if any.</summary>
+public sealed record FoundMatch(MatchServer Match, CloudHit? Where);
+
+/// <summary>One scan of Fortnite's logs: matches newest first, the newest QoS burst, and how many logs were read.</summary>
+public sealed record FinderResult(DateTimeOffset At, IReadOnlyList<FoundMatch> Matches, QosSnapshot? LatestQos, int FilesRead, bool LogDirExists);

@@ -2,6 +2,7 @@ using System;
 using System.Threading;
 using System.Windows;
 using ObvoLia.App.Services;
+using ObvoLia.Core.Cloud;
 
 namespace ObvoLia.App
 {

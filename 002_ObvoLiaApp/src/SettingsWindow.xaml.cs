@@ -64,7 +64,7 @@ public partial class SettingsWindow : Window
         // A preview never takes over an overlay that is already open.
         if (_ov.IsOpen)
             return;
-        _ov.Begin("PREVIEW", "network", seconds: 7);
+        _ov.Begin("PREVIEW", "network", maxLines: 7);
         _ov.Push("→ sample · TcpAckFrequency = 1", "act");
         _ov.Progress = 0.35;
         await Task.Delay(500);

@@ -153,7 +153,7 @@ public sealed class BoostEngine
                     via[(key, r.Name)] = LatencyStats.Summarize(t);
                 }
                 if (relays.Count > 1)
-                    _status.Routes = RoutePlan.Results(groups, relays, direct, via);
+                    _status.Routes = RoutePlan.Results(groups, relays, direct, via, null);
             }
             _status.Testing = null;
             if (answered == 0)

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using LiveBuckets;
 
 namespace ObvoLia.NetBoost.Boost;
 
@@ -9,7 +8,7 @@ namespace ObvoLia.NetBoost.Boost;
 // code and the static Default instance; the attributes below set its options.
 
 [JsonSerializable(typeof(SessionRecord))]
-[JsonSerializable(typeof(List<Bucket>))]
+[JsonSerializable(typeof(List<LiveBuckets.Bucket>))]
 [JsonSerializable(typeof(PipeMessage))]
 [JsonSourceGenerationOptions(
     PropertyNamingPolicy = JsonKnownNamingPolicy.SnakeCaseLower,

@@ -5,7 +5,7 @@ namespace ObvoLia.NetBoost.Boost;
 /// </summary>
 public interface IMatchSource : IDisposable
 {
-    /// <summary>The game and the local port of the current match, or null
+    /// <summary>The address of the current match's server and its port, or null
     /// between matches.</summary>
-    (string Game, int Port)? Current { get; }
+    (string Ip, int Port)? Current { get; }
 }

@@ -6,7 +6,7 @@ namespace ObvoLia.NetBoost.Boost;
 /// <summary>Every server a Fortnite match has assigned us while we've been watching, oldest first — the map draws a line through all of them and colours each by where it is.</summary>
 public static class MatchSources
 {
-    /// <summary>Builds the source that reads matches; the argument is how far back to look, in minutes.</summary>
+    /// <summary>Builds the source that reads matches; the argument is the game's process id.</summary>
     public static Func<int, IMatchSource> Factory { get; set; }
 }
 

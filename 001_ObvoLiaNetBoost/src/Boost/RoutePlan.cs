@@ -85,7 +85,7 @@ public static class RoutePlan
                 // A relay is a candidate only when the Verdict says Boost against this group's
                 // direct summary. Among candidates, Better picks the lowest median, and loss
                 // breaks a tie.
-                if (via.TryGetValue((g.Name, r.Name), out var v) && Verdict.Decide(d, v).Item1 == BoostVerdict.Boost
+                if (via.TryGetValue((g.Name, r.Name), out var v) && Verdict.Decide(d, v).Item1 == BoostVerdict.Kept
                     && (best is null || Better(v, bs))) { best = r; bs = v; }
             }
             win[g.Name] = best;

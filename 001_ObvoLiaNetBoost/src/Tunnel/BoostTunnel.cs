@@ -185,6 +185,8 @@ public sealed partial class BoostTunnelException : Exception
     /// <summary>What was being done ("bring the adapter up")</summary>
     public string Step { get; }
 
+    public BoostTunnelException(string step, Exception inner) : base($"{step}: {inner.Message}", inner) => Step = step;
+
     /// <summary>The Win32 error, when the step was a call into wireguard.dll or iphlpapi.dll</summary>
     public int? Code => InnerException is Win32Exception w ? w.NativeErrorCode : null;
 

@@ -49,6 +49,55 @@ internal static unsafe partial class WireGuardNative
     /// peers with 3 prefixes give 80 + 272 + 24·19 = 808 bytes.
     /// </summary>
     public static int ConfigSize(int peers, int prefixes) => 80 + 136 * Math.Max(1, peers) + 24 * (prefixes + 16);
+
+    /// <exception cref="Win32Exception">The driver refused the adapter (the name may be taken)</exception>
+    public static nint Create(string name, string tunnelType, Guid guid)
+    {
+        nint h;
+        fixed (char* n = name) fixed (char* t = tunnelType) h = _create(n, t, &guid);
+        return h != 0 ? h : throw new Win32Exception(Marshal.GetLastSystemError(), $"could not create the adapter \"{name}\"");
+    }
+
+    /// <returns>The existing adapter of that name, or 0</returns>
+    public static nint Open(string name)
+    {
+        fixed (char* n = name) return _open(n);
+    }
+
+    public static void Close(nint adapter) => _close(adapter);
+
+    public static ulong Luid(nint adapter)
+    {
+        ulong luid;
+        _getLuid(adapter, &luid);
+        return luid;
+    }
+
+    /// <param name="config">A <c>WIREGUARD_INTERFACE</c> buffer from <see cref="WireGuardConfig"/></param>
+    public static void SetConfig(nint adapter, byte[] config)
+    {
+        int ok;
+        fixed (byte* c = config) ok = _setConfig(adapter, c, (uint)config.Length);
+        if (ok == 0) throw new Win32Exception(Marshal.GetLastSystemError(), "the driver refused the tunnel config");
+    }
+
+    public static void SetUp(nint adapter, bool up)
+    {
+        // WIREGUARD_ADAPTER_STATE_DOWN = 0, _UP = 1
+        if (_setState(adapter, up ? 1 : 0) == 0)
+            throw new Win32Exception(Marshal.GetLastSystemError(), up ? "could not bring the adapter up" : "could not bring the adapter down");
+    }
+
+    /// <param name="size">From <see cref="ConfigSize(int, int)"/>, which leaves room for the driver's whole answer</param>
+    public static byte[] GetConfig(nint adapter, int size)
+    {
+        var buf = new byte[size];
+        var bytes = (uint)size;
+        int ok;
+        fixed (byte* c = buf) ok = _getConfig(adapter, c, &bytes);
+        if (ok == 0) throw new Win32Exception(Marshal.GetLastSystemError(), "could not read the tunnel config");
+        return buf;
+    }
 }
 
 /// <summary>IP Helper's unicast and forward rows, written by offset</summary>
@@ -84,6 +133,28 @@ public static unsafe partial class IpHelper
     ///  onlink nexthop</param>
     [LibraryImport("iphlpapi.dll")] private static partial int CreateIpForwardEntry2(byte* row);
     [LibraryImport("iphlpapi.dll")] private static partial int DeleteIpForwardEntry2(byte* row);
+
+    /// <summary>Give the adapter its tunnel address as a /32, preferred at once and for good. An address it already has is not an error.</summary>
+    public static void AddAddress(ulong luid, IPAddress address)
+    {
+        var row = new byte[UnicastRowSize];
+        fixed (byte* r = row) InitializeUnicastIpAddressEntry(r);
+        WireGuardConfig.WriteSockaddrIn(row.AsSpan(UAddress), new(address, 0));
+        BinaryPrimitives.WriteUInt64LittleEndian(row.AsSpan(ULuid), luid);
+        BinaryPrimitives.WriteUInt32LittleEndian(row.AsSpan(UValidLifetime), uint.MaxValue);
+        BinaryPrimitives.WriteUInt32LittleEndian(row.AsSpan(UPreferredLifetime), uint.MaxValue);
+        row[UPrefixLen] = 32;
+        BinaryPrimitives.WriteUInt32LittleEndian(row.AsSpan(UDadState), 4); // IpDadStatePreferred
+        fixed (byte* r = row) Check(CreateUnicastIpAddressEntry(r), $"could not give the adapter the address {address}", allowExists: true);
+    }
+
+    /// <summary>A forward row with IP Helper's defaults filled in</summary>
+    private static byte[] NewRouteRow()
+    {
+        var row = new byte[RouteRowSize];
+        fixed (byte* r = row) InitializeIpForwardEntry(r);
+        return row;
+    }
 
     /// <summary>
     /// Add on-link routes over the adapter at the given metric, one IP Helper row per prefix. Routes that already exist are not an error.

@@ -5,6 +5,7 @@ using System.Net.NetworkInformation;
 using System.Security.Cryptography;
 using System.Text.Json;
 using ObvoLia.Core;
+using ObvoLia.Core.Cloud;
 using ObvoLia.NetBoost;
 using ObvoLia.NetBoost.Boost;
 using ObvoLia.NetBoost.Tunnel;
@@ -36,6 +37,8 @@ public static class BoostService
     }
 
     static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(20) };
+    /// <summary>The relay service. BOOST_API points it elsewhere, such as the stand-in in stubs/.</summary>
+    public static string Api { get; set; } = Environment.GetEnvironmentVariable("BOOST_API") ?? "https://api.boostrelay.example";
     static readonly byte[] KeyEntropy = "ObvoLia.boost.key.v1"u8.ToArray();
 
     static readonly string[] BoosterApps = ["ExitLag", "wtfast", "NoPing", "mudfish", "GearUP", "LagoFast", "Haste", "Outfox"];
@@ -221,7 +224,7 @@ public static class BoostService
         };
         try
         {
-            var r = await Http.PostAsJsonAsync("https://api.boostrelay.example/boost/test",
+            var r = await Http.PostAsJsonAsync(Api + "/boost/test",
                 new { session, device = Account.DeviceId, public_key = X25519.ToBase64(X25519.PublicKey(priv)), region = region.Pool, wifi = true });
             var j = await r.Content.ReadFromJsonAsync<JsonElement>();
             if (!r.IsSuccessStatusCode)
@@ -250,7 +253,7 @@ public static class BoostService
             start.Address = j.GetProperty("ip").GetString()!;
             start.Endpoint = j.GetProperty("endpoint").GetString()!;
             start.RelayPublicKey = j.GetProperty("relay_public_key").GetString()!;
-            start.Api = "https://api.boostrelay.example"; start.Session = session; start.Device = Account.DeviceId;
+            start.Api = Api; start.Session = session; start.Device = Account.DeviceId;
         }
         catch { return new Blocker("Can't reach the ObvoLia server", "Check your connection, then press Test my routes again."); }
         return await LaunchAsync(start);
@@ -300,10 +303,18 @@ public static class BoostService
     static async Task<bool> ConnectAsync(int timeoutMs)
     {
         _client?.Dispose();
-        _client = new BoostPipeClient();
+        var client = _client = new BoostPipeClient();
         _client.Message += (m) =>
         {
             if (m.Status is not null) { Current = m.Status; StatusChanged?.Invoke(m.Status); }
+            // The helper went away mid-session (this client's pipe closed, not a replaced one's): nothing
+            // is running any more, so the page returns to off.
+            if (m.Cmd == "disconnected" && client == _client && Current is { Phase: not ("done" or "idle") } left)
+            {
+                Log("helper disconnected");
+                left.Phase = "done"; left.Verdict = "off"; left.Message = "The Boost helper stopped, so Boost is off.";
+                StatusChanged?.Invoke(left);
+            }
             if (m.Cmd == "bye" && m.Status is not null)
             {
                 Log($"session ended · {m.Status.Verdict} · {m.Status.Message}");
@@ -319,7 +330,7 @@ public static class BoostService
             "Boost is part of Pro. Sign in with Discord from the top right, then press Try again.");
         try
         {
-            var r = await Http.PostAsJsonAsync("https://api.boostrelay.example/boost/peer",
+            var r = await Http.PostAsJsonAsync(Api + "/boost/peer",
                 new { session, device = Account.DeviceId, public_key = publicKey, region = start.Region, list, wifi = true, ipv6 = true });
             var j = await r.Content.ReadFromJsonAsync<JsonElement>();
             if (!r.IsSuccessStatusCode)
@@ -360,7 +371,7 @@ public static class BoostService
             else
                 start.Allowed = j.GetProperty("allowed").EnumerateArray().Select(x => x.GetString()!).ToArray();
             start.RenewSeconds = j.TryGetProperty("renew_seconds", out var rn) ? rn.GetInt32() : 120;
-            start.Api = "https://api.boostrelay.example"; start.Session = session; start.Device = Account.DeviceId;
+            start.Api = Api; start.Session = session; start.Device = Account.DeviceId;
             return null;
         }
         catch { return new Blocker("Can't reach the ObvoLia server", "Check your connection, then press Try again."); }
@@ -391,10 +402,10 @@ public static class BoostService
             list.Add(new() { Name = r.SecondGroup, Label = "Epic's AWS " + r.SecondPlace + " servers", Prefixes = L(r.SecondGroup), Targets = secondTargets });
             if (L("gcp-ohio").Length > 0) list.Add(new() { Name = "gcp-ohio", Label = "Google Cloud Ohio servers", Prefixes = L("gcp-ohio"), Follows = "aws-ohio" });
         }
-        if (L("").Length > 0) list.Add(new()
+        if (L("gcp-la").Length > 0) list.Add(new()
         {
             Name = "gcp-la", Label = "Google Cloud Los Angeles servers",
-            Prefixes = L(""), Follows = "aws",
+            Prefixes = L("gcp-la"), Follows = "aws",
         });
         return list;
     }
@@ -526,7 +537,7 @@ public static class BoostService
             {
                 // The record is its own JSON, so the app ships whatever fields it has without a schema change.
                 var body = JsonSerializer.SerializeToElement(r, ObvoLia.NetBoost.Boost.BoostJson.Default.SessionRecord);
-                var resp = await Http.PostAsJsonAsync("https://api.boostrelay.example/boost/session",
+                var resp = await Http.PostAsJsonAsync(Api + "/boost/session",
                     new { session, device = Account.DeviceId, body });
                 if (resp.IsSuccessStatusCode || resp.StatusCode == System.Net.HttpStatusCode.BadRequest)
                 { r.Uploaded = true; ObvoLia.NetBoost.Boost.SessionStore.Update(r); }

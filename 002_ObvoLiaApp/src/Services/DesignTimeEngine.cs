@@ -13,7 +13,7 @@ public sealed class DesignTimeEngine : ICatalogEngine
 
     public async Task<UiScan> ScanAsync(Catalog catalog, IProgress<string>? progress = null)
     {
-        var r = new UiScan();
+        var r = new UiScan { MachineName = Environment.MachineName };
         foreach (var t in catalog.Tweaks)
         {
             progress?.Report($"detect: {t.Id}");

@@ -190,7 +190,7 @@ public sealed class GameSession
         if (saved != null)
         {
             log.Add($"a Game Session from {saved.Started:yyyy-MM-dd HH:mm} did not end cleanly: restoring");
-            log.AddRange(SessionRestore.Restore(saved, new(
+            log.AddRange(SessionRestore.Restore(saved, new SessionOs(
                 () => engine?.RevertSession("session:") ?? 0)));
             SessionState.Delete(path);
         }
@@ -253,13 +253,13 @@ public sealed class GameSession
         // a new one on a later check instead of running on the old pid's state.
         if (Phase == SessionPhase.Running && (!v.Ok || v.GamePid != _state?.GamePid))
         {
-            EndGame(v.State == CynovelState.Detected ? "the game exited" : v.Reason);
+            EndGame(v.State == CynovelState.Cynovel ? "the game exited" : v.Reason);
         }
         else if (Phase == SessionPhase.Watching && v.Ok)
         {
             BeginGame(v);
         }
-        else if (changed && v.State is not (CynovelState.NotRunning or CynovelState.Epic or CynovelState.Other))
+        else if (changed && v.State is not (CynovelState.NotRunning or CynovelState.RetailPath or CynovelState.UnknownPath))
         {
             // Said once per verdict change, not every check.
             Log(v.Reason + " · nothing done to the game");
@@ -415,7 +415,7 @@ public sealed class GameSession
             AfterburnerPath = ended.AfterburnerPath,
             AfterburnerRestoreProfile = ended.AfterburnerRestoreProfile
         };
-        foreach (string entry in SessionRestore.Restore(drained, new(
+        foreach (string entry in SessionRestore.Restore(drained, new SessionOs(
                      () => _engine?.RevertSession("session:idle") ?? 0)))
             Log(entry);
         _state = new SessionState { FsoPrior = ended.FsoPrior };
@@ -441,7 +441,7 @@ public sealed class GameSession
         try { proc = Process.GetProcessById(_state.GamePid); }
         catch { return; }
         using (proc)
-            ApplyRules(proc, _cfg.RulesFor(Game).Where(r => !r.IsModule).ToList(), [], autoBoost: true, readModules: false);
+            ApplyRules(proc, _cfg.RulesFor(Game).Where(r => !r.IsModule).ToList(), _cfg.GlobalRules, autoBoost: true, readModules: false);
     }
 
     private static List<(string Name, ulong Base, ulong End)> Modules(Process p)
@@ -640,7 +640,7 @@ public sealed class GameSession
                 try
                 {
                     using Process p = Process.GetProcessById(Rec.Pid);
-                    int n = ApplyRules(p, rules, [], autoBoost: false, readModules: true);
+                    int n = ApplyRules(p, rules, _cfg.GlobalRules, autoBoost: false, readModules: true);
                     if (n > 0) Log($"{Rec.Name} [{Rec.Pid}]: {n} thread(s) lowered by its config rules");
                 }
                 catch { }

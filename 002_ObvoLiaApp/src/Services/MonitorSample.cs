@@ -14,4 +14,4 @@ public sealed record MonitorSample(
     double TimerResolutionMs,
     double? GpuTempC,
     double? ZoneTempC,
-    CpuTempSource.Reading CpuTemp);   // CPU temperature reading with its source
+    CpuTempSource.Reading? CpuTemp);   // CPU temperature reading with its source

@@ -134,19 +134,19 @@ public sealed class MonitorService : IDisposable
         }
 
         return new MonitorSample(
-            CpuPct: Math.Round(Try(() => _cpu?.NextValue() ?? float.NaN), 1),
-            GpuPct: GpuUtil(),
-            MemPressurePct: totalGb > 0 ? 100.0 * usedGb / totalGb : 0,
-            MemUsedGb: usedGb,
-            MemTotalGb: totalGb,
+            Cpu: Math.Round(Try(() => _cpu?.NextValue() ?? float.NaN), 1),
+            Gpu: GpuUtil(),
+            RamPct: totalGb > 0 ? 100.0 * usedGb / totalGb : 0,
+            RamUsedGb: usedGb,
+            RamTotalGb: totalGb,
             Processes: (int)Try(() => _procs?.NextValue() ?? 0),
             Threads: (int)Try(() => _threads?.NextValue() ?? 0),
             Handles: (long)Try(() => _handles?.NextValue() ?? 0),
             PageFaultsPerSec: Try(() => _faults?.NextValue() ?? 0),
-            TimerResMs: cur / 10000.0,
+            TimerResolutionMs: cur / 10000.0,
             GpuTempC: gpuTemp,
             ZoneTempC: zoneC,
-            CpuTempC: CpuTempSource.TryRead());
+            CpuTemp: CpuTempSource.TryRead());
     }
 
     public void Dispose()

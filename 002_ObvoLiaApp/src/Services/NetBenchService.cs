@@ -17,9 +17,13 @@ namespace ObvoLia.App.Services;
 /// </summary>
 public static class NetBenchService
 {
-    private const string LatencyTarget = "1.1.1.1";
-    private const string Down = "https://speed.cloudflare.com/__down?bytes=25000000";
-    private const string Up = "https://speed.cloudflare.com/__up";
+    // NETBENCH_PING_TARGET, NETBENCH_SPEED_API and NETBENCH_BEACON point the test elsewhere, such as the
+    // stand-in in stubs/ ({code} in the beacon is the region's code).
+    public static string LatencyTarget { get; set; } = Environment.GetEnvironmentVariable("NETBENCH_PING_TARGET") ?? "1.1.1.1";
+    public static string SpeedApi { get; set; } = Environment.GetEnvironmentVariable("NETBENCH_SPEED_API") ?? "https://speed.cloudflare.com";
+    public static string Beacon { get; set; } = Environment.GetEnvironmentVariable("NETBENCH_BEACON") ?? "ping-{code}.ds.on.epicgames.com";
+    private static string Down => SpeedApi + "/__down?bytes=25000000";
+    private static string Up => SpeedApi + "/__up";
     private const int Streams = 4;
     public static readonly TimeSpan Phase = TimeSpan.FromSeconds(8);
 
@@ -66,7 +70,7 @@ public static class NetBenchService
         IPAddress[] addrs;
         try
         {
-            addrs = await Dns.GetHostAddressesAsync("ping-" + code + ".ds.on.epicgames.com", AddressFamily.InterNetwork);
+            addrs = await Dns.GetHostAddressesAsync(Beacon.Replace("{code}", code), AddressFamily.InterNetwork);
         }
         catch { addrs = Array.Empty<IPAddress>(); }
 
@@ -182,16 +186,16 @@ public static class NetBenchService
 
         // Loaded = measured while the transfer runs. Download, then upload, each with its own
         // loaded-latency probe.
-        var down = DownloadAsync(http, v => progress.Report(new Progress("download", IdleMs: idle, DownMbps: v)));
+        var down = DownloadAsync(http, v => progress.Report(new Progress("download", IdleMs: idle, DownMbps: v)), ct);
         // Started before down is awaited so it samples while the transfer runs; it stops once down
         // completes, so it gets roughly Phase / 200 ms plus probe time, about 30 or fewer samples.
-        var downLat = LoadedLatencyAsync(down, tcp);
+        var downLat = LoadedLatencyAsync(down, tcp, ct);
         var downMbps = await down;
         var downMs = await downLat;
 
         progress.Report(new Progress("upload", IdleMs: idle, DownMbps: downMbps));
-        var up = UploadAsync(http, v => progress.Report(new Progress("upload", IdleMs: idle, DownMbps: downMbps, UpMbps: v)));
-        var upLat = LoadedLatencyAsync(up, tcp);
+        var up = UploadAsync(http, v => progress.Report(new Progress("upload", IdleMs: idle, DownMbps: downMbps, UpMbps: v)), ct);
+        var upLat = LoadedLatencyAsync(up, tcp, ct);
         var upMbps = await up;
         var upMs = await upLat;
 
@@ -243,7 +247,7 @@ public static class NetBenchService
         catch { return null; }
     }
 
-    private static async Task<double> LoadedLatencyAsync(Task load, bool tcp)
+    private static async Task<double> LoadedLatencyAsync(Task load, bool tcp, CancellationToken ct)
     {
         using var ping = new Ping();
         var rtts = new List<double>();
@@ -253,17 +257,19 @@ public static class NetBenchService
         {
             var ms = await ProbeAsync(ping, tcp);
             if (ms is { } m) rtts.Add(m);
-            await Task.Delay(200);
+            await Task.Delay(200, ct);
         }
+        // A cancelled run stops here rather than handing on the figures of a cut-short phase.
+        ct.ThrowIfCancellationRequested();
         return Median(rtts);
     }
 
-    private static async Task<double> DownloadAsync(HttpClient http, Action<double> live)
+    private static async Task<double> DownloadAsync(HttpClient http, Action<double> live, CancellationToken ct)
     {
         live = Throttle(live);
         long bytes = 0;
         var sw = Stopwatch.StartNew();
-        using var cts = new CancellationTokenSource(Phase);
+        using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct); cts.CancelAfter(Phase);
         await Task.WhenAll(Enumerable.Range(0, Streams).Select(async _ =>
         {
             var buf = new byte[81920];
@@ -291,7 +297,7 @@ public static class NetBenchService
         return bytes * 8 / sw.Elapsed.TotalSeconds / 1e6;
     }
 
-    private static async Task<double> UploadAsync(HttpClient http, Action<double> live)
+    private static async Task<double> UploadAsync(HttpClient http, Action<double> live, CancellationToken ct)
     {
         live = Throttle(live);
         long bytes = 0;
@@ -299,7 +305,7 @@ public static class NetBenchService
         var payload = new byte[4 * 1000 * 1000];
         // Fixed seed 7 gives the same payload every run.
         new Random(7).NextBytes(payload);                  // random bytes, so incompressible
-        using var cts = new CancellationTokenSource(Phase);
+        using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct); cts.CancelAfter(Phase);
         await Task.WhenAll(Enumerable.Range(0, Streams).Select(async _ =>
         {
             while (!cts.IsCancellationRequested)

@@ -24,6 +24,8 @@ public static class ProRecipe
     static readonly byte[] Entropy = Encoding.UTF8.GetBytes("ObvoLia.Recipe.v1");
     static readonly HashSet<string> MergedTweaks = new(), MergedRepairs = new();
     static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(30) };
+    /// <summary>The recipe service. RECIPE_URL points it elsewhere, such as the stand-in in stubs/.</summary>
+    public static string Url { get; set; } = Environment.GetEnvironmentVariable("RECIPE_URL") ?? "https://api.recipes.example/app/recipe";
     public static bool Loaded { get; private set; }
     public static event Action? Merged;
 
@@ -120,7 +122,7 @@ public static class ProRecipe
     {
         try
         {
-            var res = await Http.PostAsJsonAsync("https://api.recipes.example/app/recipe",
+            var res = await Http.PostAsJsonAsync(Url,
                 new { session, device });
             // Auth refusals get a readable message; other non-success codes throw and return the
             // exception text.

@@ -143,7 +143,7 @@ public sealed class RealEngineAdapter : ICatalogEngine
         // rather than offering a Revert.
         try { written = _journal.GetLiveWrites().Select(w => w.TweakId).ToHashSet(); }
         catch (LegacyJournalException) { written = new(); }
-        UiScan scan = new();
+        UiScan scan = new() { MachineName = Environment.MachineName };
         foreach (TweakState r in rows)
         {
             Tweak? tweak = catalog.Tweaks.FirstOrDefault(t => t.Id == r.Id);

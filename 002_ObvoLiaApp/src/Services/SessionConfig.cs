@@ -104,8 +104,8 @@ public sealed class SessionConfig
     public static SessionConfig Load(string path) => Parse(File.ReadAllText(path));
 
     /// <summary>
-    /// Lines before the first section header are skipped, as are unparsable rule lines, so Header
-    /// always stays empty after parsing.
+    /// "//" comment lines before the first section header become the Header again, so a save keeps
+    /// the generated comments; other lines before it and unparsable rule lines are skipped.
     /// </summary>
     public static SessionConfig Parse(string text)
     {
@@ -114,6 +114,7 @@ public sealed class SessionConfig
         foreach (var raw in text.Split('\n'))
         {
             string line = raw.TrimEnd('\r').Trim();
+            if (section is null && line.StartsWith("//")) cfg.Header.Add(line[2..].Trim());
             if (line.Length == 0 || line.StartsWith("//") || line.StartsWith(';') || line.StartsWith('#')) continue;
             if (line.StartsWith('[') && line.EndsWith(']'))
             {

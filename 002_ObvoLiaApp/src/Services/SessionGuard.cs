@@ -38,7 +38,7 @@ public static class SessionGuard
     /// <summary>True when this name may never be suspended, regardless of what the config lists.</summary>
     public static bool Respected(string name, SessionConfig cfg) =>
         In(Critical, name) || In(ShellAndInput, name) || NetworkTool(name)
-        || In(SessionGenerator.AlwaysRespect, name) || In(Cynovel.CynovelDetect.AntiCheatExes, name) || In(Cynovel.CynovelDetect.AleaExes, name)
+        || In(SessionGenerator.AlwaysRespect, name) || In(CynovelDetect.AntiCheatExes, name) || In(CynovelDetect.AleaExes, name)
         || In(cfg.Games, name) || In(cfg.RespectBackground, name)
         || name.Equals("FortniteClient-Win64-Shipping.exe", StringComparison.OrdinalIgnoreCase);
 

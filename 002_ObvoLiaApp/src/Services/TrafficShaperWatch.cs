@@ -56,9 +56,10 @@ public sealed class TrafficShaperWatch : IDisposable
             string line;
             if (want && !on)
             {
-                real.ShaperStart();
-                line = On(game!);
-                BoostService.Log("shaper on: " + game!.Game);
+                // ShaperStart answers false when the journal cannot take the write: nothing was capped.
+                bool started = real.ShaperStart();
+                line = started ? On(game!) : "Not on: the change journal can't be written. Run ObvoLia as administrator.";
+                BoostService.Log((started ? "shaper on: " : "shaper not started (journal not writable): ") + game!.Game);
             }
             else if (!want && on)
             {

@@ -28,12 +28,15 @@ public static class Updater
     /// </summary>
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromMinutes(5) };
 
+    /// <summary>The update service. UPDATES_API points it elsewhere, such as the stand-in in stubs/.</summary>
+    public static string Api { get; set; } = Environment.GetEnvironmentVariable("UPDATES_API") ?? "https://api.updates.example";
+
     /// <summary>Newest published release if it is newer than the running build, otherwise null.</summary>
     public static async Task<Release?> CheckAsync()
     {
         try
         {
-            Release? r = await Http.GetFromJsonAsync<Release>("https://api.updates.example/version");
+            Release? r = await Http.GetFromJsonAsync<Release>(Api + "/version");
             // Returns null for an unparsable version as well as for an equal or older one.
             return r != null && IsNewer(r.Version, Current) ? r : null;
         }
@@ -60,7 +63,7 @@ public static class Updater
     /// <summary>Downloads, verifies both locks, returns the installer's path. Throws with a reason on either mismatch.</summary>
     public static async Task<string> DownloadAsync(Release r, IProgress<double>? progress = null)
     {
-        using var resp = await Http.GetAsync("https://api.updates.example/download",
+        using var resp = await Http.GetAsync(Api + "/download",
             HttpCompletionOption.ResponseHeadersRead);
         resp.EnsureSuccessStatusCode();
         // Falls back to the published size when the server sends no length; with neither, progress

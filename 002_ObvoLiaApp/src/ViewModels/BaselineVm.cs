@@ -247,7 +247,7 @@ public sealed class BaselineVm : VmBase
             // All region pings run in parallel. They finish before the speed test, so its traffic
             // does not affect them.
             var pings = await Task.WhenAll(NetBenchService.Regions.Select(r =>
-                NetBenchService.PingRegionAsync(r.Host, r.Label)));
+                NetBenchService.PingRegionAsync(r.Name, r.Code)));
             Progress = 0.68;
             var result = await NetBenchService.RunAsync(new Progress<NetBenchService.Progress>(p =>
             {
@@ -282,16 +282,16 @@ public sealed class BaselineVm : VmBase
         var snapshot = new BaselineSnapshot(
             DateTimeOffset.Now, hw?.Host ?? Environment.MachineName, hw?.Cpu ?? "", hw?.Gpu ?? "",
             hw?.Os ?? "", hw?.PanelLine ?? "", hw?.Nic ?? "", hw?.PowerPlan ?? "",
-            LiveWrites: live,
-            AppliedOptimizations: m.AppliedIds.Count,
-            Optimizations: m.Total,
+            LiveWritesAtCapture: live,
+            AppliedAtCapture: m.AppliedIds.Count,
+            TweaksTotal: m.Total,
             AppliedIds: m.AppliedIds,
             Flags: m.Flags,
-            Repairs: m.Repairs,
+            RepairsFound: m.Repairs,
             Latency: lat,
-            LatencySkip: latSkip,
-            Network: net,
-            NetworkSkip: netSkip,
+            LatencyNote: latSkip,
+            Net: net,
+            NetNote: netSkip,
             Measured: idle with
             {
                 DpcFloorUs = lat?.MedianWindowMaxUs,

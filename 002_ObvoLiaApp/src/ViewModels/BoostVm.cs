@@ -83,8 +83,8 @@ public sealed class BoostVm : VmBase
         string name = BoostRegions.Get(pick.Pool).Name;
         return pick.Why switch
         {
-            BoostRegions.Reason.Match => $"Auto picked {name}: your last Fortnite match was there.",
-            BoostRegions.Reason.Pinged => $"Auto picked {name}: it answered lowest{(pick.Ms is { } m ? $" ({m:0} ms)" : "")}.",
+            BoostRegions.Reason.LastMatch => $"Auto picked {name}: your last Fortnite match was there.",
+            BoostRegions.Reason.LowestPing => $"Auto picked {name}: it answered lowest{(pick.Ms is { } m ? $" ({m:0} ms)" : "")}.",
             _ => $"Auto picked {name}: no region answered, so Boost used NA-East.",
         };
     }

@@ -245,10 +245,10 @@ public sealed class StartupVm : VmBase
         try
         {
             r = _owned.Contains(it.JournalKey)
-                ? await _real.RevertPackAsync(it.JournalKey, "Startup · " + it.Name, force: false)
+                ? await _real.RevertPackAsync(it.JournalKey, "Startup · " + it.Name, reboot: false)
                 : await _real.ApplyPackAsync(it.JournalKey, "Startup · " + it.Name, "",
                     StartupApps.Actions(it, !it.Enabled),
-                    needsAdmin: false, download: false);
+                    reboot: false, ask: false);
         }
         catch (Exception e) { r = new UiResult { Message = $"{it.Name}: {e.GetType().Name}: {e.Message}" }; }
         await LoadAsync(it.JournalKey);   // the flipped entry stays on the page it was on

@@ -18,7 +18,7 @@ public sealed class HistoryRow
         // whose Key is null.
         var best = r.Regions.Where(kv => kv.Value is not null).OrderBy(kv => kv.Value).FirstOrDefault();
         Nearest = best.Key is null ? "no region replied"
-            : $"{NetBenchService.Regions.FirstOrDefault(x => x.Endpoint == best.Key).Code ?? best.Key} {best.Value:0} ms";
+            : $"{NetBenchService.Regions.FirstOrDefault(x => x.Code == best.Key).Name ?? best.Key} {best.Value:0} ms";
     }
 
     public string When { get; }

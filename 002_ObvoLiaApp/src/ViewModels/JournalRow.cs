@@ -1,7 +1,7 @@
 using System.Text.Json;
-using Core = ObvoLia.Core.Models;
 
 namespace ObvoLia.App.ViewModels;
+using Core = ObvoLia.Core.Models;
 
 /// <summary>One row of the journal dashboard on Home.</summary>
 public sealed record JournalRow(string Glyph, string Tone, string Title, string Detail, string When)

@@ -175,15 +175,15 @@ public sealed partial class MainVm : VmBase
         int pid = Gs.GamePid!.Value;
         // The process start time is kept so YieldGame can tell the same game still running apart
         // from a new process that reused the pid.
-        long started = SessionNative.StartTime(pid);
+        long started = SessionNative.StartTime(pid) ?? 0;
         ProofBusy = true;
         // The DPC monitor is switched off before measuring and is not switched back on when the
         // compare ends.
         if (Mon.DpcOn) Mon.DpcOn = false;
         Ov.Begin("SESSION VS NORMAL", null,
-            steps: new[] { "01 · SESSION ON", "02 · NORMAL", "03 · SESSION ON" },
-            rightNote: "Cynovel Fortnite stays open the whole time. Game Session switches off and back on while this measures. Switch back to the game and stay in the lobby or a quiet island. About 2 minutes.",
-            left: "Measured", startAt: 7);
+            rail: new[] { "01 · SESSION ON", "02 · NORMAL", "03 · SESSION ON" },
+            context: "Cynovel Fortnite stays open the whole time. Game Session switches off and back on while this measures. Switch back to the game and stay in the lobby or a quiet island. About 2 minutes.",
+            doneSummary: "Measured", maxLines: 7);
         Ov.Summary = "Starting";
         // Anything still paused when this ends is resumed unless the session is armed.
         bool paused = false;
@@ -234,7 +234,7 @@ public sealed partial class MainVm : VmBase
             {
                 bool on = Proof.SessionPasses[k].StartsWith("on");
                 Proof.Add(new ProofRecord(passes[k].At, "session:" + Proof.SessionPasses[k],
-                    $"Session compare · {(on ? "session on" : "normal")} · pass {k + 1} of 4", passes[k], on: on));
+                    $"Session compare · {(on ? "session on" : "normal")} · pass {k + 1} of 4", passes[k], SessionLive: on));
             }
             string headline = Proof.SessionHeadline(rows);
             Ov.Push(headline, "ok");
@@ -294,7 +294,8 @@ public sealed partial class MainVm : VmBase
 
     void OfferRestartCheck(string name)
     {
-        if (!Baseline.Exists()) return;
+        // Without a baseline there is no check to offer, so the restart itself is asked for.
+        if (!Baseline.Exists()) { RestartPromptRequested?.Invoke(); return; }
         CheckPromptRestart = true;
         CheckPromptText = $"{name} only takes effect once Windows restarts.";
         CheckPromptShown = true;

@@ -58,9 +58,9 @@ public sealed partial class MainVm : VmBase
         catch (Exception ex)
         {
             Feed.Insert(0, $"scan FAILED: {ex.GetType().Name}: {ex.Message}");
-            // onTop keeps the failure overlay in front; the tweak states, the first-scan startup
-            // and the journal load are all skipped on this path.
-            if (overlay) { Ov.Push("scan failed: " + ex.Message, "fail"); await Ov.EndAsync(onTop: true); }
+            // The overlay ends in its failed state; the tweak states, the first-scan startup and
+            // the journal load are all skipped on this path.
+            if (overlay) { Ov.Push("scan failed: " + ex.Message, "fail"); await Ov.EndAsync(failed: true); }
             await repairs;
             return;
         }
@@ -68,7 +68,7 @@ public sealed partial class MainVm : VmBase
         {
             // A card missing from the scan result counts as applicable, which clears its Applied,
             // NotApplicable and Blocked flags.
-            var st = result.States.TryGetValue(t.Model.Id, out var s) ? s : UiTweakState.CanApply;
+            var st = result.States.TryGetValue(t.Model.Id, out var s) ? s : UiTweakState.NotApplied;
             t.Applied = st == UiTweakState.Applied;
             t.NotApplicable = st == UiTweakState.NotApplicable;
             t.Blocked = st == UiTweakState.Blocked;
@@ -262,7 +262,7 @@ public sealed partial class MainVm : VmBase
         vm.Busy = false;
     }
 
-    private static readonly Dictionary<string, (string Label, string Section)> Pending = new();
+    private static readonly Dictionary<string, (string Title, string Blurb)> Pending = new();
 
     // --------------------------------------------------- declared intent map
     // (view) -> the page's own sub-navigation anchors.

@@ -1,6 +1,4 @@
 using ObvoLia.App.Services;
-using ObvoLia.Core.Data;
-using ObvoLia.Core.Engine;
 using ObvoLia.Core.Models;
 using Path = System.IO.Path;
 
@@ -9,7 +7,7 @@ namespace ObvoLia.App.ViewModels;
 public sealed partial class MainVm : VmBase
 {
     /// <summary>Measured result of what changed on this PC.</summary>
-    async Task RunProof(string reason, string label, bool showWindow)
+    async Task RunProofAsync(string reason, string label, bool showWindow)
     {
         // A second run while one is in progress or while the overlay is already open is dropped,
         // not queued.
@@ -29,8 +27,8 @@ public sealed partial class MainVm : VmBase
             var stages = new Dictionary<string, int> { ["settle"] = 0, ["load"] = 1, ["latency"] = 1, ["network"] = 1, ["confirm"] = 2 };
             var progress = new Progress<ProofProgress>(p =>
             {
-                if (stages.TryGetValue(p.Stage, out var i)) Ov.Section = i;
-                Ov.Upsert("proof:" + p.Stage, p.Message);
+                if (stages.TryGetValue(p.Stage, out var i)) Ov.Advance(i);
+                Ov.Upsert("proof:" + p.Stage, p.Detail);
             });
             Ov.Upsert("proof:settle", "checking the PC is idle", "act");
             var busyWhy = await Proof.SettleAsync(progress);

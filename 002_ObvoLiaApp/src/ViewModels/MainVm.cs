@@ -152,6 +152,11 @@ public sealed partial class MainVm : VmBase
             {
                 RefreshNicsAsync();
             }
+
+            if (ShowWin32)
+            {
+                RefreshWin32();
+            }
         }
     }
     public bool ShowNic => Filter is "all" or "network";
@@ -205,7 +210,7 @@ public sealed partial class MainVm : VmBase
         var body = n.Adapter.Description + "\n\n" + string.Join("\n", changes.Select(r => $"  {r.Label}: {r.Now} -> {r.Target}")) +
                    "\n\nApplied by registry keyword, only settings this driver exposes.";
         var res = await real.ApplyPackAsync(NicTuning.JournalKey(n.Adapter), "NIC tuning · " + n.Adapter.Name, body,
-            NicTuning.Actions(n.Adapter, changes), backup: false);
+            NicTuning.Actions(n.Adapter, changes), reboot: false);
         Feed.Insert(0, res.Message);
         // The adapter is only restarted when something was actually written; a failed or empty
         // apply leaves the link up.
@@ -235,7 +240,7 @@ public sealed partial class MainVm : VmBase
         }
 
         n.Busy = true;
-        var res = await real.RevertPackAsync(NicTuning.JournalKey(n.Adapter), "NIC tuning · " + n.Adapter.Name, backup: false);
+        var res = await real.RevertPackAsync(NicTuning.JournalKey(n.Adapter), "NIC tuning · " + n.Adapter.Name, reboot: false);
         Feed.Insert(0, res.Message);
         // Revert restarts the adapter too; only a failed restart marks a reboot, mirroring apply.
         if (res.Success && !await real.RestartNicAsync(n.Adapter))
@@ -342,6 +347,14 @@ public sealed partial class MainVm : VmBase
             return;
         }
 
+        // The should-we-write decision is asked before the confirmation, so nothing is offered that
+        // would only be refused.
+        if (NvidiaProfile.SkipReason(_nvGpu, NvidiaProfile.ToolPresent, ProRecipe.NvidiaBaseNip is not null, _nvLive, _nvReset, _nvBusy) is { } why)
+        {
+            Feed.Insert(0, "NVIDIA driver profile: skipped · " + why);
+            return;
+        }
+
         // Declining the confirmation returns before _nvBusy is set and before the overlay opens,
         // so nothing needs unwinding.
         if (!real.ConfirmNvidiaProfile())
@@ -353,7 +366,7 @@ public sealed partial class MainVm : VmBase
         _nvBusy = true;
         NvStatus = "applying…";
         Raise(nameof(NvCanApply));
-        _ = Ov.Begin("APPLYING · NVIDIA DRIVER PROFILE", "gpu", steps: 7);
+        Ov.Begin("APPLYING · NVIDIA DRIVER PROFILE", "gpu", maxLines: 7);
         Ov.Push("ObvoLia.nip · global Base Profile · backup first, journaled", null);
         var steps = 0;
         var progress = new Progress<string>(s =>
@@ -366,7 +379,7 @@ public sealed partial class MainVm : VmBase
         UiResult res;
         try
         {
-            res = await real.ApplyNvidiaProfileAsync(steps: progress);
+            res = await real.ApplyNvidiaProfileAsync(consented: true, progress: progress);
         }
         catch (Exception ex)
         {
@@ -395,7 +408,7 @@ public sealed partial class MainVm : VmBase
         _nvBusy = true;
         NvStatus = "reverting…";
         Raise(nameof(NvCanRevert));
-        _ = Ov.Begin("REVERTING · NVIDIA DRIVER PROFILE", "gpu", steps: 7);
+        Ov.Begin("REVERTING · NVIDIA DRIVER PROFILE", "gpu", maxLines: 7);
         Ov.Push("re-importing your Base Profile backup from the journal", "act");
         // Revert gets no step callbacks, so the bar is parked at a fixed midpoint until the
         // result.
@@ -459,7 +472,7 @@ public sealed partial class MainVm : VmBase
         // The dialog lists at most 12 values; with 20 planned it shows 12 and "… 8 more".
         var body = "Turns off idle power-saving on your mouse, keyboard and the USB chain they sit on (hub, root hub, host controller). Only values that already exist are changed; enumeration, latency-cap and DMA values are never touched.\n\n" +
                    string.Join("\n", plan.Take(12).Select(v => "  " + v.Name + " = 0 · " + v.DeviceName)) + (plan.Count > 12 ? $"\n  … {plan.Count - 12} more" : "");
-        var res = await real.ApplyPackAsync("usb_idle_pack", "USB idle pack", body, UsbIdlePack.Actions(plan), backup: true);
+        var res = await real.ApplyPackAsync("usb_idle_pack", "USB idle pack", body, UsbIdlePack.Actions(plan), reboot: true);
         Feed.Insert(0, res.Message);
         if (res.Success && res.RestartRequired)
         {
@@ -476,7 +489,7 @@ public sealed partial class MainVm : VmBase
             return;
         }
 
-        var res = await real.RevertPackAsync("usb_idle_pack", "USB idle pack");
+        var res = await real.RevertPackAsync("usb_idle_pack", "USB idle pack", reboot: true);
         Feed.Insert(0, res.Message);
         if (res.Success)
         {

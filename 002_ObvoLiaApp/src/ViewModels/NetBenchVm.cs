@@ -62,7 +62,7 @@ public sealed class NetBenchVm : VmBase
 
     public System.Windows.Input.ICommand RunCmd { get; }
     public ObservableCollection<RegionRow> Regions { get; } = new(
-        NetBenchService.Regions.Select(r => new RegionRow(r.name, r.code)));
+        NetBenchService.Regions.Select(r => new RegionRow(r.Name, r.Code)));
 
     // ---- Server finder -----------------------------------------------------------
 
@@ -148,7 +148,7 @@ public sealed class NetBenchVm : VmBase
     /// <summary>The line under the finder buttons — exposed so the test can pin its wording.</summary>
     public static string FinderStatusFor(FinderResult r)
     {
-        if (!r.LogsFound)
+        if (!r.LogDirExists)
             return "No Fortnite logs on this PC yet: Fortnite writes them while you play.";
         if (r.Matches.Count == 0)
             return "No matches in Fortnite's logs yet. Play one, then press Refresh. Fortnite keeps only your last few sessions.";

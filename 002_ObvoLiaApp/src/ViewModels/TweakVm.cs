@@ -119,9 +119,8 @@ public sealed class TweakVm : VmBase
     public bool Applied
     {
         get => _applied;
-        // Locked and OffHere both read Applied, so they are re-raised here. A change to Applied
-        // does not re-raise Togglable, even though Togglable reads it too.
-        set { if (Set(ref _applied, value)) { Raise(nameof(Locked)); Raise(nameof(OffHere)); } }
+        // Locked, OffHere and Togglable all read Applied, so they are re-raised here.
+        set { if (Set(ref _applied, value)) { Raise(nameof(Locked)); Raise(nameof(OffHere)); Raise(nameof(Togglable)); } }
     }
     /// <summary>Not applied here though it could be (applicable, not blocked): the "off here" chip.</summary>
     public bool OffHere => !Applied && !NotApplicable && !Blocked;
@@ -140,6 +139,8 @@ public sealed class TweakVm : VmBase
     /// </summary>
     public void Resync() => Raise(nameof(Applied));
     // ---- the card's real controls ----
+    /// <summary>The card's switch: set when MainVm wires the card, it runs the apply or revert.</summary>
+    public System.Windows.Input.ICommand? ToggleCmd { get; set; }
     public void RaiseLocked() => Raise(nameof(Locked));
 
     public bool IsHighRisk => RealEngineAdapter.RequiresRiskAck(Model);

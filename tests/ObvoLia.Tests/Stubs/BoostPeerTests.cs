@@ -1,0 +1,46 @@
+using System.Reflection;
+using ObvoLia.App.Services;
+using ObvoLia.Core.Cloud;
+using ObvoLia.NetBoost.Boost;
+using ObvoLia.NetBoost.Tunnel;
+using ObvoLia.Stubs;
+using Xunit;
+
+namespace ObvoLia.Tests.Stubs;
+
+[Collection("Paths")]
+public class BoostPeerTests
+{
+    [Fact]
+    public async Task The_peer_request_refuses_a_free_account_and_becomes_the_helpers_start_for_a_Pro_one()
+    {
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        BoostService.Api = Stand.Url;
+        try
+        {
+            var session = await Stand.SignInAsync("Booster", dir);
+            var region = BoostRegions.Get("nae");
+            var start = new BoostStart { Game = "cynovel", List = "cynovel", Region = region.Pool, Targets = region.CynovelTargets };
+            var publicKey = X25519.ToBase64(X25519.PublicKey(X25519.NewPrivateKey()));
+            // StartAsync needs a running game and TestAsync a DPAPI key, neither of which this machine has: the
+            // peer request they share is called directly.
+            var register = typeof(BoostService).GetMethod("RegisterAsync", BindingFlags.NonPublic | BindingFlags.Static)!;
+            Task<Blocker?> Register() => (Task<Blocker?>)register.Invoke(null, [start, publicKey, "cynovel"])!;
+
+            Assert.Equal("Boost is part of Pro", (await Register())?.Title);
+
+            AccountService.MakeProForTests(session);
+            Assert.Null(await Register());
+            Assert.Equal((Stand.Url, session, Account.DeviceId), (start.Api, start.Session, start.Device));
+            Assert.Matches(@"^10\.66\.\d+\.\d+/32$", start.Address);
+            var relay = Assert.Single(start.Relays!);
+            Assert.Equal((start.Endpoint, start.RelayPublicKey), (relay.Endpoint, relay.PublicKey));
+            Assert.Equal(32, X25519.FromBase64(relay.PublicKey).Length);
+            // Each of Cynovel's Virginia servers is a group of its own, the first target's group first.
+            Assert.Equal(["cynovel-40-160-30", "cynovel-15-204-206"], start.Groups!.Select(g => g.Name));
+            Assert.Equal(start.Groups.SelectMany(g => g.Prefixes), start.Allowed);
+            Assert.Equal(RelayControl.RenewSeconds, start.RenewSeconds);
+        }
+        finally { Account.PathOverride = null; Directory.Delete(dir, true); }
+    }
+}
