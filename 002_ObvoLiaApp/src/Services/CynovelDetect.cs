@@ -5,7 +5,7 @@ namespace ObvoLia.App.Services;
 /// <summary>What the last check saw: only a Cynovel verdict carries a game the session may act on.</summary>
 public sealed record CynovelVerdict(CynovelState State, int? GamePid = null, string? GamePath = null, string Reason = "")
 {
-    public bool Ok => State == CynovelState.Cynovel && GamePid != null;
+    public bool Ok => State == CynovelState.Cynovel;
 }
 
 /// <summary>

@@ -177,9 +177,14 @@ public sealed partial class MainVm : VmBase
     }
 
     // ---- Fortnite and Cynovel pages: polled by _fnTimer while shown ----
+    /// <summary>The Fortnite page's cards: the wired cards of the fortnite section.</summary>
+    public IEnumerable<TweakVm> FnCards => Cards.Where(t => t.Section == "fortnite");
+
     private async Task RefreshFortniteAsync()
     {
         FnGameRunning = await Task.Run(RealEngineAdapter.FortniteRunning);
+        // Cards are wired in batches after start, so the page re-reads its list on each refresh.
+        Raise(nameof(FnCards));
     }
 
     public bool RtFound => _rtIni is not null;
@@ -280,6 +285,8 @@ public sealed partial class MainVm : VmBase
     });
 
     // ---- Affinity Lab (Pro): topology, device rows, per-core interrupt load ----
+    private string _affTopology = "";
+    public string AffTopology { get => _affTopology; private set => Set(ref _affTopology, value); }
     public bool AffSampling { get => _affSampling; private set => Set(ref _affSampling, value); }
     public ICommand AffApplyAllCmd => new RelayCommand(async _ => await AffApplyAllAsync());
     public ICommand AffApplyCmd => new RelayCommand(async p => { if (p is AffRowVm r) await AffApplyAsync(r); });
@@ -316,6 +323,7 @@ public sealed partial class MainVm : VmBase
                 mine.Select(w => DateTimeOffset.TryParse(w.Ts, out var at) ? at : (DateTimeOffset?)null).Max()));
         }
 
+        AffTopology = topo.Summary;
         CpuTiles.Clear();
         foreach (var c in topo.Cpus)
         {

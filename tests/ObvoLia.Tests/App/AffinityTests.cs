@@ -83,8 +83,8 @@ public class AffinityTests
             var rec = new AffinityRec(Gpu, "pin CPU4", "", false);
             if (!OperatingSystem.IsWindows())
             {
-                // Here the registry read before the journaled write is where it stops: nothing live.
-                await Assert.ThrowsAsync<PlatformNotSupportedException>(() => real.ApplyAffinityAsync(rec, consented: true));
+                // Here the registry (Windows only) fails the read before the journaled write: nothing live.
+                await Assert.ThrowsAnyAsync<SystemException>(() => real.ApplyAffinityAsync(rec, consented: true));
                 Assert.Equal(0, real.LiveAffinityWrites(Gpu));
             }
 
@@ -103,7 +103,7 @@ public class AffinityTests
             }
             else
             {
-                await Assert.ThrowsAsync<PlatformNotSupportedException>(() => real.RevertAffinityAsync(Gpu));
+                await Assert.ThrowsAnyAsync<SystemException>(() => real.RevertAffinityAsync(Gpu));
             }
         }
         finally

@@ -152,7 +152,7 @@ public sealed class CatalogJobsTests : IDisposable
 
         // The recipe fills the card's commands; then it applies.
         using var recipe = JsonDocument.Parse($$"""
-            {"tweaks": {"t_pub": {"apply": [{"type": "cmd", "exe": "sh", "args": "-c \"touch {{Flag("pub")}}\""}]}}}
+            {"tweaks": {"t_pub": {"apply": [{"type": "cmd", "exe": "sh", "args": "-c \"touch {{Flag("pub")}}\""}] } } }
             """);
         Assert.Equal(1, ProRecipe.Merge(catalog, recipe.RootElement));
         Assert.True((await real.ApplyAsync(catalog, t)).Success);
