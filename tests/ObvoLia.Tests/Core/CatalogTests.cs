@@ -1,6 +1,3 @@
-// Needs the App in the test build (ProRecipe and the embedded public catalog live there): the lead
-// defines APP_IN_BUILD, or drops this #if, when the App joins the tests.
-#if APP_IN_BUILD
 using System.Text.Json;
 using ObvoLia.App.Services;
 using ObvoLia.Core.Models;
@@ -54,4 +51,3 @@ public sealed class CatalogTests : IDisposable
         Assert.True(RealEngineAdapter.Effective(high, null).Apply.Count < high.Apply.Count);
     }
 }
-#endif
