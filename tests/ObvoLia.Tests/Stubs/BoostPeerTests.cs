@@ -43,4 +43,13 @@ public class BoostPeerTests
         }
         finally { Account.PathOverride = null; Directory.Delete(dir, true); }
     }
+
+    [Fact]
+    public void The_Los_Angeles_group_takes_the_servers_gcp_la_list_and_follows_aws()
+    {
+        var lists = new Dictionary<string, string[]> { ["aws"] = ["3.101.0.0/16"], ["gcp-la"] = ["34.94.0.0/16"] };
+        var la = Assert.Single(BoostService.GroupsFor("fortnite", ["3.101.1.1"], lists, pool: "naw"), g => g.Name == "gcp-la");
+        Assert.Equal(["34.94.0.0/16"], la.Prefixes);
+        Assert.Equal("aws", la.Follows);
+    }
 }

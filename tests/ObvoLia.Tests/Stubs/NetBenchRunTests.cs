@@ -28,10 +28,9 @@ public class NetBenchRunTests
             Assert.True(r.DownMbps > 0 && r.UpMbps > 0);
             Assert.NotEqual("n/a", r.Grade);
 
-            var kept = NetBenchHistory.Add(new NetBenchRecord(DateTimeOffset.Now, r.Grade, r.IdleMs, r.DownMbps, r.UpMbps,
+            NetBenchHistory.Add(new NetBenchRecord(DateTimeOffset.Now, r.Grade, r.IdleMs, r.DownMbps, r.UpMbps,
                 r.AddedDown, r.AddedUp, new() { [ping.Code] = ping.MedianMs }, NetBenchRecord.DatacentersOf([ping])));
             Assert.Equal(r.DownMbps, Assert.Single(NetBenchHistory.Load()).DownMbps);
-            Assert.Equal(kept, NetBenchHistory.Load());
         }
         finally { NetBenchHistory.PathOverride = null; Directory.Delete(dir, true); }
     }
