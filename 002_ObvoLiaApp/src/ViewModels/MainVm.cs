@@ -573,7 +573,7 @@ public sealed partial class MainVm : VmBase
         // The Win32 priority tweak is drawn by the selector, so it never becomes a card.
         var queue = new Queue<TweakVm>(Tweaks.Where(t => t.Model.Id != "w32ps_consistency"));
         // Six cards are wired before the first frame; the rest follow in background batches of 14
-        // then 12, keeping input responsive. More than 32 tweaks leaves the rest unwired.
+        // then all that remain, keeping input responsive.
         for (var i = 0; i < 6 && queue.Count > 0; i++)
         {
             WireCard(queue.Dequeue());
@@ -590,7 +590,7 @@ public sealed partial class MainVm : VmBase
             {
                 System.Windows.Application.Current?.Dispatcher.BeginInvoke(new Action(() =>
                 {
-                    for (var i = 0; i < 12 && queue.Count > 0; i++)
+                    while (queue.Count > 0)
                     {
                         WireCard(queue.Dequeue());
                     }
