@@ -36,6 +36,14 @@ public sealed partial class MainVm : VmBase
                 Application.Current.Dispatcher.BeginInvoke(() => _ = RunSetupAsync(), DispatcherPriority.ApplicationIdle);
             }
         };
+        // Each step opens the screen it shows (TourStep View and Filter) before the window places its spotlight.
+        Tour.PropertyChanged += (_, e) =>
+        {
+            if (Tour.IsOpen && e.PropertyName is nameof(TourVm.Index) or nameof(TourVm.IsOpen))
+            {
+                Go(Tour.Current.View, Tour.Current.Filter);
+            }
+        };
         Search.SetIndex(SearchIndex());
     }
 

@@ -18,7 +18,7 @@ namespace ObvoLia.Core.Cloud;
 public static class Account
 {
     /// <summary>The service's address. ACCOUNT_API points it elsewhere, such as the stand-in in stubs/.</summary>
-    public static string Api { get; set; } = Environment.GetEnvironmentVariable("ACCOUNT_API") ?? "https://api.accounts.example";
+    public static string Api { get; set; } = Environment.GetEnvironmentVariable("ACCOUNT_API") is { Length: > 0 } api ? api : "https://api.accounts.example";
 
     /// <summary>Tests redirect the sign-in file so a real session never mixes into a run.</summary>
     public static string? PathOverride { get; set; } = Environment.GetEnvironmentVariable("ACCOUNT_FILE");
