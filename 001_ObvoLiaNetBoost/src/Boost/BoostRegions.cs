@@ -31,7 +31,7 @@ public static class BoostRegions
         new(
             Pool: "nae",
             Name: "NA-East",
-            Beacon: "ping-nae.ds.on.epicgames.com",
+            Beacon: BeaconHost("nae", "ping-nae.ds.on.epicgames.com"),
             MainPlace: "Virginia",
             SecondPlace: "Ohio",
             SecondGroup: "aws-ohio",
@@ -42,7 +42,7 @@ public static class BoostRegions
         new(
             Pool: "nac",
             Name: "NA-Central",
-            Beacon: "ping-nac.ds.on.epicgames.com",
+            Beacon: BeaconHost("nac", "ping-nac.ds.on.epicgames.com"),
             MainPlace: "Dallas",
             SecondPlace: null,
             SecondGroup: "",
@@ -53,7 +53,7 @@ public static class BoostRegions
         new(
             Pool: "naw",
             Name: "NA-West",
-            Beacon: "ping-naw.ds.on.epicgames.com",
+            Beacon: BeaconHost("naw", "ping-naw.ds.on.epicgames.com"),
             MainPlace: "N. California",
             SecondPlace: "Oregon",
             SecondGroup: "aws-or",
@@ -62,6 +62,13 @@ public static class BoostRegions
             CynovelWhere: "Hillsboro, Oregon · OVH",
             FortniteLabel: "Epic's N. California datacenter"),
     ];
+
+    /// <summary>
+    /// A region's Epic beacon host. NETBENCH_BEACON, as the net bench reads it ({code} is the pool), points the
+    /// lookups elsewhere, such as this machine; without it the host given.
+    /// </summary>
+    public static string BeaconHost(string pool, string host) =>
+        Environment.GetEnvironmentVariable("NETBENCH_BEACON")?.Replace("{code}", pool) ?? host;
 
     /// <summary>
     /// An unknown or misspelled short name never throws; it yields the first entry, NA-East.

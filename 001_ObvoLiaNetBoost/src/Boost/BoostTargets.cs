@@ -22,7 +22,7 @@ public static class BoostTargets
     /// <summary>
     /// The hostname the Fortnite beacon lookups resolve.
     /// </summary>
-    public const string FortniteBeacon = "ping-nae.ds.on.epicgames.com";
+    public static readonly string FortniteBeacon = BoostRegions.BeaconHost("nae", "ping-nae.ds.on.epicgames.com");
 
     /// <summary>The relay's inner address.</summary>
     public const string RelayInner = "10.66.66.1";

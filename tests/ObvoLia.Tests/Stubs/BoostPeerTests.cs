@@ -45,6 +45,31 @@ public class BoostPeerTests
     }
 
     [Fact]
+    public async Task A_rated_session_is_saved_then_uploaded_once_and_marked_uploaded()
+    {
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        BoostService.Api = Stand.Url;
+        try
+        {
+            using var scope = new SessionStoreScope(Path.Combine(dir, "sessions.jsonl"));
+            await Stand.SignInAsync("Rater", dir);
+            var id = Guid.NewGuid().ToString("N");
+            SessionStore.Append(new SessionRecord { Id = id, Verdict = "kept", StartedAt = 1000, EndedAt = 1600, DirectMs = 40, BoostedMs = 31 });
+            int Sent() => RelayControl.Uploads.Count(u => u.GetProperty("id").GetString() == id);
+
+            await BoostService.SubmitSurveyAsync(BoostService.PendingSurvey()!, "better", "  smoother  ");
+            var saved = Assert.Single(SessionStore.Load());
+            Assert.Equal(("better", "smoother", true), (saved.Rating, saved.Note, saved.Uploaded));
+            Assert.Null(BoostService.PendingSurvey());
+            Assert.Equal(1, Sent());
+
+            await BoostService.UploadPendingAsync();
+            Assert.Equal(1, Sent());
+        }
+        finally { Account.PathOverride = null; Directory.Delete(dir, true); }
+    }
+
+    [Fact]
     public void The_Los_Angeles_group_takes_the_servers_gcp_la_list_and_follows_aws()
     {
         var lists = new Dictionary<string, string[]> { ["aws"] = ["3.101.0.0/16"], ["gcp-la"] = ["34.94.0.0/16"] };
