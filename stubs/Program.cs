@@ -20,6 +20,7 @@ public static class Program
         {
             ("ACCOUNT_API", url), ("BOOST_API", url), ("RECIPE_URL", url + "/app/recipe"), ("UPDATES_API", url),
             ("NETBENCH_SPEED_API", url), ("NETBENCH_PING_TARGET", "127.0.0.1"), ("NETBENCH_BEACON", "127.0.0.1"),
+            ("BOOST_CYNOVEL_TARGETS", "127.0.0.1"),
         })
             Console.WriteLine($"  {name}={value}");
         Console.WriteLine("Ctrl+C stops.");

@@ -35,7 +35,7 @@ public static class BoostRegions
             MainPlace: "Virginia",
             SecondPlace: "Ohio",
             SecondGroup: "aws-ohio",
-            CynovelTargets: ["40.160.30.237", "15.204.206.83"],
+            CynovelTargets: CynovelHosts("40.160.30.237", "15.204.206.83"),
             CynovelLabel: "Cynovel Virginia servers",
             CynovelWhere: "Vint Hill, Virginia · OVH",
             FortniteLabel: "Epic's Virginia datacenter"),
@@ -46,7 +46,7 @@ public static class BoostRegions
             MainPlace: "Dallas",
             SecondPlace: null,
             SecondGroup: "",
-            CynovelTargets: ["67.213.118.136"],
+            CynovelTargets: CynovelHosts("67.213.118.136"),
             CynovelLabel: "Cynovel Dallas servers",
             CynovelWhere: "Dallas, Texas · Latitude.sh",
             FortniteLabel: "Epic's Dallas datacenter"),
@@ -57,7 +57,7 @@ public static class BoostRegions
             MainPlace: "N. California",
             SecondPlace: "Oregon",
             SecondGroup: "aws-or",
-            CynovelTargets: ["15.204.101.169"],
+            CynovelTargets: CynovelHosts("15.204.101.169"),
             CynovelLabel: "Cynovel West servers",
             CynovelWhere: "Hillsboro, Oregon · OVH",
             FortniteLabel: "Epic's N. California datacenter"),
@@ -69,6 +69,11 @@ public static class BoostRegions
     /// </summary>
     public static string BeaconHost(string pool, string host) =>
         Environment.GetEnvironmentVariable("NETBENCH_BEACON")?.Replace("{code}", pool) ?? host;
+
+    /// <summary>A region's Cynovel server addresses. BOOST_CYNOVEL_TARGETS (comma-separated) points them elsewhere,
+    /// such as this machine; without it the addresses given.</summary>
+    public static string[] CynovelHosts(params string[] ips) =>
+        Environment.GetEnvironmentVariable("BOOST_CYNOVEL_TARGETS")?.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries) ?? ips;
 
     /// <summary>
     /// An unknown or misspelled short name never throws; it yields the first entry, NA-East.

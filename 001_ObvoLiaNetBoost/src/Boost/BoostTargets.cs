@@ -11,7 +11,7 @@ namespace ObvoLia.NetBoost.Boost;
 public static class BoostTargets
 {
     /// <summary>The Cynovel server addresses.</summary>
-    public static readonly string[] Cynovel = ["40.160.30.237", "15.204.206.83"];
+    public static readonly string[] Cynovel = BoostRegions.CynovelHosts("40.160.30.237", "15.204.206.83");
 
     /// <summary>Shown wherever a Cynovel measurement is reported.</summary>
     public const string CynovelLabel = "Cynovel Virginia servers";
