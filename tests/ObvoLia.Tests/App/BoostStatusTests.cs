@@ -2,6 +2,7 @@ using System.IO.Pipes;
 using System.Text.Json;
 using ObvoLia.App.Services;
 using ObvoLia.App.ViewModels;
+using ObvoLia.Core;
 using ObvoLia.NetBoost.Boost;
 using Xunit;
 
@@ -34,6 +35,9 @@ public class BoostStatusTests
     [Fact]
     public async Task A_helper_that_goes_away_mid_session_leaves_Boost_off()
     {
+        // BoostService logs the disconnect under the Paths root.
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        Paths.PathOverride = dir;
         // A stand-in for the running helper: its mutex and its pipe, which closes after one status line.
         using var running = new Mutex(false, BoostHost.MutexName);
         using var pipe = new NamedPipeServerStream(BoostHost.PipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
@@ -53,6 +57,6 @@ public class BoostStatusTests
             Assert.Equal(("done", "off"), (s.Phase, s.Verdict));
             Assert.False(BoostService.Active);
         }
-        finally { BoostService.StatusChanged -= seen; }
+        finally { BoostService.StatusChanged -= seen; Paths.PathOverride = null; Directory.Delete(dir, true); }
     }
 }

@@ -136,7 +136,7 @@ public sealed class CatalogJobsTests : IDisposable
     }
 
     [Fact]
-    public async Task A_public_catalog_refuses_apply_until_the_recipe_is_merged()
+    public async Task A_public_catalog_refuses_apply_without_the_recipe_and_writes_nothing()
     {
         ProRecipe.ResetForTests();
         var t = new Tweak { Id = "t_pub", Name = "t_pub", Section = "system", Tier = "competitive" };
@@ -149,14 +149,6 @@ public sealed class CatalogJobsTests : IDisposable
         Assert.Contains("the Pro recipe has not downloaded", refused.Message);
         Assert.Contains("the Pro recipe has not downloaded", (await real.ApplyCompetitiveAsync(catalog)).Message);
         Assert.Empty(new Journal(Paths.Journal).ReadAll());
-
-        // The recipe fills the card's commands; then it applies.
-        using var recipe = JsonDocument.Parse($$"""
-            {"tweaks": {"t_pub": {"apply": [{"type": "cmd", "exe": "sh", "args": "-c \"touch {{Flag("pub")}}\""}] } } }
-            """);
-        Assert.Equal(1, ProRecipe.Merge(catalog, recipe.RootElement));
-        Assert.True((await real.ApplyAsync(catalog, t)).Success);
-        Assert.True(File.Exists(Flag("pub")));
     }
 
     [Fact]

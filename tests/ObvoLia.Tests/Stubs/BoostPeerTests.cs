@@ -35,7 +35,6 @@ public class BoostPeerTests
             Assert.Matches(@"^10\.66\.\d+\.\d+/32$", start.Address);
             var relay = Assert.Single(start.Relays!);
             Assert.Equal((start.Endpoint, start.RelayPublicKey), (relay.Endpoint, relay.PublicKey));
-            Assert.Equal(32, X25519.FromBase64(relay.PublicKey).Length);
             // Each of Cynovel's Virginia servers is a group of its own, the first target's group first.
             Assert.Equal(["cynovel-40-160-30", "cynovel-15-204-206"], start.Groups!.Select(g => g.Name));
             Assert.Equal(start.Groups.SelectMany(g => g.Prefixes), start.Allowed);

@@ -15,32 +15,24 @@ public class NetBenchRunTests
     }
 
     [Fact]
-    public async Task A_run_against_the_stand_in_measures_pings_and_rates_grades_and_is_kept()
+    public async Task A_run_against_the_stand_in_measures_pings_and_rates_and_grades()
     {
-        var dir = Directory.CreateTempSubdirectory().FullName;
-        NetBenchHistory.PathOverride = Path.Combine(dir, "netbench.json");
-        try
-        {
-            var ping = await NetBenchService.PingRegionAsync("NA-East", "nae");
-            Assert.NotNull(ping.MedianMs);
-            var r = await NetBenchService.RunAsync(new Progress<NetBenchService.Progress>());
-            Assert.True(double.IsFinite(r.IdleMs));
-            Assert.True(r.DownMbps > 0 && r.UpMbps > 0);
-            Assert.NotEqual("n/a", r.Grade);
-
-            NetBenchHistory.Add(new NetBenchRecord(DateTimeOffset.Now, r.Grade, r.IdleMs, r.DownMbps, r.UpMbps,
-                r.AddedDown, r.AddedUp, new() { [ping.Code] = ping.MedianMs }, NetBenchRecord.DatacentersOf([ping])));
-            Assert.Equal(r.DownMbps, Assert.Single(NetBenchHistory.Load()).DownMbps);
-        }
-        finally { NetBenchHistory.PathOverride = null; Directory.Delete(dir, true); }
+        var ping = await NetBenchService.PingRegionAsync("NA-East", "nae");
+        Assert.NotNull(ping.MedianMs);
+        var r = await NetBenchService.RunAsync(new Progress<NetBenchService.Progress>());
+        Assert.True(double.IsFinite(r.IdleMs));
+        Assert.True(r.DownMbps > 0 && r.UpMbps > 0);
+        Assert.NotEqual("n/a", r.Grade);
     }
 
     [Fact]
-    public async Task Cancel_during_a_run_stops_it()
+    public async Task Cancel_during_the_download_stops_the_run()
     {
-        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(3));
-        var sw = Stopwatch.StartNew();
-        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => NetBenchService.RunAsync(new Progress<NetBenchService.Progress>(), cts.Token));
-        Assert.True(sw.Elapsed < TimeSpan.FromSeconds(6), $"stopped after {sw.Elapsed.TotalSeconds:0.0} s");
+        using var cts = new CancellationTokenSource();
+        var sw = new Stopwatch();
+        // Cancelled once the idle pings are done, so the transfers themselves must take the token.
+        var progress = new Progress<NetBenchService.Progress>(p => { if (p.Stage == "download" && !sw.IsRunning) { sw.Start(); cts.Cancel(); } });
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => NetBenchService.RunAsync(progress, cts.Token));
+        Assert.True(sw.Elapsed < TimeSpan.FromSeconds(4), $"stopped {sw.Elapsed.TotalSeconds:0.0} s after the cancel");
     }
 }

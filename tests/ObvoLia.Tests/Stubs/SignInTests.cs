@@ -64,6 +64,6 @@ public class SignInTests
             Assert.NotEmpty(tweak.Apply);
             Assert.False(ProRecipe.Missing(catalog, tweak));
         }
-        finally { ProRecipe.PathOverride = null; Account.PathOverride = null; Directory.Delete(dir, true); }
+        finally { ProRecipe.PathOverride = null; ProRecipe.ResetForTests(); Account.PathOverride = null; Directory.Delete(dir, true); }
     }
 }
