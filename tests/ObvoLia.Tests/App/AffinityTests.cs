@@ -62,11 +62,6 @@ public class AffinityTests
         Assert.Empty(AffinityService.PlanActions(new AffinityRec(Gpu, "pin CPU64", "", false)));   // past a group-0 mask
     }
 
-    private sealed class Yes : IUserPrompt
-    {
-        public bool Confirm(string title, string detail) => true;
-    }
-
     [Fact]
     public async Task Apply_and_revert_go_through_the_device_journal_key()
     {
@@ -76,7 +71,7 @@ public class AffinityTests
         try
         {
             Assert.True(Entitlement.RequirePro());
-            var real = new RealEngineAdapter(new Yes());
+            var real = new RealEngineAdapter(new Prompt(true));
             var key = RealEngineAdapter.AffinityJournalKey(Gpu);
             Assert.Equal(@"affinity:PCI\VEN_10DE&DEV_2786\4&1", key);
 

@@ -23,11 +23,6 @@ public sealed class CatalogJobsTests : IDisposable
         Directory.Delete(_dir, true);
     }
 
-    private sealed class Yes : IUserPrompt
-    {
-        public bool Confirm(string title, string detail) => true;
-    }
-
     private static ActionSpec Sh(string script) => new() { Type = "cmd", Exe = "sh", Args = "-c \"" + script + "\"" };
 
     // A tweak that creates a file, with its explicit undo; no detect probe, so verify reads applied.
@@ -45,7 +40,7 @@ public sealed class CatalogJobsTests : IDisposable
     [Fact]
     public async Task Apply_then_revert_one_tweak_is_journaled_and_seen_by_the_scan()
     {
-        var real = new RealEngineAdapter(new Yes());
+        var real = new RealEngineAdapter(new Prompt(true));
         var t = FileTweak("t_remove", removal: true);
         var catalog = With(t);
         // A removal the journal owns no write for is not ours to revert: the card reads n/a.
@@ -94,7 +89,7 @@ public sealed class CatalogJobsTests : IDisposable
         Assert.Equal("/Change /TN \"\\A\" /Enable",
             Assert.Single(RealEngineAdapter.RevertsFor(reverts, [W("x", "schtasks.exe", "/Change /TN \"\\A\" /Disable")])).Args);
 
-        var real = new RealEngineAdapter(new Yes());
+        var real = new RealEngineAdapter(new Prompt(true));
         var two = With(FileTweak("t_a"), FileTweak("t_b"));
         foreach (var t in two.Tweaks) Assert.True((await real.ApplyAsync(two, t)).Success);
         Assert.Equal(2, new Journal(Paths.Journal).GetLiveWrites().Count);
@@ -116,7 +111,7 @@ public sealed class CatalogJobsTests : IDisposable
             """, CatalogLoader.Options)!;
         var tools = ToolDef.FromCatalog(catalog);
         Assert.Equal(["touch", "later", "fails"], tools.Select(t => t.Id));
-        var real = new RealEngineAdapter(new Yes());
+        var real = new RealEngineAdapter(new Prompt(true));
 
         var ran = await real.RunToolAsync(tools[0]);
         Assert.True(ran.Success, ran.Message);
@@ -142,7 +137,7 @@ public sealed class CatalogJobsTests : IDisposable
         var t = new Tweak { Id = "t_pub", Name = "t_pub", Section = "system", Tier = "competitive" };
         var catalog = With(t);
         catalog.Extra = new() { ["public"] = JsonSerializer.SerializeToElement(true) };
-        var real = new RealEngineAdapter(new Yes());
+        var real = new RealEngineAdapter(new Prompt(true));
 
         var refused = await real.ApplyAsync(catalog, t);
         Assert.False(refused.Success);

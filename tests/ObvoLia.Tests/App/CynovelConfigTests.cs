@@ -20,18 +20,13 @@ public sealed class CynovelConfigTests : IDisposable
         Directory.Delete(_dir, true);
     }
 
-    private sealed class No : IUserPrompt
-    {
-        public bool Confirm(string title, string detail) => false;
-    }
-
     [Fact]
     public async Task Apply_writes_each_missing_key_journaled_and_revert_puts_the_file_back()
     {
         const string before = "[/Script/FortniteGame.FortGameUserSettings]\nbUseVSync=True\nbMotionBlur=False\n\n[ScalabilityGroups]\nsg.ShadowQuality=3\n";
         string ini = Path.Combine(_dir, "GameUserSettings.ini");
         File.WriteAllText(ini, before);
-        var real = new RealEngineAdapter(new No());
+        var real = new RealEngineAdapter(new Prompt(false));
         Assert.False(CynovelConfig.IsApplied(ini));
 
         // bMotionBlur already holds its value: seven of the eight keys are written.

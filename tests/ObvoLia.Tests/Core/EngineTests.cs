@@ -14,16 +14,6 @@ public sealed class EngineTests : IDisposable
 
     public void Dispose() => Directory.Delete(_dir, true);
 
-    private sealed class Prompt(bool answer) : IUserPrompt
-    {
-        public List<(string Title, string Detail)> Asked { get; } = new();
-        public bool Confirm(string title, string detail)
-        {
-            Asked.Add((title, detail));
-            return answer;
-        }
-    }
-
     private static ActionSpec Exit(int code) => new() { Type = "cmd", Exe = "sh", Args = $"-c \"exit {code}\"" };
 
     private static Tweak Tweak(string id, string? confirm = null) =>
