@@ -310,11 +310,15 @@ public static class Proof
             RamUsedGb: s?.RamUsedGb);
     });
 
-    /// <summary>The DPC probe and per-core DPC counters over the same seconds, the way the baseline reads them.
-    /// Without administrator rights the latency readings stay null.</summary>
-    static async Task<Measurements> MeasureLatencyAsync(Measurements m, int seconds, Action<int>? tick)
+    /// <summary>
+    /// The DPC probe for the given seconds, with the per-core DPC counters sampled on a worker thread
+    /// over the same seconds (awaited only after the probe is disposed): each second's longest DPC,
+    /// the DPC count, the longest DPC overall and the cores' loads. tick gets each second and the
+    /// longest DPC so far.
+    /// </summary>
+    public static async Task<(List<double> Samples, long Dpcs, double MaxUs, IReadOnlyList<AffinityService.CoreLoad> Loads)> ProbeDpcsAsync(
+        int seconds, Action<int, double> tick)
     {
-        if (!DpcProbe.CanRun) return m;
         var cores = Task.Run(() => AffinityService.SampleCores(TimeSpan.FromSeconds(seconds)));
         var samples = new List<double>(); long n = 0; double max = 0;
         using (var dpc = new DpcProbe())
@@ -324,11 +328,21 @@ public static class Proof
             {
                 await Task.Delay(1000);
                 var (w, all, c) = dpc.Take();
+                // Take() returns the probe's running maximum, not a per-second one, so max ends as
+                // the overall longest DPC.
                 samples.Add(w); n += c; max = all;
-                tick?.Invoke(s);
+                tick(s, max);
             }
         }
-        var loads = await cores;
+        return (samples, n, max, await cores);
+    }
+
+    /// <summary>The DPC probe and per-core DPC counters over the same seconds, the way the baseline reads them.
+    /// Without administrator rights the latency readings stay null.</summary>
+    static async Task<Measurements> MeasureLatencyAsync(Measurements m, int seconds, Action<int> tick)
+    {
+        if (!DpcProbe.CanRun) return m;
+        var (samples, n, max, loads) = await ProbeDpcsAsync(seconds, (s, _) => tick(s));
         var total = loads.Sum(l => l.DpcsPerSec);
         var top = loads.OrderByDescending(l => l.DpcsPerSec).FirstOrDefault();
         var (floor, windowMax) = Baseline.Summarize(samples);

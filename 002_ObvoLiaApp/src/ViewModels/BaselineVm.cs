@@ -192,28 +192,13 @@ public sealed class BaselineVm : VmBase
             {
             // Core sampling runs on a worker thread for the same 30 s as the DPC loop, so both
             // readings cover the same window. It is awaited only after the probe is disposed.
-            var probe = Task.Run(() => AffinityService.SampleCores(TimeSpan.FromSeconds(LatencySeconds), null));
-            var samples = new List<double>(); long sum = 0; double max = 0;
-
-            using (var dpc = new DpcProbe())
+            var (samples, sum, max, loads) = await Proof.ProbeDpcsAsync(LatencySeconds, (s, max) =>
             {
-            dpc.Start();
-            for (int s = 1; s <= LatencySeconds; s++)
-            {
-                await Task.Delay(1000);
-                var (p50, mx, n) = dpc.Take();
-                // Take() returns the probe's running maximum, not a per-second one, so max is
-                // overwritten each second and ends as the overall longest DPC. The sum accumulates
-                // the DPC counts across every second.
-                samples.Add(p50); sum += n; max = mx;
                 Latency.Detail = $"{s}/{LatencySeconds} s · longest DPC so far {max:0} µs · hands off";
                 // The latency step fills progress from 0.10 to 0.60. For example, at s = 15 the
                 // value is 0.10 + 0.50 * 15 / 30 = 0.35.
                 Progress = 0.10 + 0.50 * s / LatencySeconds;
-            }
-            }
-
-                var loads = await probe;
+            });
                 var all = loads.Sum(l => l.DpcsPerSec);
                 var top = loads.OrderByDescending(l => l.DpcsPerSec).FirstOrDefault();
                 // Share of all DPCs per second that landed on CPU 0. It stays null when no core
