@@ -105,8 +105,7 @@ public sealed partial class MainVm : VmBase
         // The restart prompt promises a 5 second delay.
         RestartNowCmd = new RelayCommand(_ => Process.Start(new ProcessStartInfo("shutdown.exe", "/r /t 5") { CreateNoWindow = true, UseShellExecute = false }));
 
-        // Signing in or out changes which cards are locked; a merged recipe changes what each card writes.
-        Entitlement.Changed += () => { foreach (var t in Tweaks) t.RaiseLocked(); Raise(nameof(AffinityLocked)); };
+        // A merged recipe changes what each card writes.
         ProRecipe.Merged += () => { foreach (var t in Tweaks) t.RecipeChanged(); };
         WarmCards();
         _ = ScanAsync();
@@ -167,6 +166,8 @@ public sealed partial class MainVm : VmBase
         t.ToggleCmd = new RelayCommand(async _ => await ToggleAsync(t));
         t.Shown = Matches(t);
         Cards.Add(t);
+        // The Fortnite page lists the wired cards of its section.
+        if (t.Section == "fortnite") Raise(nameof(FnCards));
     }
 
     // ------------------------------------------------------------ toolbox

@@ -49,6 +49,9 @@ public sealed partial class MainVm : VmBase
 
     private void OnEntitlementChanged()
     {
+        // Signing in or out changes which cards are locked.
+        foreach (var t in Tweaks) t.RaiseLocked();
+        Raise(nameof(AffinityLocked));
         Gs.Refresh();
         Raise(nameof(CanCompareSession));
         RaiseAccount();
@@ -69,7 +72,7 @@ public sealed partial class MainVm : VmBase
         Repairs.Where(r => r.Found && !r.Optional).Select(r => r.Name).ToList(),
         SetupSections.Select(s => (s.Label, Tweaks.Count(t => t.Section == s.Value && t.OffHere))).ToList(),
         CompetitiveReady,
-        Tweaks.Count(t => !t.NotApplicable));
+        Applicable);
 
     /// <summary>True once a baseline is on file, capturing one first when there is none.</summary>
     private bool EnsureBaseline()
@@ -191,8 +194,6 @@ public sealed partial class MainVm : VmBase
     private async Task RefreshFortniteAsync()
     {
         FnGameRunning = await Task.Run(RealEngineAdapter.FortniteRunning);
-        // Cards are wired in batches after start, so the page re-reads its list on each refresh.
-        Raise(nameof(FnCards));
     }
 
     public bool RtFound => _rtIni is not null;
