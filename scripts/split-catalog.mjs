@@ -19,7 +19,7 @@ const full = JSON.parse(readFileSync(source, 'utf8'));
 const recipe = { tweaks: {}, repairs: {} };
 
 const tweaks = full.tweaks.map(({ apply, revert, ...visible }) => {
-  recipe.tweaks[visible.id] = revert === undefined ? { apply } : { apply, revert };
+  recipe.tweaks[visible.id] = { apply, revert };
   return visible;
 });
 const repairs = full.repairs.map(({ fix, ...visible }) => {

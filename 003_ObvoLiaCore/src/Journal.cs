@@ -14,10 +14,8 @@ public sealed class Journal
     private readonly string _path;
     private readonly Action<string>? _log;
 
-    public Journal(string path) : this(path, null) { }
-
     /// <summary><paramref name="log"/> hears about lines that cannot be read (a write torn by a crash).</summary>
-    public Journal(string path, Action<string>? log)
+    public Journal(string path, Action<string>? log = null)
     {
         _path = path;
         _log = log;
