@@ -65,8 +65,7 @@ public class AffinityTests
     [Fact]
     public async Task Apply_and_revert_go_through_the_device_journal_key()
     {
-        var dir = Directory.CreateTempSubdirectory("obvolia-aff").FullName;
-        Paths.PathOverride = dir;
+        using var tmp = new TempDir(root: true);
         Entitlement.SetForTests(true);
         try
         {
@@ -101,11 +100,6 @@ public class AffinityTests
                 await Assert.ThrowsAnyAsync<SystemException>(() => real.RevertAffinityAsync(Gpu));
             }
         }
-        finally
-        {
-            Entitlement.SetForTests(null);
-            Paths.PathOverride = null;
-            Directory.Delete(dir, true);
-        }
+        finally { Entitlement.SetForTests(null); }
     }
 }

@@ -2,7 +2,6 @@ using System.IO.Pipes;
 using System.Text.Json;
 using ObvoLia.App.Services;
 using ObvoLia.App.ViewModels;
-using ObvoLia.Core;
 using ObvoLia.NetBoost.Boost;
 using Xunit;
 
@@ -36,8 +35,7 @@ public class BoostStatusTests
     public async Task A_helper_that_goes_away_mid_session_leaves_Boost_off()
     {
         // BoostService logs the disconnect under the Paths root.
-        var dir = Directory.CreateTempSubdirectory().FullName;
-        Paths.PathOverride = dir;
+        using var tmp = new TempDir(root: true);
         // A stand-in for the running helper: its mutex and its pipe, which closes after one status line.
         using var running = new Mutex(false, BoostHost.MutexName);
         using var pipe = new NamedPipeServerStream(BoostHost.PipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
@@ -57,6 +55,6 @@ public class BoostStatusTests
             Assert.Equal(("done", "off"), (s.Phase, s.Verdict));
             Assert.False(BoostService.Active);
         }
-        finally { BoostService.StatusChanged -= seen; Paths.PathOverride = null; Directory.Delete(dir, true); }
+        finally { BoostService.StatusChanged -= seen; }
     }
 }

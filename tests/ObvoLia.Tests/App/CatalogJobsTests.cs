@@ -12,15 +12,12 @@ namespace ObvoLia.Tests.App;
 [Collection("Paths")]
 public sealed class CatalogJobsTests : IDisposable
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("obvolia-jobs").FullName;
-
-    public CatalogJobsTests() => Paths.PathOverride = _dir;
+    private readonly TempDir _tmp = new(root: true);
 
     public void Dispose()
     {
-        Paths.PathOverride = null;
         ProRecipe.ResetForTests();
-        Directory.Delete(_dir, true);
+        _tmp.Dispose();
     }
 
     private static ActionSpec Sh(string script) => new() { Type = "cmd", Exe = "sh", Args = "-c \"" + script + "\"" };
@@ -33,7 +30,7 @@ public sealed class CatalogJobsTests : IDisposable
         Extra = removal ? new() { ["removal"] = JsonSerializer.SerializeToElement(true) } : null,
     };
 
-    private string Flag(string id) => Path.Combine(_dir, id + ".flag");
+    private string Flag(string id) => _tmp.File(id + ".flag");
 
     private static Catalog With(params Tweak[] tweaks) => new() { Tweaks = [.. tweaks] };
 

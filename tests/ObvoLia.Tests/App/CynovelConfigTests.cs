@@ -10,21 +10,15 @@ namespace ObvoLia.Tests.App;
 [Collection("Paths")]
 public sealed class CynovelConfigTests : IDisposable
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("obvolia-cynovel").FullName;
+    private readonly TempDir _tmp = new(root: true);
 
-    public CynovelConfigTests() => Paths.PathOverride = _dir;
-
-    public void Dispose()
-    {
-        Paths.PathOverride = null;
-        Directory.Delete(_dir, true);
-    }
+    public void Dispose() => _tmp.Dispose();
 
     [Fact]
     public async Task Apply_writes_each_missing_key_journaled_and_revert_puts_the_file_back()
     {
         const string before = "[/Script/FortniteGame.FortGameUserSettings]\nbUseVSync=True\nbMotionBlur=False\n\n[ScalabilityGroups]\nsg.ShadowQuality=3\n";
-        string ini = Path.Combine(_dir, "GameUserSettings.ini");
+        string ini = _tmp.File("GameUserSettings.ini");
         File.WriteAllText(ini, before);
         var real = new RealEngineAdapter(new Prompt(false));
         Assert.False(CynovelConfig.IsApplied(ini));

@@ -53,100 +53,83 @@ public class ProofTests
     [Fact]
     public void Session_compare_counts_a_row_only_when_both_rounds_agree_and_is_read_back_from_the_history()
     {
-        var dir = Directory.CreateTempSubdirectory().FullName;
-        Proof.PathOverride = Path.Combine(dir, "proof.jsonl");
-        try
-        {
-            // Sleep is better with the session in both rounds; processes only in the first.
-            Measurements Pass(int i, double sleep, int procs) => new(T0.AddMinutes(i), SleepMs: sleep, Processes: procs);
-            var passes = new[] { Pass(0, 1.0, 200), Pass(1, 2.0, 220), Pass(2, 2.1, 200), Pass(3, 1.1, 210) };
-            Proof.Add(new ProofRecord(T0, "check", "Check you ran", Before));
-            for (int k = 0; k < 4; k++)
-                Proof.Add(new ProofRecord(passes[k].At, "session:" + Proof.SessionPasses[k], "pass", passes[k], SessionLive: k is 0 or 3));
+        using var tmp = new TempDir();
+        Proof.PathOverride = tmp.File("proof.jsonl");
+        // Sleep is better with the session in both rounds; processes only in the first.
+        Measurements Pass(int i, double sleep, int procs) => new(T0.AddMinutes(i), SleepMs: sleep, Processes: procs);
+        var passes = new[] { Pass(0, 1.0, 200), Pass(1, 2.0, 220), Pass(2, 2.1, 200), Pass(3, 1.1, 210) };
+        Proof.Add(new ProofRecord(T0, "check", "Check you ran", Before));
+        for (int k = 0; k < 4; k++)
+            Proof.Add(new ProofRecord(passes[k].At, "session:" + Proof.SessionPasses[k], "pass", passes[k], SessionLive: k is 0 or 3));
 
-            var history = Proof.Load();
-            Assert.Equal([true, false, false, false, false], history.Select(Proof.InCheckChain));
-            var last = Proof.LastSessionCompare(history)!.Value;
-            Assert.Equal(passes[3].At, last.At);
-            Assert.Equal(["better", "varied"], last.Rows.Select(r => r.Verdict));
-            Assert.Equal("Game Session vs normal: 1 better · 1 varied", Proof.SessionHeadline(last.Rows));
-        }
-        finally { Proof.PathOverride = null; Directory.Delete(dir, true); }
+        var history = Proof.Load();
+        Assert.Equal([true, false, false, false, false], history.Select(Proof.InCheckChain));
+        var last = Proof.LastSessionCompare(history)!.Value;
+        Assert.Equal(passes[3].At, last.At);
+        Assert.Equal(["better", "varied"], last.Rows.Select(r => r.Verdict));
+        Assert.Equal("Game Session vs normal: 1 better · 1 varied", Proof.SessionHeadline(last.Rows));
     }
 
     [Fact]
     public void Attribute_names_the_tweak_whose_journal_write_falls_between_two_checks()
     {
-        var dir = Directory.CreateTempSubdirectory().FullName;
-        Paths.PathOverride = dir;
-        try
-        {
-            var journal = new Journal(Paths.Journal);
-            var catalog = new Catalog { Tweaks = [new Tweak { Id = "useplatformtick", Name = "Platform tick", Section = "timer" },
-                                                  new Tweak { Id = "services_trim", Name = "Trim services", Section = "debloat" }] };
-            journal.Append(new JournalEntry { Kind = "write", TweakId = "services_trim", Action = "reg" });
-            Thread.Sleep(20);
-            var from = DateTimeOffset.Now;
-            Thread.Sleep(20);
-            journal.Append(new JournalEntry { Kind = "write", TweakId = "useplatformtick", Action = "bcd" });
-            Thread.Sleep(20);
-            var to = DateTimeOffset.Now;
+        using var tmp = new TempDir(root: true);
+        var journal = new Journal(Paths.Journal);
+        var catalog = new Catalog { Tweaks = [new Tweak { Id = "useplatformtick", Name = "Platform tick", Section = "timer" },
+                                              new Tweak { Id = "services_trim", Name = "Trim services", Section = "debloat" }] };
+        journal.Append(new JournalEntry { Kind = "write", TweakId = "services_trim", Action = "reg" });
+        Thread.Sleep(20);
+        var from = DateTimeOffset.Now;
+        Thread.Sleep(20);
+        journal.Append(new JournalEntry { Kind = "write", TweakId = "useplatformtick", Action = "bcd" });
+        Thread.Sleep(20);
+        var to = DateTimeOffset.Now;
 
-            var rows = ProofCauses.Attribute(Proof.Compare(Before, After), ProofCauses.Between(from, to, catalog));
-            var sleep = rows.Single(r => r.Key == "sleep");
-            Assert.Equal("Likely from: Platform tick", sleep.Reason);
-            Assert.Equal(["useplatformtick"], sleep.CauseKeys);
-            // The services trim was written before the first check: the moved process count is not put on it.
-            Assert.StartsWith("No related change", rows.Single(r => r.Key == "procs").Reason);
-        }
-        finally { Paths.PathOverride = null; Directory.Delete(dir, true); }
+        var rows = ProofCauses.Attribute(Proof.Compare(Before, After), ProofCauses.Between(from, to, catalog));
+        var sleep = rows.Single(r => r.Key == "sleep");
+        Assert.Equal("Likely from: Platform tick", sleep.Reason);
+        Assert.Equal(["useplatformtick"], sleep.CauseKeys);
+        // The services trim was written before the first check: the moved process count is not put on it.
+        Assert.StartsWith("No related change", rows.Single(r => r.Key == "procs").Reason);
     }
 
     [Fact]
     public void A_pending_check_is_due_only_after_the_boot_that_follows_the_mark()
     {
-        var dir = Directory.CreateTempSubdirectory().FullName;
-        AppSettings.PathOverride = Path.Combine(dir, "settings.json");
-        try
-        {
-            Proof.MarkPending("competitive");
-            Proof.MarkPending("usb_idle_pack");
-            var s = AppSettings.Load();
-            Assert.Equal("competitive", s.ProofReason);
-            // Marked during this boot: not due until Windows starts again.
-            Assert.False(Proof.DueNow(s.ProofPendingSince, Proof.BootTime));
-            Assert.True(Proof.DueNow(s.ProofPendingSince, s.ProofPendingSince!.Value.AddMinutes(5)));
+        using var tmp = new TempDir();
+        AppSettings.PathOverride = tmp.File("settings.json");
+        Proof.MarkPending("competitive");
+        Proof.MarkPending("usb_idle_pack");
+        var s = AppSettings.Load();
+        Assert.Equal("competitive", s.ProofReason);
+        // Marked during this boot: not due until Windows starts again.
+        Assert.False(Proof.DueNow(s.ProofPendingSince, Proof.BootTime));
+        Assert.True(Proof.DueNow(s.ProofPendingSince, s.ProofPendingSince!.Value.AddMinutes(5)));
 
-            Proof.ClearPending();
-            Assert.False(Proof.DueNow(AppSettings.Load().ProofPendingSince, DateTimeOffset.Now.AddDays(1)));
-        }
-        finally { AppSettings.PathOverride = null!; Directory.Delete(dir, true); }
+        Proof.ClearPending();
+        Assert.False(Proof.DueNow(AppSettings.Load().ProofPendingSince, DateTimeOffset.Now.AddDays(1)));
     }
 
     [Fact]
     public void Baseline_is_saved_and_loaded_through_its_own_file_and_stands_in_as_the_first_measurement()
     {
-        var dir = Directory.CreateTempSubdirectory().FullName;
-        var file = Path.Combine(dir, "baseline.json");
-        try
-        {
-            // No reply anywhere leaves NaN in the network figures, which the file must carry.
-            var net = new BaselineNet("n/a", double.NaN, 0, 0, double.NaN, double.NaN, new() { ["nae"] = 19, ["eu"] = null });
-            var lat = new BaselineLatency(30, 400, 900, 12000, 2, 0.6);
-            var snap = new BaselineSnapshot(T0, "PC", "cpu", "gpu", "os", "panel", "nic", "plan", 0, 12, 40,
-                ["a"], [], [], lat, "", net, "");
-            Assert.False(Baseline.Exists(file));
-            Baseline.Save(snap, file);
+        using var tmp = new TempDir();
+        var file = tmp.File("baseline.json");
+        // No reply anywhere leaves NaN in the network figures, which the file must carry.
+        var net = new BaselineNet("n/a", double.NaN, 0, 0, double.NaN, double.NaN, new() { ["nae"] = 19, ["eu"] = null });
+        var lat = new BaselineLatency(30, 400, 900, 12000, 2, 0.6);
+        var snap = new BaselineSnapshot(T0, "PC", "cpu", "gpu", "os", "panel", "nic", "plan", 0, 12, 40,
+            ["a"], [], [], lat, "", net, "");
+        Assert.False(Baseline.Exists(file));
+        Baseline.Save(snap, file);
 
-            var back = Baseline.Load(file)!;
-            Assert.True(Baseline.Exists(file));
-            Assert.Equal((snap.At, 12, 40), (back.At, back.AppliedAtCapture, back.TweaksTotal));
-            Assert.True(double.IsNaN(back.Net!.IdleMs));
-            // Saved without a measurement, the baseline is read from its latency and network results.
-            var m = Proof.BaselineMeasurements(back)!;
-            Assert.Equal(((double?)400, (double?)900, (double?)19, (double?)null), (m.DpcFloorUs, m.DpcMaxUs, m.PingMs, m.AddedUnderLoadMs));
-            Assert.Null(Proof.BaselineMeasurements(Baseline.Load(Path.Combine(dir, "missing.json"))));
-        }
-        finally { Directory.Delete(dir, true); }
+        var back = Baseline.Load(file)!;
+        Assert.True(Baseline.Exists(file));
+        Assert.Equal((snap.At, 12, 40), (back.At, back.AppliedAtCapture, back.TweaksTotal));
+        Assert.True(double.IsNaN(back.Net!.IdleMs));
+        // Saved without a measurement, the baseline is read from its latency and network results.
+        var m = Proof.BaselineMeasurements(back)!;
+        Assert.Equal(((double?)400, (double?)900, (double?)19, (double?)null), (m.DpcFloorUs, m.DpcMaxUs, m.PingMs, m.AddedUnderLoadMs));
+        Assert.Null(Proof.BaselineMeasurements(Baseline.Load(tmp.File("missing.json"))));
     }
 }

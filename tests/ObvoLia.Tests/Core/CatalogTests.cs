@@ -1,6 +1,7 @@
 using System.Text.Json;
 using ObvoLia.App.Services;
 using ObvoLia.Core.Models;
+using ObvoLia.Stubs;
 using Xunit;
 
 namespace ObvoLia.Tests.Core;
@@ -11,12 +12,10 @@ public sealed class CatalogTests : IDisposable
 {
     public void Dispose() => ProRecipe.ResetForTests();
 
-    /// <summary>The recipe split-catalog.mjs wrote next to the catalog when the App was built.</summary>
+    /// <summary>The recipe split-catalog.mjs wrote next to the catalog when the App was built, as the stand-in serves it.</summary>
     private static JsonElement Recipe()
     {
-        var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(dir.FullName, "ObvoLia.sln"))) dir = dir.Parent!;
-        using var doc = JsonDocument.Parse(File.ReadAllText(Path.Combine(dir.FullName, "003_ObvoLiaCore", "obj", "catalog", "recipe.json")));
+        using var doc = JsonDocument.Parse(File.ReadAllText(RecipeService.RecipePath));
         return doc.RootElement.Clone();
     }
 

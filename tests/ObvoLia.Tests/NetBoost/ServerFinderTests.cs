@@ -20,22 +20,18 @@ public class ServerFinderTests
     [Fact]
     public void A_log_folder_gives_its_matches_newest_first_and_the_latest_qos()
     {
-        var dir = Directory.CreateTempSubdirectory("fnlogs").FullName;
-        try
-        {
-            File.WriteAllText(Path.Combine(dir, "FortniteGame.log"), Log);
-            var r = ServerFinder.ScanFortnite(dir);
+        using var tmp = new TempDir();
+        File.WriteAllText(tmp.File("FortniteGame.log"), Log);
+        var r = ServerFinder.ScanFortnite(tmp.Dir);
 
-            Assert.Equal((1, true, 2), (r.FilesRead, r.LogDirExists, r.Matches.Count));
-            var (running, done) = (r.Matches[0], r.Matches[1]);
-            Assert.Equal(("192.0.2.7", 7778, null, null), (running.Match.Ip, running.Match.Port, running.Match.End, running.Where));
-            Assert.Equal(("3.80.1.2", "Athena_Terrain", "Battle Royale"), (done.Match.Ip, done.Match.Map, done.Match.Mode));
-            Assert.Equal(TimeSpan.FromMinutes(20), done.Match.Length);
-            Assert.Equal("us-east-1", done.Where?.Region);
-            Assert.Equal(["NA-East: Virginia 23 ms · Ohio no reply"], ServerFinder.QosLines(r.LatestQos!));
-            Assert.Contains("Virginia · AWS us-east-1 · 3.80.1.2 · 20 min", ServerFinder.Report(r));
-        }
-        finally { Directory.Delete(dir, true); }
+        Assert.Equal((1, true, 2), (r.FilesRead, r.LogDirExists, r.Matches.Count));
+        var (running, done) = (r.Matches[0], r.Matches[1]);
+        Assert.Equal(("192.0.2.7", 7778, null, null), (running.Match.Ip, running.Match.Port, running.Match.End, running.Where));
+        Assert.Equal(("3.80.1.2", "Athena_Terrain", "Battle Royale"), (done.Match.Ip, done.Match.Map, done.Match.Mode));
+        Assert.Equal(TimeSpan.FromMinutes(20), done.Match.Length);
+        Assert.Equal("us-east-1", done.Where?.Region);
+        Assert.Equal(["NA-East: Virginia 23 ms · Ohio no reply"], ServerFinder.QosLines(r.LatestQos!));
+        Assert.Contains("Virginia · AWS us-east-1 · 3.80.1.2 · 20 min", ServerFinder.Report(r));
     }
 
     [Fact]

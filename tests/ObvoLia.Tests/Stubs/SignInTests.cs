@@ -13,11 +13,11 @@ public class SignInTests
     [Fact]
     public async Task Sign_in_gives_a_free_account_Pro_still_asks_and_a_session_ended_at_the_service_signs_out()
     {
-        var dir = Directory.CreateTempSubdirectory().FullName;
+        using var tmp = new TempDir();
         Entitlement.SetForTests(null);
         try
         {
-            var session = await Stand.SignInAsync("Tester", dir);
+            var session = await Stand.SignInAsync("Tester", tmp);
             Assert.Equal(new Account.Profile("Tester", false, false, null), Account.Current);
             Assert.True(Entitlement.Real);
             Assert.False(Entitlement.IsPro);
@@ -32,18 +32,18 @@ public class SignInTests
             Assert.Null(Account.Session);
             Assert.Null(Account.Current);
         }
-        finally { Entitlement.AskSignIn = null; Account.PathOverride = null; Directory.Delete(dir, true); }
+        finally { Entitlement.AskSignIn = null; }
     }
 
     [Fact]
     public async Task The_recipe_is_refused_to_a_free_account_and_merged_for_one_a_test_made_Pro()
     {
-        var dir = Directory.CreateTempSubdirectory().FullName;
+        using var tmp = new TempDir();
         ProRecipe.Url = Stand.Url + "/app/recipe";
-        ProRecipe.PathOverride = Path.Combine(dir, "recipe.dat");
+        ProRecipe.PathOverride = tmp.File("recipe.dat");
         try
         {
-            var session = await Stand.SignInAsync("Buyer", dir);
+            var session = await Stand.SignInAsync("Buyer", tmp);
             var catalog = ProRecipe.LoadPublic();
             var tweak = catalog.Tweaks[0];
             Assert.Empty(tweak.Apply);
@@ -64,6 +64,6 @@ public class SignInTests
             Assert.NotEmpty(tweak.Apply);
             Assert.False(ProRecipe.Missing(catalog, tweak));
         }
-        finally { ProRecipe.PathOverride = null; ProRecipe.ResetForTests(); Account.PathOverride = null; Directory.Delete(dir, true); }
+        finally { ProRecipe.ResetForTests(); }
     }
 }

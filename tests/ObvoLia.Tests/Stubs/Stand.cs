@@ -12,10 +12,10 @@ static class Stand
 
     /// <summary>Signs in through the stand-in's browser step as <paramref name="name"/>, keeping the session
     /// file in <paramref name="dir"/>; returns the session.</summary>
-    public static async Task<string> SignInAsync(string name, string dir)
+    public static async Task<string> SignInAsync(string name, TempDir dir)
     {
         Account.Api = Url;
-        Account.PathOverride = Path.Combine(dir, "account.json");
+        Account.PathOverride = dir.File("account.json");
         var login = Account.LoginAsync(CancellationToken.None);
         while (!login.IsCompleted && AccountService.CompleteBrowserStep(name) == 0) await Task.Delay(50);
         Assert.Null(await login);

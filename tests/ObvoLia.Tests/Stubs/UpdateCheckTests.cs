@@ -11,9 +11,9 @@ public class UpdateCheckTests
     [Fact]
     public async Task A_newer_release_is_offered_an_equal_one_not_and_the_download_needs_the_hash_then_the_signer()
     {
-        var dir = Directory.CreateTempSubdirectory().FullName;
+        using var tmp = new TempDir();
         Updater.Api = Stand.Url;
-        UpdateService.Installer = Path.Combine(dir, "setup.exe");
+        UpdateService.Installer = tmp.File("setup.exe");
         try
         {
             File.WriteAllBytes(UpdateService.Installer, RandomNumberGenerator.GetBytes(1000));
@@ -36,6 +36,6 @@ public class UpdateCheckTests
             Assert.Contains("not signed", ex.Message);
             Assert.False(File.Exists(Path.Combine(Path.GetTempPath(), "ObvoLia-Setup-" + r!.Version + ".exe")));
         }
-        finally { UpdateService.Installer = null; UpdateService.Version = null; Directory.Delete(dir, true); }
+        finally { UpdateService.Installer = null; UpdateService.Version = null; }
     }
 }
