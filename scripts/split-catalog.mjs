@@ -1,9 +1,11 @@
 // Splits the full catalog into the two files the product ships:
 //   catalog-public.json.gz  every tweak and repair with its name, description, badges and detect
-//                           probes, marked "public", without apply/revert/fix; the App embeds it as
-//                           the resource ObvoLia.catalog-public.json.gz (ProRecipe.LoadPublic).
-//   recipe.json             { tweaks: { id: { apply, revert } }, repairs: { id: { fix } } }, the
-//                           Pro recipe that ProRecipe.Merge lays over the public catalog.
+//                           probes, marked "public", without apply/revert/fix or the NVIDIA profile;
+//                           the App embeds it as the resource ObvoLia.catalog-public.json.gz
+//                           (ProRecipe.LoadPublic).
+//   recipe.json             { tweaks: { id: { apply, revert } }, repairs: { id: { fix } },
+//                           nvidia: { baseProfileNip } }, the Pro recipe that ProRecipe.Merge lays
+//                           over the public catalog; the .nip travels as base64.
 // Usage: node scripts/split-catalog.mjs [catalog.json] [outDir]
 // Defaults: 003_ObvoLiaCore/catalog/catalog.json and 003_ObvoLiaCore/obj/catalog.
 import { mkdirSync, readFileSync, writeFileSync } from 'node:fs';
@@ -15,8 +17,8 @@ const root = resolve(dirname(fileURLToPath(import.meta.url)), '..');
 const source = process.argv[2] ?? join(root, '003_ObvoLiaCore', 'catalog', 'catalog.json');
 const outDir = process.argv[3] ?? join(root, '003_ObvoLiaCore', 'obj', 'catalog');
 
-const full = JSON.parse(readFileSync(source, 'utf8'));
-const recipe = { tweaks: {}, repairs: {} };
+const { nvidia, ...full } = JSON.parse(readFileSync(source, 'utf8'));
+const recipe = { tweaks: {}, repairs: {}, nvidia: { baseProfileNip: Buffer.from(nvidia.baseProfile).toString('base64') } };
 
 const tweaks = full.tweaks.map(({ apply, revert, ...visible }) => {
   recipe.tweaks[visible.id] = { apply, revert };

@@ -209,5 +209,6 @@ public sealed partial class CloudRanges
         ["gcp:me-central1"] = "Doha", ["gcp:me-central2"] = "Dammam",
         ["gcp:asia-northeast1"] = "Tokyo", ["gcp:australia-southeast1"] = "Sydney",
         ["gcp:asia-southeast1"] = "Singapore",
+        ["ovh:us-east-va"] = "Vint Hill", ["ovh:us-west-or"] = "Hillsboro",
     };
 }

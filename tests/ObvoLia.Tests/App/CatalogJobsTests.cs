@@ -125,6 +125,8 @@ public sealed class CatalogJobsTests : IDisposable
         Assert.False(failed.Success);
         Assert.Equal("Fails: finished with 1 warning(s) · sh exit 3", failed.Message);
         Assert.Equal(2, new Journal(Paths.Journal).GetLiveWrites().Count);
+        // The shipped catalog has a tool that Revert can restore.
+        Assert.Contains(ToolDef.FromCatalog(ProRecipe.LoadPublic()), t => t.Restorable);
     }
 
     [Fact]

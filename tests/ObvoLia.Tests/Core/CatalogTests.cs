@@ -36,10 +36,13 @@ public sealed class CatalogTests : IDisposable
             new HashSet<string> { "system", "gpu", "network", "mouse_keyboard", "debloat", "highrisk" });
         Assert.NotEmpty(ToolDef.FromCatalog(c));
         Assert.NotEmpty(BenchDef.FromCatalog(c));
+        Assert.False(c.Extra!.ContainsKey("nvidia"));
 
         Assert.Equal(c.Tweaks.Count, ProRecipe.Merge(c, Recipe()));
         Assert.All(c.Tweaks, t => Assert.False(ProRecipe.Missing(c, t)));
         Assert.All(c.Repairs, r => Assert.False(ProRecipe.Missing(c, r)));
+        // The recipe carries the NVIDIA base profile as a .nip the profile job reads.
+        Assert.Equal("1", NvidiaProfile.OursFrom(ProRecipe.NvidiaBaseNip!)["274197361"]);
         // Every action the recipe holds has an executor registered for its type.
         string[] executors = ["reg", "regdelete", "cmd", "powerplan", "nagle", "pnppower", "timersvc", "ini", "fixpriorities"];
         Assert.All(c.Tweaks.SelectMany(t => t.Apply.Concat(t.Revert ?? [])).Concat(c.Repairs.SelectMany(r => r.Fix)),
