@@ -219,7 +219,8 @@ public static class Proof
             if (row.Verdict is "better" or "worse"
                 && (Row(k, k.Get(off1), k.Get(on1)).Verdict != row.Verdict || Row(k, k.Get(off2), k.Get(on2)).Verdict != row.Verdict))
                 row = row with { Varied = true, Reason = "The two rounds did not agree: normal run-to-run variation, not a result." };
-            rows.Add(row);
+            // The session receipt has no baseline column.
+            rows.Add(row with { NoBaseline = true });
         }
         return rows;
     }

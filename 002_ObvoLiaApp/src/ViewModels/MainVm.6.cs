@@ -471,17 +471,9 @@ public sealed partial class MainVm : VmBase
     public string AccountName => Account.Current?.Name is { Length: > 0 } n ? n : "Sign in";
     public string AccountPlan => Entitlement.IsPro ? "Pro" : Account.Current is null ? "not signed in" : "Free";
     public bool AccountMenuOpen { get => _accountMenu; set => Set(ref _accountMenu, value); }
-    public ICommand AccountCmd => new RelayCommand(_ =>
-    {
-        if (Account.Current is null)
-        {
-            LoginWindow.Ask();
-        }
-        else
-        {
-            AccountMenuOpen = !AccountMenuOpen;
-        }
-    });
+    /// <summary>The menu opens signed in or not: Settings is in it, and Sign in where Sign out would be.</summary>
+    public ICommand AccountCmd => new RelayCommand(_ => AccountMenuOpen = !AccountMenuOpen);
+    public bool SignedIn => Account.Current is not null;
     public ICommand SignInCmd => new RelayCommand(_ => { AccountMenuOpen = false; LoginWindow.Ask(); });
     public ICommand SignOutCmd => new RelayCommand(async _ => { AccountMenuOpen = false; await Account.SignOutAsync(); });
     public ICommand SettingsCmd => new RelayCommand(_ => { AccountMenuOpen = false; SettingsWindow.Open(Ov, Tour); });
@@ -490,6 +482,7 @@ public sealed partial class MainVm : VmBase
     {
         Raise(nameof(AccountName));
         Raise(nameof(AccountPlan));
+        Raise(nameof(SignedIn));
     }
 
     /// <summary>Refreshes the account now and then every AccountRecheck.</summary>

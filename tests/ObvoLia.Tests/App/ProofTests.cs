@@ -68,6 +68,8 @@ public class ProofTests
         Assert.Equal(passes[3].At, last.At);
         Assert.Equal(["better", "varied"], last.Rows.Select(r => r.Verdict));
         Assert.Equal("Game Session vs normal: 1 better · 1 varied", Proof.SessionHeadline(last.Rows));
+        // The session receipt has no baseline column, so no row shows one.
+        Assert.All(last.Rows, r => Assert.Equal("", r.BaselineText));
     }
 
     [Fact]
