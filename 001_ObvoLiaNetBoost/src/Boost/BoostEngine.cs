@@ -135,7 +135,8 @@ public sealed class BoostEngine
                 }
                 if (!await HandshakeAsync(tunnel, r, stop))
                 {
-                    noHandshake.Add(r.Name);
+                    // A handshake cut short by turning Boost off is not the relay's failure.
+                    if (!stop.IsCancellationRequested) noHandshake.Add(r.Name);
                     continue;
                 }
                 // Only the first relay to answer gets the full 2000 ms settle. Later relays get
@@ -156,7 +157,8 @@ public sealed class BoostEngine
                     _status.Routes = RoutePlan.Results(groups, relays, direct, via, null);
             }
             _status.Testing = null;
-            if (answered == 0)
+            // Turned off before any relay answered: that is an off, checked below, not a fall-back.
+            if (answered == 0 && !stop.IsCancellationRequested)
             {
                 rec.Error = relays.Count == 1
                     ? $"no handshake with the relay within {HandshakeSeconds} s"
@@ -196,6 +198,8 @@ public sealed class BoostEngine
         }
         catch (Exception e)
         {
+            // The switch-on handshakes give up once Boost is turned off: that is an off too.
+            if (stop.IsCancellationRequested) return Finish(rec, tunnel, "off", "Turned off before Boost came on.");
             rec.Error = ErrorLine(e);
             // A failure after the boosted median was recorded counts as a fall-back to direct.
             // Before that point it counts as no data.
@@ -274,7 +278,9 @@ public sealed class BoostEngine
                 RoutePlan.FinalPeers(groups, relays, win), 1420));
             _status.Prefixes = tunnel.Config.Peers.Sum(p => p.AllowedIps.Count);
             if (!await HandshakeAsync(tunnel, relay, stop))
-                return Finish(rec, tunnel, "fell_back", "The Boost relay did not answer, so you stay on your direct route.");
+                return stop.IsCancellationRequested
+                    ? Finish(rec, tunnel, "off", "Turned off before Boost came on.")
+                    : Finish(rec, tunnel, "fell_back", "The Boost relay did not answer, so you stay on your direct route.");
             await Task.Delay(SettleMs, stop).ContinueWith(_ => { });
             Say("on", "on by your choice");
             return await RunOnAsync(rec, tunnel, target, relay, groups, win, stop);
@@ -591,7 +597,9 @@ public sealed class BoostEngine
             X25519.FromBase64(s.PrivateKey),
             IPAddress.Parse(s.Address.Split('/')[0]),
             X25519.FromBase64(s.RelayPublicKey),
-            new IPEndPoint(IPAddress.Parse(s.Endpoint.Split(':')[0]), int.Parse(s.Endpoint.Split(':')[1])),
+            // A name host is looked up for its IPv4 address, as for the relays' endpoints.
+            new IPEndPoint(IPAddress.TryParse(s.Endpoint.Split(':')[0], out var ip) ? ip
+                : Dns.GetHostAddresses(s.Endpoint.Split(':')[0], System.Net.Sockets.AddressFamily.InterNetwork)[0], int.Parse(s.Endpoint.Split(':')[1])),
             allowed, 25, 1420
         );
     }

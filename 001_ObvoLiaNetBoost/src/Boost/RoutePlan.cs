@@ -60,10 +60,12 @@ public static class RoutePlan
     public static PeerConfig PeerOf(RelayInfo r, IReadOnlyList<Prefix> allowed)
     {
         // The endpoint is split on every colon, so only host:port with an IPv4 or name host parses
-        // here. RelaysOf keeps only relays whose endpoint has a colon.
+        // here; a name is looked up for its IPv4 address. RelaysOf keeps only relays whose endpoint
+        // has a colon.
         var c = r.Endpoint.Split(':');
+        var host = System.Net.IPAddress.TryParse(c[0], out var ip) ? ip : System.Net.Dns.GetHostAddresses(c[0], AddressFamily.InterNetwork)[0];
         // 25 is passed to PeerConfig as-is.
-        return new PeerConfig(X25519.FromBase64(r.PublicKey), new System.Net.IPEndPoint(System.Net.IPAddress.Parse(c[0]), int.Parse(c[1])), allowed, 25);
+        return new PeerConfig(X25519.FromBase64(r.PublicKey), new System.Net.IPEndPoint(host, int.Parse(c[1])), allowed, 25);
     }
 
     /// <summary>Each group's winning relay: the lowest through-median among relays the Verdict passes,

@@ -10,8 +10,8 @@ namespace ObvoLia.NetBoost.Boost;
 public static class SessionStore
 {
     /// <summary>
-    /// One lock serializes reads and whole-file rewrites within this process; other processes
-    /// writing the same file are not coordinated.
+    /// One lock serializes reads and whole-file rewrites within this process, and holds across each
+    /// read-then-rewrite; other processes writing the same file are not coordinated.
     /// </summary>
     private static readonly object Gate = new();
 
@@ -48,12 +48,12 @@ public static class SessionStore
     /// Removes any older record with the same Id before adding this one, so re-appending replaces
     /// the record and moves it to the end.
     /// </summary>
-    public static void Append(SessionRecord r) => Save(Load().Where(x => x.Id != r.Id).Append(r));
+    public static void Append(SessionRecord r) { lock (Gate) Save(Load().Where(x => x.Id != r.Id).Append(r)); }
 
     /// <summary>
     /// Replaces only an existing record; if no record has this Id, the file is rewritten unchanged.
     /// </summary>
-    public static void Update(SessionRecord r) => Save(Load().Select(x => x.Id == r.Id ? r : x));
+    public static void Update(SessionRecord r) { lock (Gate) Save(Load().Select(x => x.Id == r.Id ? r : x)); }
 
     private static void Save(IEnumerable<SessionRecord> all)
     {

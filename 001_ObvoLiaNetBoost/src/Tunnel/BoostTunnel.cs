@@ -86,9 +86,12 @@ public sealed class BoostTunnel : IDisposable
             var desired = norm.SelectMany(p => p.AllowedIps).ToHashSet();
 
             step = "remove old game routes";
-            // Stale routes go first, then the driver config, then the new routes. If a step
-            // throws, _routes and Config keep their old values.
-            IpHelper.DeleteRoutes(Luid, _routes.Except(desired).ToList());
+            // Stale routes go first, then the driver config, then the new routes. The deleted
+            // routes leave _routes at once; if a later step throws, the rest of _routes and Config
+            // keep their old values.
+            var stale = _routes.Except(desired).ToList();
+            IpHelper.DeleteRoutes(Luid, stale);
+            _routes.ExceptWith(stale);
             step = "configure the tunnel";
             WireGuardNative.SetConfig(_handle, WireGuardConfig.BuildUpdate(norm, remove));
             step = "add the game routes";

@@ -46,4 +46,14 @@ public class RoutePlanTests
         Assert.Equal(BoostVerdict.Kept, Verdict.Decide(S(null, null), S(30)).Item1);
         Assert.Equal(BoostVerdict.NoData, Verdict.Decide(S(null, null), S(null, null)).Item1);
     }
+
+    [Fact]
+    public void The_legacy_relay_named_by_host_becomes_a_peer_at_that_hosts_address()
+    {
+        var start = new BoostStart { Endpoint = "localhost:51820", RelayPublicKey = Relays[0].PublicKey, Allowed = ["3.80.0.0/12"] };
+        var relays = RoutePlan.RelaysOf(start);
+        var groups = RoutePlan.GroupsOf(start);
+        var peer = Assert.Single(RoutePlan.FinalPeers(groups, relays, new Dictionary<string, RelayInfo?> { ["all"] = relays[0] }));
+        Assert.Equal(new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 51820), peer.Endpoint);
+    }
 }
