@@ -49,9 +49,14 @@ public partial class RecoveryWindow : Window
         if (_url is not null)
         {
             try { Process.Start(new ProcessStartInfo(_url) { UseShellExecute = true }); }
-            catch { /* the browser never opened: the dialog still shows the link */ }
+            catch
+            {
+                // The browser never opened: the dialog stays open and shows the link.
+                Body.Text += "\n\nOpen this address in your browser: " + _url;
+                return;
+            }
         }
-        // Go counts as accepted even with no url or when launching failed.
+        // Go counts as accepted once the link opened, or when there is none.
         DialogResult = true;
     }
 

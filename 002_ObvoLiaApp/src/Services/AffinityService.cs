@@ -50,7 +50,7 @@ public static class AffinityService
                 short group = Marshal.ReadInt16(buf, off + 12);
                 byte lpi = Marshal.ReadByte(buf, off + 14);
                 byte core = Marshal.ReadByte(buf, off + 15);
-                byte numaNode = Marshal.ReadByte(buf, off + 16);
+                byte numaNode = Marshal.ReadByte(buf, off + 17);
                 byte eff = Marshal.ReadByte(buf, off + 18);
                 // Logical index and core id are made unique across processor groups by offsetting
                 // with the group: CPU 5 in group 1 becomes 69, and core 3 in group 1 becomes 259.
@@ -199,10 +199,10 @@ public static class AffinityService
         var dev = r.Device;
         // The row is in place only when both the policy value and the exact single-bit mask match.
         // A mask with extra bits counts as not applied.
-        if (r.Recommendation.StartsWith("pin CPU") && int.TryParse(r.Recommendation[7..], out int cpu))
+        if (r.Recommendation.StartsWith("pin CPU") && int.TryParse(r.Recommendation[7..], out int cpu) && cpu < 64)
             return dev.DevicePolicy == 4 && dev.Mask == 1UL << cpu;
         if (r.Recommendation == "clear forced policy") return !dev.HasForcedPolicy;
-        // OS-default and unpinned rows plan nothing, so they always count as applied.
+        // OS-default and unpinned rows, and pins past CPU 63, plan nothing, so they always count as applied.
         if (!r.Recommendation.StartsWith("RSS CPU") || dev.NicClassKey is null) return true;
         using var k = Registry.LocalMachine.OpenSubKey(dev.NicClassKey);
         return k?.GetValue("*RSSBaseProcNumber")?.ToString() == r.Recommendation[7..].Split('/')[0]

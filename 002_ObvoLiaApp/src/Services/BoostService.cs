@@ -188,7 +188,7 @@ public static class BoostService
             ForceRelay = BestRelay(anyway),
             Wifi = OnWifi(),
         };
-        if (start.Targets.Length == 0) return new Blocker($"Can't reach {region.FortniteLabel}",
+        if (start.Targets.Length == 0) return new Blocker($"Can't reach {start.TargetLabel}",
             "Boost measures your ping to it. Check your connection, then press Try again.");
 
         // A dev file short-circuits the relay, for testing a build that is not released yet.

@@ -468,6 +468,7 @@ public sealed class GameSession
         foreach (ProcessThread pt in ts)
         {
             int tid = pt.Id;
+            TimeSpan delta = TimeSpan.Zero;
             if (autoBoost)
             {
                 TimeSpan cpu;
@@ -476,7 +477,7 @@ public sealed class GameSession
                 // The first sighting of a thread gets a zero delta, and AutoBoost ranks only
                 // positive deltas, so a thread must be seen on two game ticks before it can be
                 // boosted.
-                TimeSpan delta = _cpu.TryGetValue(tid, out TimeSpan prev) ? cpu - prev : TimeSpan.Zero;
+                delta = _cpu.TryGetValue(tid, out TimeSpan prev) ? cpu - prev : TimeSpan.Zero;
                 _cpu[tid] = cpu;
                 // A thread already taken by a config rule stays with that rule; only auto-boosted
                 // threads go back into the busy ranking, so a rule's change is never overwritten
@@ -515,8 +516,10 @@ public sealed class GameSession
             }
             else if (autoBoost && desc.Length == 0)
             {
+                // Ranked by its CPU time since the last game tick, so a thread re-read after a
+                // background tick keeps its place.
                 _unnamed.Add(tid);
-                busy.Add((tid, TimeSpan.Zero));
+                busy.Add((tid, delta));
             }
         }
         if (autoBoost && _cfg.AutoBoostHot is { } hot)

@@ -130,8 +130,10 @@ public static class PathTokens
         try
         {
             using var s = new System.Management.ManagementObjectSearcher("SELECT PNPDeviceID FROM Win32_VideoController");
-            foreach (var mo in s.Get())
+            using var results = s.Get();
+            foreach (var mo in results)
             {
+                using var held = mo;
                 var pnp = mo["PNPDeviceID"]?.ToString();
                 // Controllers with any other PNP prefix are skipped.
                 if (pnp is null || !pnp.StartsWith(@"PCI\VEN_10DE", StringComparison.OrdinalIgnoreCase)) continue;

@@ -348,12 +348,17 @@ public sealed class RealEngineAdapter : ICatalogEngine
             }
         }
         // Reboot reflects what the sweep actually left applied, not what
-        // the scope would require if everything were stock.
+        // the scope would require if everything were stock. A tweak whose
+        // check throws was already reported by the loop and counts as not applied.
         reboot = todo.Any(t =>
         {
             if (!t.Reboot) return false;
-            Tweak? live = PathTokens.ResolveTweak(t);
-            return live is not null && live.Detect.All(Detector.Test);
+            try
+            {
+                Tweak? live = PathTokens.ResolveTweak(t);
+                return live is not null && live.Detect.All(Detector.Test);
+            }
+            catch { return false; }
         });
 
         // The summary names the blocked and failed tweaks; each one's row

@@ -58,8 +58,9 @@ public static class SingleInstance
         var t = new Thread(() =>
         {
             // onShow runs on this background thread, so a WPF caller has to marshal to the
-            // dispatcher. An exception ends the loop for good.
-            try { while (h.WaitOne()) onShow(); } catch { }
+            // dispatcher. A failed show is dropped and the loop waits for the next launch; only a
+            // closed handle ends it.
+            try { while (h.WaitOne()) try { onShow(); } catch { } } catch { }
         }) { IsBackground = true, Name = "SingleInstance" };
         t.Start();
     }

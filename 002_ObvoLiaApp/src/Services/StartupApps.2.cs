@@ -294,8 +294,10 @@ public static class StartupApps
         var windows = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
         using var searcher = new System.Management.ManagementObjectSearcher(
             "SELECT Name, DisplayName, PathName, Description, StartMode FROM Win32_Service WHERE StartMode='Auto' OR StartMode='Manual'");
-        foreach (System.Management.ManagementObject svc in searcher.Get())
+        using var results = searcher.Get();
+        foreach (System.Management.ManagementObject svc in results)
         {
+            using var held = svc;
             var name = svc["Name"]?.ToString() ?? "";
             var auto = svc["StartMode"]?.ToString() == "Auto";
             // auto-start services, plus Manual ones whose switch-off is on record

@@ -188,20 +188,22 @@ public static class StartupTask
     /// </summary>
     public static bool Wanted(AppSettings s) => s.StartWithWindows ?? true;
 
-    /// <summary>The switch: persist the choice and touch the task. Returns null on success or
-    /// the human reason the task could not be written (persisted anyway, re-applied next launch).</summary>
+    /// <summary>The switch: persist the choice and touch the task. Returns null on success, the
+    /// human reason the task could not be written (persisted anyway, re-applied next launch), or
+    /// that an "off" could not be persisted.</summary>
     public static string? Set(bool on)
     {
         var s = AppSettings.Load();
         s.StartWithWindows = on;
-        // A failed save is ignored. The task is still changed, so the choice holds for this
-        // session even if it is not stored.
+        // The task is still changed when the save fails, so the choice holds for this session. A
+        // lost "off" is said: the next launch would take the default and turn it back on.
+        string? unsaved = null;
         try { s.Save(); }
-        catch { }
+        catch { unsaved = "Turned off for now, but the choice could not be saved, so the next launch turns it back on."; }
         var exe = InstalledExe();
         if (exe is null)
             return on ? "Only the installed app can start with Windows." : null;
-        if (!on) { Remove(); return null; }
+        if (!on) { Remove(); return unsaved; }
         return Register(exe);
     }
 

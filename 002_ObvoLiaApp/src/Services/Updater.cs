@@ -2,6 +2,7 @@ using System.IO;
 using System.Net.Http;
 using System.Net.Http.Json;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json.Serialization;
@@ -103,17 +104,49 @@ public static class Updater
         return path;
     }
 
-    /// <summary>True when the file's signing certificate names the publisher.</summary>
+    /// <summary>True when Windows trusts the file's signature (intact, chained to a trusted root, not
+    /// revoked) and the signing certificate names the publisher.</summary>
     public static bool SignedByUs(string path)
     {
         try
         {
+            if (!TrustedSignature(path)) return false;
             using var cert = new X509Certificate2(X509Certificate.CreateFromSignedFile(path));
             // Compares the certificate's simple name with the publisher exactly, case included; an
             // unsigned or unreadable file returns false.
             return cert.GetNameInfo(X509NameType.SimpleName, false) == Publisher;
         }
         catch { return false; }
+    }
+
+    [DllImport("wintrust.dll", CharSet = CharSet.Unicode)]
+    private static extern int WinVerifyTrust(nint hwnd, ref Guid action, ref WinTrustData data);
+
+    [StructLayout(LayoutKind.Sequential)]
+    private struct WinTrustFileInfo { public uint Size; public nint FilePath, File, KnownSubject; }
+
+    [StructLayout(LayoutKind.Sequential)]
+    private struct WinTrustData
+    {
+        public uint Size; public nint PolicyCallbackData, SipClientData;
+        public uint UiChoice, RevocationChecks, UnionChoice; public nint FileInfo;
+        public uint StateAction; public nint StateData, UrlReference;
+        public uint ProvFlags, UiContext; public nint SignatureSettings;
+    }
+
+    /// <summary>WinVerifyTrust with the Authenticode policy (WINTRUST_ACTION_GENERIC_VERIFY_V2): the file's
+    /// hash matches its signature and the chain is trusted, revocation checked along the whole chain.</summary>
+    private static unsafe bool TrustedSignature(string path)
+    {
+        var action = new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
+        fixed (char* p = path)
+        {
+            var file = new WinTrustFileInfo { Size = (uint)sizeof(WinTrustFileInfo), FilePath = (nint)p };
+            // No UI (2), revocation over the whole chain (1), a file (1), no state kept (0).
+            var data = new WinTrustData { Size = (uint)sizeof(WinTrustData), UiChoice = 2, RevocationChecks = 1,
+                UnionChoice = 1, FileInfo = (nint)(&file), StateAction = 0 };
+            return WinVerifyTrust(-1, ref action, ref data) == 0;
+        }
     }
 
     /// <summary>Runs the installer silently once this process has exited.</summary>

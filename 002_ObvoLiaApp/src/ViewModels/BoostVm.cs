@@ -212,7 +212,7 @@ public sealed class BoostVm : VmBase
     {
         "direct" => $"1 of 3 · measuring your normal route ({BoostEngineSeconds} s)",
         "connecting" => _testing == null ? "2 of 3 · connecting to the relay" : "2 of 3 · connecting to the " + Which(_testing),
-        "boosted" => _testing == null ? $"3 of 3 · measuring through Boost ({BoostEngineSeconds} s)" : $"3 of 3 · measuring through each relay · now the {Which(_testing)} · {SessionsShown} s",
+        "boosted" => _testing == null ? $"3 of 3 · measuring through Boost ({BoostEngineSeconds} s)" : $"3 of 3 · measuring through each relay · now the {Which(_testing)} · {RoutePlan.MultiRelaySeconds} s",
         _ => "",
     };
 
@@ -279,7 +279,7 @@ public sealed class BoostVm : VmBase
         "gcp-ohio" => "Google Ohio servers",
         "aws-or" => "Epic's AWS Oregon servers",
         "gcp-la" => "Google Los Angeles servers",
-        _ when g.StartsWith("cynovel-") => "Cynovel " + g[7..].Replace('-', '.') + ".x",
+        _ when g.StartsWith("cynovel-") => "Cynovel " + g[8..].Replace('-', '.') + ".x",
         _ => g,
     };
     private static string Badge(string cloud) => cloud switch { "aws" => "AWS", "azure" => "AZ", "gcp" => "GCP", "ovh" => "OVH", _ => "RLY" };

@@ -58,6 +58,7 @@ public sealed partial class MainVm : VmBase
         catch (Exception ex)
         {
             Feed.Insert(0, $"scan FAILED: {ex.GetType().Name}: {ex.Message}");
+            Status = "scan failed: " + ex.Message;
             // The overlay ends in its failed state; the tweak states, the first-scan startup and
             // the journal load are all skipped on this path.
             if (overlay) { Ov.Push("scan failed: " + ex.Message, "fail"); await Ov.EndAsync(failed: true); }

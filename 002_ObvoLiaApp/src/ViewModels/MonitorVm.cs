@@ -16,6 +16,7 @@ public sealed class MonitorVm : VmBase
     private MonitorService? _svc;
     private bool _running;
     private bool _ticking;
+    private bool _priming;
     private DpcProbe? _dpc;
     /// <summary>
     /// Presence of this process name is the only game detection; any other game leaves sampling
@@ -48,9 +49,13 @@ public sealed class MonitorVm : VmBase
         _running = true;
         if (_svc is null)
         {
+            // A call that is already priming builds the one service and starts the timer itself.
+            if (_priming) return;
+            _priming = true;
             // Priming the counters is the slow part.
             try { _svc = await Task.Run(() => new MonitorService()); }
             catch { return; } // counter subsystem unavailable, leave the figures blank
+            finally { _priming = false; }
             // Stop ran while the service was being built; _svc was still null then, so this path
             // is the only one that can dispose it.
             if (!_running) { _svc.Dispose(); _svc = null; return; } // left the view while priming
@@ -62,10 +67,10 @@ public sealed class MonitorVm : VmBase
     {
         _running = false;
         // The timer is stopped before the service is released so no later tick picks up a disposed
-        // sampler; TickAsync also returns on a null _svc.
+        // sampler; TickAsync also returns on a null _svc. A tick still sampling releases it itself
+        // when it ends.
         _timer.Stop();
-        _svc?.Dispose();
-        _svc = null;
+        if (!_ticking) { _svc?.Dispose(); _svc = null; }
         // Stop and release the probe; the next time the view is shown starts a fresh trace.
         DpcOn = false;
     }
@@ -216,7 +221,12 @@ public sealed class MonitorVm : VmBase
         {
             // A swapped-out perf counter or NVML that stops answering must not tear down the UI thread.
         }
-        finally { _ticking = false; }
+        finally
+        {
+            _ticking = false;
+            // Stop ran while this tick sampled and left the service to it.
+            if (!_running) { _svc?.Dispose(); _svc = null; }
+        }
     }
 
     private static void Push(List<double> list, double? v)
