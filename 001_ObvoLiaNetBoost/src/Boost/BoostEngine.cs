@@ -111,7 +111,7 @@ public sealed class BoostEngine
             var addr = IPAddress.Parse(_s.Address.Split('/')[0]);
             // With one relay the full 20 s is spent on it. With several, each gets 15 s, so three
             // relays take about 45 s plus handshakes.
-            var seconds = relays.Count == 1 ? TestSeconds : 15;
+            var seconds = relays.Count == 1 ? TestSeconds : RoutePlan.MultiRelaySeconds;
             var answered = 0;
             var noHandshake = new List<string>();
             for (var i = 0; i < relays.Count && !stop.IsCancellationRequested; i++)
@@ -597,9 +597,7 @@ public sealed class BoostEngine
             X25519.FromBase64(s.PrivateKey),
             IPAddress.Parse(s.Address.Split('/')[0]),
             X25519.FromBase64(s.RelayPublicKey),
-            // A name host is looked up for its IPv4 address, as for the relays' endpoints.
-            new IPEndPoint(IPAddress.TryParse(s.Endpoint.Split(':')[0], out var ip) ? ip
-                : Dns.GetHostAddresses(s.Endpoint.Split(':')[0], System.Net.Sockets.AddressFamily.InterNetwork)[0], int.Parse(s.Endpoint.Split(':')[1])),
+            RoutePlan.EndpointOf(s.Endpoint),
             allowed, 25, 1420
         );
     }

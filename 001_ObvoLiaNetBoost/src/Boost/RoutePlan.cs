@@ -59,13 +59,18 @@ public static class RoutePlan
     /// <summary>A tunnel peer for the relay, allowed the given prefixes.</summary>
     public static PeerConfig PeerOf(RelayInfo r, IReadOnlyList<Prefix> allowed)
     {
-        // The endpoint is split on every colon, so only host:port with an IPv4 or name host parses
-        // here; a name is looked up for its IPv4 address. RelaysOf keeps only relays whose endpoint
-        // has a colon.
-        var c = r.Endpoint.Split(':');
-        var host = System.Net.IPAddress.TryParse(c[0], out var ip) ? ip : System.Net.Dns.GetHostAddresses(c[0], AddressFamily.InterNetwork)[0];
+        // RelaysOf keeps only relays whose endpoint has a colon.
         // 25 is passed to PeerConfig as-is.
-        return new PeerConfig(X25519.FromBase64(r.PublicKey), new System.Net.IPEndPoint(host, int.Parse(c[1])), allowed, 25);
+        return new PeerConfig(X25519.FromBase64(r.PublicKey), EndpointOf(r.Endpoint), allowed, 25);
+    }
+
+    /// <summary>A "host:port" endpoint. It is split on every colon, so only an IPv4 or name host
+    /// parses; a name is looked up for its IPv4 address.</summary>
+    public static System.Net.IPEndPoint EndpointOf(string hostPort)
+    {
+        var c = hostPort.Split(':');
+        var host = System.Net.IPAddress.TryParse(c[0], out var ip) ? ip : System.Net.Dns.GetHostAddresses(c[0], AddressFamily.InterNetwork)[0];
+        return new System.Net.IPEndPoint(host, int.Parse(c[1]));
     }
 
     /// <summary>Each group's winning relay: the lowest through-median among relays the Verdict passes,
