@@ -28,12 +28,12 @@ public static class Detector
     /// </summary>
     static bool Reg(ActionSpec d)
     {
-        var pre = RegistryExecutor.ReadPre(d.Hive!, d.Path!, d.Name!);
+        var current = RegistryExecutor.ReadPre(d.Hive!, d.Path!, d.Name!);
         if (d.NotExpect is not null)
-            return pre.Existed && !string.Equals(Text(pre.Value!.Value), d.NotExpect, StringComparison.OrdinalIgnoreCase);
+            return current.Existed && !string.Equals(Text(current.Value!.Value), d.NotExpect, StringComparison.OrdinalIgnoreCase);
         var want = d.Expect ?? d.Value;
-        if (want is null || want.Value.ValueKind == JsonValueKind.Null) return !pre.Existed;
-        return pre.Existed && string.Equals(Text(pre.Value!.Value), Text(want.Value), StringComparison.OrdinalIgnoreCase);
+        if (want is null || want.Value.ValueKind == JsonValueKind.Null) return !current.Existed;
+        return current.Existed && string.Equals(Text(current.Value!.Value), Text(want.Value), StringComparison.OrdinalIgnoreCase);
     }
 
     /// <summary>One comparable text per value: numbers by value, byte arrays as the base64 that a

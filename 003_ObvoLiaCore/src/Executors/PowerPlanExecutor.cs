@@ -16,16 +16,16 @@ public sealed class PowerPlanExecutor : IActionExecutor
 
     public IEnumerable<string> Types => ["powerplan"];
 
-    static string Guid(string output) =>
+    static string SchemeGuid(string output) =>
         Regex.Match(output, "[0-9a-fA-F]{8}-[0-9a-fA-F]{4}-[0-9a-fA-F]{4}-[0-9a-fA-F]{4}-[0-9a-fA-F]{12}") is { Success: true } m
             ? m.Value : throw new InvalidOperationException("powercfg printed no scheme GUID: " + output.Trim());
 
     /// <summary>GUID and name of the active scheme, as powercfg prints them: "GUID: … (Name)".</summary>
     public static (string Guid, string Name) Active()
     {
-        var (_, o) = CmdExecutor.Run("powercfg.exe", "/getactivescheme");
-        int a = o.IndexOf('('), b = o.LastIndexOf(')');
-        return (Guid(o), a >= 0 && b > a ? o[(a + 1)..b] : "");
+        var (_, output) = CmdExecutor.Run("powercfg.exe", "/getactivescheme");
+        int open = output.IndexOf('('), close = output.LastIndexOf(')');
+        return (SchemeGuid(output), open >= 0 && close > open ? output[(open + 1)..close] : "");
     }
 
     public void Apply(string tweakId, ActionSpec a, ExecContext ctx)
@@ -33,7 +33,7 @@ public sealed class PowerPlanExecutor : IActionExecutor
         var prior = Active().Guid;
         var (code, o) = CmdExecutor.Run("powercfg.exe", "/duplicatescheme " + UltimatePerformance);
         if (code != 0) throw new InvalidOperationException($"powercfg /duplicatescheme exit {code}: {o.Trim()}");
-        var scheme = Guid(o);
+        var scheme = SchemeGuid(o);
         if (a.PlanName is not null) CmdExecutor.Run("powercfg.exe", $"/changename {scheme} \"{a.PlanName}\"");
         ctx.Journal.WriteThrough(new JournalEntry
         {

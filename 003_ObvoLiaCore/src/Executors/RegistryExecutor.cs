@@ -38,7 +38,7 @@ public sealed class RegistryExecutor : IActionExecutor
         // GetValue returns a DWord as signed int and a QWord as signed long; 0xFFFFFFFF would read
         // as -1 and then fail GetUInt32 on restore, so it is widened to 4294967295, and a QWord
         // with its high bit set is kept unsigned for GetUInt64 likewise.
-        object val = raw is int i ? (long)unchecked((uint)i) : raw is long l ? unchecked((ulong)l) : raw; // DWord and QWord reads must stay unsigned
+        object val = raw is int i ? (long)unchecked((uint)i) : raw is long l ? unchecked((ulong)l) : raw;
         e.Value = JsonSerializer.SerializeToElement(val);
         return e;
     }

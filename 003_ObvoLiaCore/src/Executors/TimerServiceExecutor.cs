@@ -8,7 +8,7 @@ public sealed class TimerServiceExecutor : IActionExecutor
     public const string TaskName = "ObvoLiaTimer";
     public IEnumerable<string> Types => ["timersvc"];
 
-    public static bool IsInstalled() => CmdExecutor.Run("schtasks.exe", "/query /tn ObvoLiaTimer").ExitCode == 0;
+    public static bool IsInstalled() => CmdExecutor.Run("schtasks.exe", $"/query /tn {TaskName}").ExitCode == 0;
 
     /// <summary>
     /// The script records its own process id so revert can kill it, then sleeps forever to keep the
@@ -34,7 +34,7 @@ public sealed class TimerServiceExecutor : IActionExecutor
         var (code, msg) = CmdExecutor.Run("schtasks.exe", $"/create /tn {TaskName} /tr \"{runner}\" /sc onlogon /rl highest /f");
         if (code != 0) throw new InvalidOperationException($"schtasks /create failed (exit {code}): {msg.Trim()}");
         // Starts the task now instead of waiting for the next logon; its result is not checked.
-        CmdExecutor.Run("schtasks.exe", "/run /tn ObvoLiaTimer");
+        CmdExecutor.Run("schtasks.exe", $"/run /tn {TaskName}");
         // This entry has no Pre; revert removes the task and files rather than restoring a prior
         // state.
         ctx.Journal.Append(new JournalEntry
@@ -58,8 +58,8 @@ public sealed class TimerServiceExecutor : IActionExecutor
             try { File.Delete(Paths.TimerPid); } catch { }
         }
         // Results are ignored so revert still finishes when the task is already gone.
-        CmdExecutor.Run("schtasks.exe", "/end /tn ObvoLiaTimer");
-        CmdExecutor.Run("schtasks.exe", "/delete /tn ObvoLiaTimer /f");
+        CmdExecutor.Run("schtasks.exe", $"/end /tn {TaskName}");
+        CmdExecutor.Run("schtasks.exe", $"/delete /tn {TaskName} /f");
         try { if (File.Exists(Paths.TimerRunner)) File.Delete(Paths.TimerRunner); } catch { }
         ctx.Narrate("restored: task timer resolution task removed");
     }
