@@ -89,11 +89,11 @@ public sealed class BoostEngine
             var directSamples = targets.Keys.ToDictionary(k => k, k => k == lead.Name ? _status.DirectSamples : []);
             await SampleMany(targets, directSamples, TestSeconds, stop, udp);
             var direct = directSamples.ToDictionary(kv => kv.Key, kv => LatencyStats.Summarize(kv.Value));
-            var c = direct[lead.Name];
-            _status.Direct = c;
-            rec.DirectMs = c.Median;
-            rec.DirectJitter = c.Jitter;
-            rec.DirectLoss = c.LossPct;
+            var leadDirect = direct[lead.Name];
+            _status.Direct = leadDirect;
+            rec.DirectMs = leadDirect.Median;
+            rec.DirectJitter = leadDirect.Jitter;
+            rec.DirectLoss = leadDirect.LossPct;
             if (stop.IsCancellationRequested)
                 return Finish(rec, null, "off", "Turned off before the test finished.");
             // A non-lead group whose direct test got no replies is dropped from both maps. It is
@@ -175,11 +175,11 @@ public sealed class BoostEngine
             // still used for the boosted numbers shown and recorded.
             var best = win[lead.Name] ?? RoutePlan.BestVia(lead.Name, relays, via);
             if (best != null) _status.BoostedSamples = viaSamples[(lead.Name, best.Name)];
-            var d = LatencyStats.Summarize(_status.BoostedSamples);
-            _status.Boosted = d;
-            rec.BoostedMs = d.Median;
-            rec.BoostedJitter = d.Jitter;
-            rec.BoostedLoss = d.LossPct;
+            var leadBoosted = LatencyStats.Summarize(_status.BoostedSamples);
+            _status.Boosted = leadBoosted;
+            rec.BoostedMs = leadBoosted.Median;
+            rec.BoostedJitter = leadBoosted.Jitter;
+            rec.BoostedLoss = leadBoosted.LossPct;
             rec.Routes = _status.Routes = RoutePlan.Results(groups, relays, direct, via, win);
 
             // Measure-only runs stop here, before anything is switched on.
@@ -319,7 +319,7 @@ public sealed class BoostEngine
             DateTimeOffset.FromUnixTimeSeconds(rec.StartedAt),
             _s.Game == "fortnite" ? null : "",
             RoutePlan.MatchVia(groups, win, tunnel.Config.Peers.Count > 1 || _status.Relays > 1));
-        using var traffic = SafeSource(_s.GamePid);
+        using var matchSource = SafeSource(_s.GamePid);
         var loops = 0;
         while (true)
         {
@@ -327,7 +327,7 @@ public sealed class BoostEngine
             // Match detection runs on every third pass, so about every 3 s with the 1 s tick. A
             // live traffic source reports the game's current peer address; without one the watcher
             // is only asked to check.
-            if (loops++ % 3 == 0 && (traffic?.Current is var f && f != null ? watch.Observe(f.Value.Ip) : watch.Check()) is { } seen)
+            if (loops++ % 3 == 0 && (matchSource?.Current is var f && f != null ? watch.Observe(f.Value.Ip) : watch.Check()) is { } seen)
             {
                 _status.Match = seen;
                 rec.Matches = watch.Seen.ToList();
@@ -389,8 +389,8 @@ public sealed class BoostEngine
             {
                 verdict = "fell_back";
                 message = "The Boost relay stopped answering, so you are back on your direct route.";
-                var silent = SafeStats(tunnel)?.LastHandshakeUtc;
-                rec.Error = $"tunnel silent {WatchdogSeconds} s (no data, no ping) after {(int)started.Elapsed.TotalMinutes} min · last handshake {(silent is { } hs ? $"{(DateTime.UtcNow - hs).TotalSeconds:0} s ago" : "none")} · rx {_status.RxBytes} B";
+                var lastHandshake = SafeStats(tunnel)?.LastHandshakeUtc;
+                rec.Error = $"tunnel silent {WatchdogSeconds} s (no data, no ping) after {(int)started.Elapsed.TotalMinutes} min · last handshake {(lastHandshake is { } hs ? $"{(DateTime.UtcNow - hs).TotalSeconds:0} s ago" : "none")} · rx {_status.RxBytes} B";
                 break;
             }
             // The lease is renewed only while an API is set. Status 403 and 404 end the session,
@@ -592,7 +592,7 @@ public sealed class BoostEngine
         var allowed = s.Allowed.Select(Prefix.Parse).ToList();
         // The relay's own inner address is routed through the tunnel so it can be pinged. Nothing
         // else beyond the allowed prefixes is.
-        allowed.Add(Prefix.Parse("10.66.66.1/32"));  // the relay itself, never the internet behind it
+        allowed.Add(Prefix.Parse(BoostTargets.RelayInner + "/32"));  // the relay itself, never the internet behind it
         return new TunnelConfig(
             X25519.FromBase64(s.PrivateKey),
             IPAddress.Parse(s.Address.Split('/')[0]),

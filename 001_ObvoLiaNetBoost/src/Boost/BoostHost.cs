@@ -8,16 +8,16 @@ using System.Text.Json;
 namespace ObvoLia.NetBoost.Boost;
 
 /// <summary>
-/// NetBoost.exe の実体。ゲームが起動している間だけ動く常駐プロセスです。
-///   UI(アプリ)との通信 = 名前付きパイプ。1行1メッセージのJSON。
-///   同時起動防止 = Global\ObvoLiaBoost の Mutex。
-///   トレイ常駐 = Tray。
+/// The body of NetBoost.exe: a background process that runs only while the game is running.
+///   Talking to the UI (the app) = a named pipe, one JSON message per line.
+///   One instance at a time = the Global\ObvoLiaBoost mutex.
+///   Tray icon = Tray.
 /// </summary>
 public static class BoostHost
 {
     public const string PipeName = "ObvoLiaBoost";
     public const string MutexName = "Global\\ObvoLiaBoost";
-    // アプリが動いているかを見るための目印。開けるかどうかだけを見る。
+    // A marker that tells whether the app is running: only whether it can be opened is checked.
     public const string AppMutexName = "Global\\ObvoLiaRunning";
 
     public static bool Running()
@@ -30,7 +30,7 @@ public static class BoostHost
         // Owning the named mutex marks this process as the one boost host; Running() only checks
         // whether it can be opened.
         using var mutex = new Mutex(true, MutexName, out var fresh);
-        if (!fresh) return 0; // 二重起動は静かに終了する。
+        if (!fresh) return 0; // A second instance exits quietly.
 
         // Shared with the pipe loop and the tray, so a stop from any of them ends the engine run.
         var stop = new CancellationTokenSource();
@@ -47,7 +47,7 @@ public static class BoostHost
             lock (gate)
             {
                 try { client?.WriteLine(JsonSerializer.Serialize(m, BoostJson.Default.PipeMessage)); }
-                catch { client = null; } // 相手がいなくても走り続ける。
+                catch { client = null; } // Keeps running even with no one listening.
             }
         }
 
@@ -56,7 +56,7 @@ public static class BoostHost
         {
             tray.Start();
 
-            // 接続を受ける側。アプリがあとから開くかもしれないので、接続していない間は黙って集める。
+            // The accepting side. The app may open later, so while no one is connected it collects quietly.
             _ = Task.Run(async () =>
             {
                 // Only one client is served at a time; after it disconnects a new pipe instance is
@@ -93,7 +93,7 @@ public static class BoostHost
                             else if (m?.Cmd == "status" && engine != null) Send(new PipeMessage { Cmd = "status", Status = engine.Status });
                         }
                     }
-                    catch { /* 繋がらなくればloopの先頭でPipeが作り直される */ }
+                    catch { /* if the connection drops, the pipe is made again at the top of the loop */ }
                     finally { lock (gate) client = null; pipe.Dispose(); }
                 }
             });
@@ -103,7 +103,7 @@ public static class BoostHost
             var deadline = DateTime.UtcNow.AddSeconds(60);
             while (run == null)
             {
-                if (DateTime.UtcNow > deadline) return 1; // 起動されたのに開始の指示が来なかった
+                if (DateTime.UtcNow > deadline) return 1; // started, but no start order came
                 await Task.Delay(100);
             }
 
@@ -120,12 +120,12 @@ public static class BoostHost
                 if (note != null) tray.Balloon("ObvoLia Boost", note);
             }
 
-            // つないでいればUIが同じ記録を読める。つないでいない間(ゲーム中にアプリを閉じた等)は
-            // 次の起動で見せてよいかを SessionRecord.NeedsSurvey が判断する。
-            // 評価を頼める回だけ、アプリが動いていなければ開く。
+            // While connected, the UI reads the same record. While not (the app was closed during the
+            // game, say), SessionRecord.NeedsSurvey decides whether the next start may show it.
+            // Only for a session worth rating is the app opened, and only when it is not running.
             if (record.NeedsSurvey && !AppRunning()) OpenApp(start?.AppPath);
 
-            // 結果を見る猶予。取れなかった回は少し余計に見せる。
+            // Time to see the result; a session that did not keep its boost shows a little longer.
             await Task.Delay(record.Verdict == "kept" ? 500 : 6000);
             // Returning disposes the mutex, which lets a later boost host start.
             return 0;
@@ -135,7 +135,7 @@ public static class BoostHost
 
     private static NamedPipeServerStream CreatePipe()
     {
-        // 管理者とシステムだけがつなげるように権限を付ける。
+        // Access is set so only administrators and the system can connect.
         var security = new PipeSecurity();
         // Only Administrators and LocalSystem get access rules, so other accounts cannot open the
         // pipe.

@@ -9,12 +9,12 @@ public sealed class BoostStart
     public int GamePid { get; set; }
     public string Game { get; set; } = "";
     public string List { get; set; } = "";
-    /// <summary>秘密鍵。名前付きパイプでこの機械の中だけを通る。</summary>
+    /// <summary>The private key. It travels only inside this machine, over the named pipe.</summary>
     public string PrivateKey { get; set; } = "";
     public string Address { get; set; } = "";
     public string? Api { get; set; }
     public string? Device { get; set; }
-    /// <summary>再アタッチの間隔(秒)。</summary>
+    /// <summary>How often the lease is renewed (seconds).</summary>
     public int RenewSeconds { get; set; } = 120;
     public string RelayPublicKey { get; set; } = "";
     public string Endpoint { get; set; } = "";
@@ -32,10 +32,10 @@ public sealed class BoostStart
     public List<double?>? PriorDirect { get; set; }
     public List<double?>? PriorBoosted { get; set; }
     public string AppVersion { get; set; } = "";
-    public string AppPath { get; set; } = ""; // トレイから開き直す先
+    public string AppPath { get; set; } = ""; // what the tray reopens
 }
 
-/// <summary>中継先ひとつ分の情報。</summary>
+/// <summary>One relay.</summary>
 public sealed class RelayInfo
 {
     public string Name { get; set; } = "";
@@ -46,7 +46,7 @@ public sealed class RelayInfo
     /// <summary>
     /// Used when the relay data leaves this field out.
     /// </summary>
-    public string Inner { get; set; } = "10.66.66.1";
+    public string Inner { get; set; } = BoostTargets.RelayInner;
     public string Label { get; set; } = "";
     /// <summary>
     /// Assumes a "host:port" string; an IPv6 address with colons would be cut at its first colon.
@@ -54,7 +54,7 @@ public sealed class RelayInfo
     public string Ip => Endpoint.Split(':')[0];
 }
 
-/// <summary>経路のまとまり。</summary>
+/// <summary>A group of routes.</summary>
 public sealed class RouteGroup
 {
     public string Name { get; set; } = "";
@@ -75,7 +75,7 @@ public sealed class RouteResult
     public bool Chosen { get; set; }
 }
 
-/// <summary>NetBoost が UI に送る現在の状態。</summary>
+/// <summary>The current state that NetBoost sends to the UI.</summary>
 public sealed class BoostStatus
 {
     public string Phase { get; set; } = "idle";
@@ -89,7 +89,7 @@ public sealed class BoostStatus
     /// <summary>
     /// Empty by default, never null, so status receivers can read these lists without a null check.
     /// </summary>
-    public List<double?> LiveSamples { get; set; } = []; // 測り続けている間の推移
+    public List<double?> LiveSamples { get; set; } = []; // the trend while measuring goes on
     public LatencySummary? Direct { get; set; }
     public LatencySummary? Boosted { get; set; }
     public string? Verdict { get; set; }
@@ -97,7 +97,7 @@ public sealed class BoostStatus
     /// Meant to hold the reason shown to the user; the host also shows it as a tray balloon for
     /// some verdicts.
     /// </summary>
-    public string? Message { get; set; } // UIに見せる理由(沈黙させない)
+    public string? Message { get; set; } // the reason shown in the UI (never left silent)
     public long StartedAt { get; set; }
     public int MinutesOn { get; set; }
     public int SecondsOn { get; set; }
@@ -128,7 +128,7 @@ public sealed class BoostStatus
     public List<RelayInfo>? RelayList { get; set; }
 }
 
-/// <summary>一回分の記録。sessions.jsonl に1行ずつ保存する。</summary>
+/// <summary>The record of one session, saved one per line in sessions.jsonl.</summary>
 public sealed class SessionRecord
 {
     public string Id { get; set; } = "";
@@ -168,12 +168,12 @@ public sealed class SessionRecord
     public string? Relay { get; set; }
     public string AppVersion { get; set; } = "";
     /// <summary>
-    /// 評価をまだもらっていない回のうち、頼むに足りるもの(kept / fell_back / off で、120 以上続いた回)。
+    /// A session not yet rated that is worth asking about (kept / fell_back / off, lasting 120 s or more).
     /// </summary>
     [JsonIgnore]
     public bool NeedsSurvey => Verdict is "kept" or "fell_back" or "off"
         && Rating == null
-        && !(EndedAt - StartedAt < 120);
+        && EndedAt - StartedAt >= 120;
     public bool Uploaded { get; set; }
 }
 

@@ -4,7 +4,7 @@ using System.Text.Json;
 
 namespace ObvoLia.NetBoost.Boost;
 
-/// <summary>アプリ(UI)側の接続口。相手がいなくても本体は走り続けるので、失敗しても何もしない。</summary>
+/// <summary>The connection to the app (UI). The host keeps running with no one on the other end, so a failure does nothing.</summary>
 public sealed class BoostPipeClient : IDisposable
 {
     private NamedPipeClientStream? _pipe;

@@ -36,16 +36,16 @@ public static class LatencyStats
         // The median uses sorted replies, but jitter uses arrival order, so it tracks swings
         // between consecutive answers.
         var sorted = replies.Order().ToList();
-        var mid = sorted.Count;
+        var count = sorted.Count;
         // An even count averages the two middle values. Example: 20, 30, 40, 50 gives 35.
-        var median = mid % 2 == 1
-            ? sorted[mid / 2]
-            : (sorted[(mid / 2) - 1] + sorted[mid / 2]) / 2.0;
+        var median = count % 2 == 1
+            ? sorted[count / 2]
+            : (sorted[(count / 2) - 1] + sorted[count / 2]) / 2.0;
 
         // Mean absolute difference between consecutive replies; a single reply has no
         // pairs, so its jitter reads 0.
         var jitter = replies.Count < 2 ? 0.0 : replies.Zip(replies.Skip(1), (a, b) => Math.Abs(b - a)).Average();
         // Example for jitter: replies 20, 30, 25 give differences 10 and 5, so jitter is 7.5.
-        return new(Math.Round(median, 1), jitter is { } j ? Math.Round(j, 1) : null, loss, samples.Count, replies.Count);
+        return new(Math.Round(median, 1), Math.Round(jitter, 1), loss, samples.Count, replies.Count);
     }
 }

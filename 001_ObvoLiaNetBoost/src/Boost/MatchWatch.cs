@@ -3,7 +3,7 @@ using ObvoLia.NetBoost.Tunnel;
 
 namespace ObvoLia.NetBoost.Boost;
 
-/// <summary>Every server a Fortnite match has assigned us while we've been watching, oldest first — the map draws a line through all of them and colours each by where it is.</summary>
+/// <summary>Where the host gets its live match source from.</summary>
 public static class MatchSources
 {
     /// <summary>Builds the source that reads matches; the argument is the game's process id.</summary>
@@ -21,6 +21,7 @@ public sealed class MatchWatch
     private readonly (uint First, uint Last)[] _route;   // the allowed prefixes as address ranges
     private readonly Func<string, string?>? _via;
     private readonly List<MatchSeen> _seen = [];
+    /// <summary>Every server a Fortnite match has assigned us while we've been watching, oldest first — the map draws a line through all of them and colours each by where it is.</summary>
     public IReadOnlyList<MatchSeen> Seen => _seen;
     public MatchSeen? Current => _seen.LastOrDefault();   // the newest = where we are now; it's what the whole tool follows
     public MatchWatch(IEnumerable<string> allowed, DateTimeOffset since, string? logPath = null, Func<string, string?>? via = null)

@@ -13,7 +13,7 @@ public static class RoutePlan
     /// <summary>Relays to test against: the server's full list, or one legacy relay when it sent none.</summary>
     public static List<RelayInfo> RelaysOf(BoostStart s)
     {
-        // a caller that hand-builds BoostStart may hold a nulled list even though Relays is non-nullable
+        // a caller that hand-builds BoostStart may carry no relay list
         var relays = s.Relays;
         if (relays is { Count: > 0 })
         {
@@ -25,7 +25,7 @@ public static class RoutePlan
             // top-level fields is used instead.
             if (real.Count > 0) return real;
         }
-        return [new RelayInfo { Name = "nae", Cloud = "aws", Endpoint = s.Endpoint, PublicKey = s.RelayPublicKey, Inner = "10.66.66.1", Label = "AWS relay" }];
+        return [new RelayInfo { Name = "nae", Cloud = "aws", Endpoint = s.Endpoint, PublicKey = s.RelayPublicKey, Inner = BoostTargets.RelayInner, Label = "AWS relay" }];
     }
 
     /// <summary>Routing groups. A pre-groups server sent none, in which case one group covers everything.</summary>
@@ -138,7 +138,7 @@ public static class RoutePlan
         var r = win[g.Name];
         if (r is not null)
         {
-            var (v, reason) = Verdict.Decide(d, via[(g.Name, r.Name)]);
+            var (_, reason) = Verdict.Decide(d, via[(g.Name, r.Name)]);
             return ("kept", reason + (relays.Count > 1 ? " through the " + r.Label : ""));
         }
         // This reads win for every measured later group, so the map must hold all of them, as
@@ -146,14 +146,14 @@ public static class RoutePlan
         var onTunnel = groups.Skip(1).Where(x => direct.ContainsKey(x.Name) && win[x.Name] is not null).ToList();
         if (onTunnel.Count > 0)
             return ("kept", $"on for {string.Join(" and ", onTunnel.Select(x => x.Label))}; {g.Label} are as fast or faster direct");
-        var rv = BestVia(g.Name, relays, via);
+        var fastest = BestVia(g.Name, relays, via);
         // BestVia ignores summaries with zero replies, so null here means no relay answered for
         // the first group.
-        if (rv is null) return ("no_data", "the server did not answer through Boost");
-        var (vv, why) = Verdict.Decide(d, via[(g.Name, rv.Name)]);
+        if (fastest is null) return ("no_data", "the server did not answer through Boost");
+        var (verdict, why) = Verdict.Decide(d, via[(g.Name, fastest.Name)]);
         // The fastest relay decides why direct won. A NoData verdict from it is reported as
         // no_data rather than direct_faster.
-        return vv != BoostVerdict.NoData ? ("direct_faster", why) : ("no_data", why);
+        return verdict != BoostVerdict.NoData ? ("direct_faster", why) : ("no_data", why);
     }
 
     /// <summary>One peer per winning relay, allowed the prefixes of every group it won plus its
@@ -189,7 +189,7 @@ public static class RoutePlan
         var split = win.Values.OfType<RelayInfo>().GroupBy(r => r.PublicKey)
             .Where(k => k.Select(r => r.Name).Distinct().Count() > 1).ToList();
         if (split.Count == 0) return win;
-        var out_ = win.ToDictionary(kv => kv.Key, kv => (RelayInfo?)kv.Value);
+        var result = win.ToDictionary(kv => kv.Key, kv => (RelayInfo?)kv.Value);
         var first = groups.Count > 0 && win.TryGetValue(groups[0].Name, out var f) ? f : null;
         foreach (var k in split)
         {
@@ -202,9 +202,9 @@ public static class RoutePlan
                     .ThenBy(g => relays.ToList().FindIndex(r => r.Name == g.Key)).First().First();
             // Every group mapped to any entry of this relay key is repointed to the kept entry,
             // including groups that were only following another group.
-            foreach (var key in out_.Keys.ToList()) if (out_[key]?.PublicKey == k.Key) out_[key] = keep;
+            foreach (var key in result.Keys.ToList()) if (result[key]?.PublicKey == k.Key) result[key] = keep;
         }
-        return out_;
+        return result;
     }
 
     /// <summary>The headline of a route test: for how many measured servers a relay was lower, and

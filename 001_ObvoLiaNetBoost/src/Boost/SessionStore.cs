@@ -4,8 +4,8 @@ using System.Text.Json;
 namespace ObvoLia.NetBoost.Boost;
 
 /// <summary>
-/// Boost の記録(1行1件の JSON)。置き場はアプリと別の ProgramData で、Path(): boost/sessions.jsonl。
-/// 残すのは最新の200件だけ。
+/// Boost's records (one JSON record per line), kept in ProgramData apart from the app's, at Path(): boost/sessions.jsonl.
+/// Only the latest 200 are kept.
 /// </summary>
 public static class SessionStore
 {
@@ -15,7 +15,7 @@ public static class SessionStore
     /// </summary>
     private static readonly object Gate = new();
 
-    // テストする間は記録を捨てるので、本物の記録に混ぜないためスコープを切れるようにしている。
+    // Tests throw their records away, so the store can be scoped to keep them out of the real records.
     public static string? PathOverride { get; set; } = Environment.GetEnvironmentVariable("BOOST_SESSIONS_FILE");
 
     public static string FilePath => PathOverride ?? Path.Combine(
@@ -38,7 +38,7 @@ public static class SessionStore
                     var r = JsonSerializer.Deserialize(line, BoostJson.Default.SessionRecord);
                     if (r != null) list.Add(r);
                 }
-                catch { /* 壊れた行は捨てる */ }
+                catch { /* a damaged line is dropped */ }
             }
             return list;
         }
@@ -67,7 +67,7 @@ public static class SessionStore
     }
 }
 
-/// <summary>テストだけが使う。記録先を差し替えて空にし、Dispose で元の記録先に戻す。</summary>
+/// <summary>For tests only: swaps in an empty record file, and Dispose puts the real one back.</summary>
 public sealed class SessionStoreScope : IDisposable
 {
     private readonly string? _old;

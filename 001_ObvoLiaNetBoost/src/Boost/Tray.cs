@@ -81,7 +81,7 @@ public sealed partial class Tray : IDisposable
     {
         "direct" => "Boost · measuring your direct route",
         "connecting" => "Boost · connecting to the relay",
-        "boosted" => $"Boost · measuring through the relay",
+        "boosted" => "Boost · measuring through the relay",
         "on" => $"Boost on · {Name(s.Game)} · {(s.LiveMs is {} l ? $"{l:0} ms" : "no reply")}{(s.Direct is { Median: { } d } ? $" (direct {d:0} ms)" : "")}",
         _ => "ObvoLia Boost",
     };

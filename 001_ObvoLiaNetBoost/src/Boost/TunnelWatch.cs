@@ -17,7 +17,7 @@ public sealed class TunnelWatch
     /// <summary>How many separate stalls this session has had.</summary>
     public int Stalls { get; private set; }
 
-    /// <summary>True once nothing has arrived for 20 consecutive ticks.</summary>
+    /// <summary>True once nothing has arrived for BoostEngine.WatchdogSeconds consecutive ticks.</summary>
     public bool Tick(long rxBytes, bool anyReply)
     {
         // A counter that falls or stays the same, for example after a reset, counts as silence
@@ -25,7 +25,7 @@ public sealed class TunnelWatch
         var traffic = rxBytes > _lastRx || anyReply;
         _lastRx = rxBytes;
         if (traffic) { Silent = 0; _inStall = false; }
-        else if (++Silent >= 3 && !_inStall) { _inStall = true; Stalls++; }
-        return Silent >= 20;
+        else if (++Silent >= BoostEngine.StallSeconds && !_inStall) { _inStall = true; Stalls++; }
+        return Silent >= BoostEngine.WatchdogSeconds;
     }
 }

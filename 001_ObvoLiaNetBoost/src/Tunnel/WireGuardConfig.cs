@@ -5,19 +5,19 @@ using System.Runtime.CompilerServices;
 
 namespace ObvoLia.NetBoost.Tunnel;
 
-/// <summary>Настройки WireGuard-пира. Клиент = один пир (relay); relay = много пиров.</summary>
+/// <summary>One WireGuard peer's settings. A client has one peer (the relay); a relay has many.</summary>
 public sealed record PeerConfig(byte[] PublicKey, IPEndPoint Endpoint, IReadOnlyList<Prefix> AllowedIps, ushort KeepaliveSeconds = 25);
 
-/// <summary>Полная настройка туннеля. Клиент: Peers = {relay}. Relay: Peers = [wg-клиенты].</summary>
+/// <summary>A tunnel's full settings. Client: Peers = {relay}. Relay: Peers = [wg clients].</summary>
 public sealed record TunnelConfig(byte[] PrivateKey, IPAddress Address, IReadOnlyList<PeerConfig> Peers, int Mtu = 1420)
 {
-	/// <summary>Конструктор однопирного конфига (клиент↔relay) — для совместимости с прежним API.</summary>
+	/// <summary>A one-peer config (client↔relay), kept for the earlier API.</summary>
 	public TunnelConfig(byte[] privateKey, IPAddress address, byte[] relayPublicKey, IPEndPoint relayEndpoint, IReadOnlyList<Prefix> allowedIps, ushort keepaliveSeconds = 25, int mtu = 1420)
 		: this(privateKey, address, new[] { new PeerConfig(relayPublicKey, relayEndpoint, allowedIps, keepaliveSeconds) }, mtu) { }
 
-	/// <summary>Объединение AllowedIps всех пиров (в winipcfg оно — на ИНТЕРФЕЙС).</summary>
+	/// <summary>The union of every peer's AllowedIps (in winipcfg it belongs to the INTERFACE).</summary>
 	public IReadOnlyList<Prefix> AllowedIps => Peers.SelectMany(p => p.AllowedIps).Distinct().ToList();
-	/// <summary>Endpoint первого пира — ключ провайдера селективного роута (на relay пиры — wg-клиенты; ключ роута бессмыслен).</summary>
+	/// <summary>The first peer's endpoint, the key of the selective route's provider (on a relay the peers are wg clients, and a route key means nothing).</summary>
 	public IPEndPoint RelayEndpoint => Peers[0].Endpoint;
 }
 
@@ -27,9 +27,9 @@ public static class WireGuardConfig
 	/// These sizes and offsets must match the driver's structs byte for byte. A wrong value shifts
 	/// every field that follows it.
 	/// </summary>
-	public const int InterfaceSize = 80;   // sizeof(WG_INTERFACE)
-	public const int PeerSize = 136;       // sizeof(WG_PEER)
-	public const int AllowedIpSize = 24;   // sizeof(WG_ALLOWED_IP)
+	public const int InterfaceSize = 80;   // sizeof(WIREGUARD_INTERFACE)
+	public const int PeerSize = 136;       // sizeof(WIREGUARD_PEER)
+	public const int AllowedIpSize = 24;   // sizeof(WIREGUARD_ALLOWED_IP)
 	public const uint HasPrivateKey = 1 << 1;
 	public const uint ReplacePeers = 1 << 3;
 	public const uint PeerHasPublicKey = 1 << 0;
@@ -39,15 +39,15 @@ public static class WireGuardConfig
 	public const uint PeerRemove = 1 << 6;
 	public const uint PeerSet = PeerHasPublicKey | PeerHasEndpoint | PeerHasKeepalive | PeerReplaceAllowedIps;
 
-	// смещения в WG_INTERFACE
+	// offsets in WIREGUARD_INTERFACE
 	public const int IfFlags = 0, IfListenPort = 4, IfPrivateKey = 6, IfPublicKey = 38, IfPeersCount = 72;
-	// смещения в WG_PEER
+	// offsets in WIREGUARD_PEER
 	public const int PFlags = 0, PPublicKey = 8, PPresharedKey = 40, PKeepalive = 72, PEndpoint = 76, PTxBytes = 104, PRxBytes = 112, PLastHandshake = 120, PAllowedCount = 128;
 
-	/// <summary>Полная настройка: replace_peers + приватный ключ + задать/обновить каждого пира.</summary>
+	/// <summary>The full setup: replace_peers + the private key + set/update each peer.</summary>
 	public static byte[] Build(TunnelConfig c) => Write(ReplacePeers | HasPrivateKey, c.PrivateKey, c.Peers.Select(p => (p, PeerSet)).ToList());
 
-	/// <summary>Обновление: задать пиров <paramref name="set"/> и снять <paramref name="remove"/> (по ключу).</summary>
+	/// <summary>An update: sets the peers <paramref name="set"/> and removes <paramref name="remove"/> (by key).</summary>
 	public static byte[] BuildUpdate(IReadOnlyList<PeerConfig> set, IEnumerable<byte[]> remove)
 		=> Write(0, null, set.Select(p => (p, PeerSet)).Concat(remove.Select(k => (new PeerConfig(k, new IPEndPoint(IPAddress.Any, 0), Array.Empty<Prefix>()), PeerRemove | PeerHasPublicKey))).ToList());
 
@@ -106,7 +106,7 @@ public static class WireGuardConfig
 		return buf;
 	}
 
-	/// <summary><c>sockaddr_in</c>: AF_INET, порт big-endian, адрес как есть.</summary>
+	/// <summary><c>sockaddr_in</c>: AF_INET, the port big-endian, the address as it is.</summary>
 	public static void WriteSockaddrIn(Span<byte> dst, IPEndPoint ep)
 	{
 		// Only IPv4 endpoints are accepted, because the layout written here is a sockaddr_in.
@@ -126,7 +126,7 @@ public static class WireGuardConfig
 
 	public sealed record PeerState(byte[] PublicKey, PeerStats Stats);
 
-	/// <summary>Статистика ВСЕХ пиров (ключ + tx/rx + handshake) — для раздельных счётчиков клиентов в relay.</summary>
+	/// <summary>Stats of ALL peers (key + tx/rx + handshake), for separate per-client counters on a relay.</summary>
 	public static List<PeerState> ReadPeers(ReadOnlySpan<byte> config)
 	{
 		var result = new List<PeerState>();
@@ -156,10 +156,10 @@ public static class WireGuardConfig
 		return result;
 	}
 
-	/// <summary>Статистика первого пира (для клиента в туннеле — он один).</summary>
+	/// <summary>Stats of the first peer (a client's tunnel has only one).</summary>
 	public static PeerStats? ReadFirstPeer(ReadOnlySpan<byte> config) => ReadPeers(config) is [{ } p, ..] ? p.Stats : null;
 
-	/// <summary>Суммарная статистика по всем клиентам (для окна состояния).</summary>
+	/// <summary>Stats summed over all clients (for the status window).</summary>
 	public static PeerStats? Total(IReadOnlyList<PeerState> peers) => peers.Count == 0
 		? null
 		: new PeerStats((ulong)peers.Sum(p => (decimal)p.Stats.TxBytes), (ulong)peers.Sum(p => (decimal)p.Stats.RxBytes), peers.Max(p => p.Stats.LastHandshakeUtc));

@@ -48,7 +48,7 @@ internal static unsafe partial class WireGuardNative
     /// Zero peers still reserve room for one, and 16 extra prefix slots are added. For example, 2
     /// peers with 3 prefixes give 80 + 272 + 24·19 = 808 bytes.
     /// </summary>
-    public static int ConfigSize(int peers, int prefixes) => 80 + 136 * Math.Max(1, peers) + 24 * (prefixes + 16);
+    public static int ConfigSize(int peers, int prefixes) => WireGuardConfig.InterfaceSize + WireGuardConfig.PeerSize * Math.Max(1, peers) + WireGuardConfig.AllowedIpSize * (prefixes + 16);
 
     /// <exception cref="Win32Exception">The driver refused the adapter (the name may be taken)</exception>
     public static nint Create(string name, string tunnelType, Guid guid)
@@ -193,7 +193,7 @@ public static unsafe partial class IpHelper
         BinaryPrimitives.WriteUInt64LittleEndian(row.AsSpan(RLuid), luid);
         // Port 0, because only the address part of the sockaddr matters for a prefix.
         WireGuardConfig.WriteSockaddrIn(row.AsSpan(RPrefix), new(pre.Address, 0));
-        row[RPrefixLen] = (byte)pre.Cidr;
+        row[RPrefixLen] = pre.Cidr;
         WireGuardConfig.WriteSockaddrIn(row.AsSpan(RNextHop), new(IPAddress.Any, 0));
         BinaryPrimitives.WriteUInt32LittleEndian(row.AsSpan(RProtocol), 3); // MIB_IPPROTO_NETMGMT
         return row;
