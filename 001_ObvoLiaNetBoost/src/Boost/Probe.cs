@@ -16,13 +16,13 @@ public abstract class Probe : IDisposable
 
     private sealed class Icmp(IPAddress ip) : Probe
     {
-        private readonly Ping _p = new();
+        private readonly Ping _ping = new();
         public override async Task<double?> SendAsync(int timeoutMs = 900)
         {
-            try { var r = await _p.SendPingAsync(ip, timeoutMs); return r.Status == IPStatus.Success ? r.RoundtripTime : null; }
+            try { var r = await _ping.SendPingAsync(ip, timeoutMs); return r.Status == IPStatus.Success ? r.RoundtripTime : null; }
             catch { return null; }
         }
-        public override void Dispose() => _p.Dispose();
+        public override void Dispose() => _ping.Dispose();
     }
 
     public sealed class UdpEcho : Probe
@@ -32,14 +32,14 @@ public abstract class Probe : IDisposable
         /// </summary>
         private const int SioUdpConnReset = -1744830452;
         private readonly IPEndPoint _ep;
-        private readonly UdpClient _u = new(AddressFamily.InterNetwork);
+        private readonly UdpClient _udp = new(AddressFamily.InterNetwork);
         private uint _seq;
         /// <summary>Windows can raise an ICMP error as a fake SocketException on a reused UDP socket, so switch off the ConnectionReset flag that causes it.</summary>
         public UdpEcho(IPAddress ip, int port = EchoPort)
         {
             _ep = new(ip, port);
             // Failures are swallowed; without this, the socket may still throw on ICMP errors.
-            try { if (OperatingSystem.IsWindows()) _u.Client.IOControl(SioUdpConnReset, new byte[4], null); } catch { }
+            try { if (OperatingSystem.IsWindows()) _udp.Client.IOControl(SioUdpConnReset, new byte[4], null); } catch { }
         }
         public static byte[] Packet(uint seq)
         {
@@ -60,15 +60,15 @@ public abstract class Probe : IDisposable
                 // The clock starts before the send, so the time covers the send, the wait, and
                 // skipping stale replies.
                 var sw = System.Diagnostics.Stopwatch.StartNew();
-                await _u.SendAsync(sent, _ep, cts.Token);
+                await _udp.SendAsync(sent, _ep, cts.Token);
                 UdpReceiveResult r;
                 // A late reply to an earlier, timed-out probe won't match and is dropped; the time
                 // limit covers the whole loop.
-                do { r = await _u.ReceiveAsync(cts.Token); } while (!r.Buffer.AsSpan().SequenceEqual(sent));   // someone else on this socket may still have an answer queued
+                do { r = await _udp.ReceiveAsync(cts.Token); } while (!r.Buffer.AsSpan().SequenceEqual(sent));   // someone else on this socket may still have an answer queued
                 return Math.Round(sw.Elapsed.TotalMilliseconds, 1);
             }
             catch { return null; }
         }
-        public override void Dispose() => _u.Dispose();
+        public override void Dispose() => _udp.Dispose();
     }
 }
