@@ -1,24 +1,47 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
 namespace ObvoLia.App.Services;
 
-public sealed record BaselineLatency(int Seconds, double MedianWindowMaxUs, double MaxUs, long Dpcs, int? TopCore, double? TopCoreShare);
 /// <summary>
-/// Regions maps a region name to its measured value, or null when that region gave none.
+/// The before-state baseline: apply-time values captured into a snapshot and persisted as JSON.
 /// </summary>
-public sealed record BaselineNet(string Grade, double IdleMs, double DownMbps, double UpMbps, double AddedDownMs, double AddedUpMs,
-    Dictionary<string, double?> Regions);
-public sealed record BaselineSnapshot(DateTimeOffset At, string Host, string Cpu, string Gpu, string Os, string Panel, string Nic,
-    string PowerPlan, int LiveWritesAtCapture, int AppliedAtCapture, int TweaksTotal,
-    List<string> AppliedIds, List<string> Flags, List<string> RepairsFound,
-    BaselineLatency? Latency, string LatencyNote, BaselineNet? Net, string NetNote,
-    Measurements? Measured = null)
+public static class Baseline
 {
-    /// <summary>
-    /// Summary for display: each clause appears only when its data exists, so a capture without
-    /// latency or network results still reads cleanly, and zero live writes is labelled pristine.
-    /// </summary>
-    public string Line =>
-        $"baseline {At:MMM d}" +
-        (Latency is { } lat ? $" · DPC floor {lat.MedianWindowMaxUs:0} µs, max {lat.MaxUs:0} µs" : "") +
-        (Net is { } n ? $" · network {n.Grade}, {n.IdleMs:0} ms idle" : "") +
-        (LiveWritesAtCapture > 0 ? $" · captured with {LiveWritesAtCapture} earlier change(s) in place" : " · pristine");
+    public static string DefaultPath => Path.Combine("C:\\ProgramData\\ObvoLia", "baseline.json");
+
+    public static bool Exists(string? path = null) => File.Exists(path ?? DefaultPath);
+
+    public static BaselineSnapshot? Load(string? path = null)
+    {
+        // A missing file, unreadable JSON or a shape mismatch all come back as null, so callers
+        // treat a damaged baseline the same as no baseline.
+        try { return JsonSerializer.Deserialize<BaselineSnapshot>(File.ReadAllText(path ?? DefaultPath), Json); }
+        catch { return null; }
+    }
+
+    public static void Save(BaselineSnapshot s, string? path = null)
+    {
+        var final = path ?? DefaultPath;
+        // The ProgramData folder may not exist on first save.
+        Directory.CreateDirectory(Path.GetDirectoryName(final)!);
+        // Writing to a sibling .tmp file first and then moving it over the target means a crash
+        // mid-write never leaves a truncated baseline.json behind.
+        File.WriteAllText(final + ".tmp", JsonSerializer.Serialize(s, Json));
+        File.Move(final + ".tmp", final, overwrite: true);
+    }
+
+    /// <summary>Median / max of a window of ok-sample max-ticks (the baseline's stability figure).</summary>
+    public static (double medianUs, double maxUs) Summarize(IReadOnlyList<double> windowMaxUs)
+        => windowMaxUs.Count == 0 ? (0, 0)
+            : (NetBenchService.Median(windowMaxUs), windowMaxUs.Max());
+
+    private static readonly JsonSerializerOptions Json = new()
+    {
+        WriteIndented = true,
+        NumberHandling = JsonNumberHandling.AllowNamedFloatingPointLiterals
+    };
 }

@@ -45,6 +45,3 @@ public sealed record SessionRow(string When, string Game, string Without, string
         return new SessionRow(when, game, Ms(r.DirectMs), Ms(r.BoostedMs), result, answer, better);
     }
 }
-
-/// <summary>One pulse bar — a sample, a lost sample, or a pending one.</summary>
-public sealed record PingBar(double Height, bool Lost, bool Pending);
