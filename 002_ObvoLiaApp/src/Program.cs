@@ -24,9 +24,9 @@ public static class Program
 
         // Single instance: a second launch signals the first to
         // surface its existing window instead of opening another.
-        if (!SingleInstance.TryClaim("Local\\ObvoLia.Show"))
+        if (!SingleInstance.TryClaim())
         {
-            SingleInstance.SignalFirst("Local\\ObvoLia.Show");
+            SingleInstance.SignalFirst();
             return 0; // the first instance is on it
         }
 

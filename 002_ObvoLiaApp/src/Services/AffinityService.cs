@@ -227,11 +227,11 @@ public static class AffinityService
                 {
                     if (CM_Get_Parent(out uint parent, inst, 0) != 0) break;
                     inst = parent;
-                    var sb = new char[512];
-                    if (CM_Get_Device_IDW(inst, sb, sb.Length, 0) != 0) break;
+                    var buf = new char[512];
+                    if (CM_Get_Device_IDW(inst, buf, buf.Length, 0) != 0) break;
                     // The buffer is zero-filled, so trimming the trailing nulls leaves just the
                     // ID.
-                    string devId = new string(sb).TrimEnd('\0');
+                    string devId = new string(buf).TrimEnd('\0');
                     if (devId.StartsWith(@"PCI\", StringComparison.OrdinalIgnoreCase)) { ids.Add(devId); break; }
                 }
             }
@@ -325,9 +325,9 @@ public static class AffinityService
         var cores = new PerformanceCounterCategory("Processor Information").GetInstanceNames()
             .Where(n => n.Contains(',') && !n.EndsWith("_Total"))
             .Select(n => (Name: n, Cpu: int.Parse(n.Split(',')[0]) * 64 + int.Parse(n.Split(',')[1]))).OrderBy(x => x.Cpu).ToList()
-            .Select(i => (i.Cpu, new PerformanceCounter("Processor Information", "% DPC Time", i.Name),
-                               new PerformanceCounter("Processor Information", "% Interrupt Time", i.Name),
-                               new PerformanceCounter("Processor Information", "DPCs Queued/sec", i.Name))).ToList();
+            .Select(i => (i.Cpu, Dpc: new PerformanceCounter("Processor Information", "% DPC Time", i.Name),
+                               Int: new PerformanceCounter("Processor Information", "% Interrupt Time", i.Name),
+                               Queued: new PerformanceCounter("Processor Information", "DPCs Queued/sec", i.Name))).ToList();
         try
         {
             // The first NextValue of a rate counter only sets a baseline and returns 0, so it is
@@ -335,7 +335,7 @@ public static class AffinityService
             foreach (var (_, d, i, q) in cores) { d.NextValue(); i.NextValue(); q.NextValue(); }
             // One second per step, reported after each, so a caller can
             // drive a progress bar over the whole window.
-            var acc = cores.ToDictionary(c => c.Cpu, _ => (D: 0.0, Q: 0.0, N: 0.0));
+            var acc = cores.ToDictionary(c => c.Cpu, _ => (Dpc: 0.0, Int: 0.0, Queued: 0.0));
             // Windows under one second still take a single sample. Fractional seconds are
             // truncated.
             int steps = Math.Max(1, (int)window.TotalSeconds);
@@ -344,13 +344,13 @@ public static class AffinityService
                 Thread.Sleep(1000);
                 foreach (var c in cores)
                 {
-                    var (d, q, dp) = acc[c.Cpu];
-                    acc[c.Cpu] = (d + c.Item2.NextValue(), q + c.Item3.NextValue(), dp + c.Item4.NextValue());
+                    var (dpc, intr, queued) = acc[c.Cpu];
+                    acc[c.Cpu] = (dpc + c.Dpc.NextValue(), intr + c.Int.NextValue(), queued + c.Queued.NextValue());
                 }
                 progress?.Report((double)step / steps);
             }
             // Sums are divided by the step count, giving per-second averages over the window.
-            return acc.Select(kv => new CoreLoad(kv.Key, kv.Value.D / steps, kv.Value.Q / steps, kv.Value.N / steps)).ToList();
+            return acc.Select(kv => new CoreLoad(kv.Key, kv.Value.Dpc / steps, kv.Value.Int / steps, kv.Value.Queued / steps)).ToList();
         }
         finally
         {

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
+using System.Text.Json;
 using ObvoLia.Core.Models;
 
 namespace ObvoLia.App.Services;
@@ -17,20 +18,20 @@ public sealed record BenchDef(string Id, string Status, string Section, string T
     {
         // A missing "bench" key, or one that is not an array, yields an empty list rather than an
         // error.
-        if (c.Extra == null || !c.Extra.TryGetValue("bench", out var el) || el.ValueKind != System.Text.Json.JsonValueKind.Array)
-            return System.Array.Empty<BenchDef>();
+        if (c.Extra == null || !c.Extra.TryGetValue("bench", out var el) || el.ValueKind != JsonValueKind.Array)
+            return Array.Empty<BenchDef>();
         var list = new List<BenchDef>();
         foreach (var e in el.EnumerateArray())
         {
             // Any delta value that is not an object is ignored, leaving label, was and now all
             // null.
-            var delta = e.TryGetProperty("delta", out var d) && d.ValueKind == System.Text.Json.JsonValueKind.Object ? (System.Text.Json.JsonElement?)d : null;
+            var delta = e.TryGetProperty("delta", out var d) && d.ValueKind == JsonValueKind.Object ? (JsonElement?)d : null;
             // Each method row must be an array with at least two string entries; a shorter row
             // throws from the indexer and aborts the whole catalog read.
-            var method = e.TryGetProperty("method", out var m) && m.ValueKind == System.Text.Json.JsonValueKind.Array
-                ? new List<(string, string)>(System.Linq.Enumerable.Select(m.EnumerateArray(), r => (r[0].GetString()!, r[1].GetString()!))) : new List<(string, string)>();
-            var rec = e.TryGetProperty("receipts", out var rx) && rx.ValueKind == System.Text.Json.JsonValueKind.Array
-                ? new List<string>(System.Linq.Enumerable.Select(rx.EnumerateArray(), x => x.GetString()!)) : new List<string>();
+            var method = e.TryGetProperty("method", out var m) && m.ValueKind == JsonValueKind.Array
+                ? new List<(string, string)>(m.EnumerateArray().Select(r => (r[0].GetString()!, r[1].GetString()!))) : new List<(string, string)>();
+            var rec = e.TryGetProperty("receipts", out var rx) && rx.ValueKind == JsonValueKind.Array
+                ? new List<string>(rx.EnumerateArray().Select(x => x.GetString()!)) : new List<string>();
             // Id, status and title are taken as non-null but become null when absent or not
             // strings; only section defaults to "system" and plain to empty.
             list.Add(new BenchDef(S(e, "id")!, S(e, "status")!, S(e, "section") ?? "system", S(e, "title")!,
@@ -49,6 +50,6 @@ public sealed record BenchDef(string Id, string Status, string Section, string T
     /// <summary>
     /// Returns null for a missing key or a non-string value, including JSON null and numbers.
     /// </summary>
-    internal static string? S(System.Text.Json.JsonElement e, string k)
-        => e.TryGetProperty(k, out var v) && v.ValueKind == System.Text.Json.JsonValueKind.String ? v.GetString() : null;
+    internal static string? S(JsonElement e, string k)
+        => e.TryGetProperty(k, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
 }

@@ -57,7 +57,7 @@ public static class BoostService
 
     public static GameInfo? FindGame()
     {
-        foreach (var p in Process.GetProcessesByName(Path.GetFileNameWithoutExtension("FortniteClient-Win64-Shipping.exe")))
+        foreach (var p in Process.GetProcessesByName(RealEngineAdapter.FortniteProcess))
             using (p)
             {
                 string? path = null;
@@ -156,7 +156,7 @@ public static class BoostService
         catch { }
     }
 
-    public static async Task<Blocker?> StartAsync(ObvoLia.NetBoost.Boost.BoostStatus? anyway = null)
+    public static async Task<Blocker?> StartAsync(BoostStatus? anyway = null)
     {
         if (BoostHost.Running() && Current is { Phase: not "done" }) return null;
         var g = FindGame();
@@ -275,7 +275,7 @@ public static class BoostService
             try { Process.Start(new ProcessStartInfo(Environment.ProcessPath!, "--boost-helper") { UseShellExecute = false, CreateNoWindow = true }); }
             catch (Exception e) { return new Blocker("Boost didn't start", $"Windows would not start the Boost helper: {e.Message}"); }
         if (!await ConnectAsync(10000)) return new Blocker("Boost didn't start",
-            $"Press Try again. If it keeps happening, post in #support with the file C:\\ProgramData\\ObvoLia\\boost\\boost.log.");
+            "Press Try again. If it keeps happening, post in #support with the file C:\\ProgramData\\ObvoLia\\boost\\boost.log.");
         _client!.Send(new PipeMessage { Cmd = "start", Start = start });
         return null;
     }
@@ -475,7 +475,7 @@ public static class BoostService
             }
             return best;
         }));
-        return ms.Where(x => x is { }).Min();
+        return ms.Min();
     }
 
     public static List<RouteGroup> CynovelGroups(string[] prefixes, string[] targets, string label = "Cynovel's servers")
@@ -496,13 +496,13 @@ public static class BoostService
 
     /// <summary>The relay that gave the first route's group its lowest ping last time, so an instant retry
     /// goes back through it.</summary>
-    public static string? BestRelay(ObvoLia.NetBoost.Boost.BoostStatus? last) =>
+    public static string? BestRelay(BoostStatus? last) =>
         last?.Routes is { Count: > 0 } routes
             ? routes.Where(r => r.Group == routes[0].Group && r.Relay != "direct" && r.Ms is not null)
                 .MinBy(r => r.Ms)?.Relay
             : null;
 
-    static void ApplyDevPeer(ObvoLia.NetBoost.Boost.BoostStart s, string path)
+    static void ApplyDevPeer(BoostStart s, string path)
     {
         var f = File.ReadAllLines(path).Select(l => l.Split('=', 2)).Where(p => p.Length == 2)
             .ToDictionary(p => p[0].Trim(), p => p[1].Trim(), StringComparer.OrdinalIgnoreCase);
@@ -512,17 +512,17 @@ public static class BoostService
         s.Allowed = f["AllowedIPs"].Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
     }
 
-    public static ObvoLia.NetBoost.Boost.SessionRecord? PendingSurvey() =>
-        ObvoLia.NetBoost.Boost.SessionStore.Load().LastOrDefault(r => r.NeedsSurvey);
+    public static SessionRecord? PendingSurvey() =>
+        SessionStore.Load().LastOrDefault(r => r.NeedsSurvey);
 
     /// <summary>Fires when the stored sessions change, so an open page can redraw instead of polling.</summary>
     public static event Action? SessionsChanged;
 
-    public static async Task SubmitSurveyAsync(ObvoLia.NetBoost.Boost.SessionRecord r, string rating, string? note)
+    public static async Task SubmitSurveyAsync(SessionRecord r, string rating, string? note)
     {
         r.Rating = rating;
         r.Note = string.IsNullOrWhiteSpace(note) ? null : note.Trim();
-        ObvoLia.NetBoost.Boost.SessionStore.Update(r);
+        SessionStore.Update(r);
         SessionsChanged?.Invoke();
         await UploadPendingAsync();
     }
@@ -531,16 +531,16 @@ public static class BoostService
     public static async Task UploadPendingAsync()
     {
         if (Account.Session is not { } session) return;
-        foreach (var r in ObvoLia.NetBoost.Boost.SessionStore.Load().Where(r => !r.Uploaded && !r.NeedsSurvey))
+        foreach (var r in SessionStore.Load().Where(r => !r.Uploaded && !r.NeedsSurvey))
         {
             try
             {
                 // The record is its own JSON, so the app ships whatever fields it has without a schema change.
-                var body = JsonSerializer.SerializeToElement(r, ObvoLia.NetBoost.Boost.BoostJson.Default.SessionRecord);
+                var body = JsonSerializer.SerializeToElement(r, BoostJson.Default.SessionRecord);
                 var resp = await Http.PostAsJsonAsync(Api + "/boost/session",
                     new { session, device = Account.DeviceId, body });
                 if (resp.IsSuccessStatusCode || resp.StatusCode == System.Net.HttpStatusCode.BadRequest)
-                { r.Uploaded = true; ObvoLia.NetBoost.Boost.SessionStore.Update(r); }
+                { r.Uploaded = true; SessionStore.Update(r); }
             }
             catch { return; }   // offline: keep it and try next time
         }

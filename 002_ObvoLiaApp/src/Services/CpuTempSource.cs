@@ -117,7 +117,7 @@ public static class CpuTempSource
             {
                 var hit = temps.FirstOrDefault(t => t.Label.Equals(want, StringComparison.OrdinalIgnoreCase));
                 if (hit.Label is not null && hit.Value is > 0 and < 125)
-                    return new Reading(hit.Value, ns == "LibreHardwareMonitor" ? "LibreHardwareMonitor" : "OpenHardwareMonitor");
+                    return new Reading(hit.Value, ns);
             }
         }
         catch { /* namespace not installed */ }

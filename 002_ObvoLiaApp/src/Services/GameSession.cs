@@ -61,7 +61,7 @@ public sealed class GameSession
         _statePath = statePath ?? SessionState.DefaultPath;
     }
 
-    private string Game => "FortniteClient-Win64-Shipping.exe";
+    private string Game => SessionGenerator.GameExe;
     private bool Safe => _cfg.Flag("SafeMode");
     private bool TuneThreads => !Safe && _cfg.Flag("TuneGameThreads");
     private static string Stamp(string s) => $"{DateTime.Now:HH:mm:ss}  {s}";
@@ -398,11 +398,11 @@ public sealed class GameSession
         foreach (KeyValuePair<int, (int Prior, ulong Original, bool? BoostWas, int Pid)> kv in _threads
             .Where(t => t.Value.Pid != pid).ToList())
         {
-            (int tid, (int prior, _, bool? boostWas0, int _)) = kv;
+            (int tid, (int prior, _, bool? boostWas, int _)) = kv;
             using SessionNative.ThreadHandle? th = SessionNative.ThreadHandle.Open(tid);
             if (th == null) continue;
             th.SetPriority(prior);
-            if (boostWas0 is bool b) th.SetBoostDisabled(b);
+            if (boostWas is bool b) th.SetBoostDisabled(b);
         }
         _threads.Clear();
         // Journal replay last: the rest of what the session took comes back.
@@ -679,16 +679,16 @@ public sealed class GameSession
         if (gameFocused == _frozen) return;
         if (gameFocused)
         {
-            var now = SessionNative.Snapshot()
+            var targets = SessionNative.Snapshot()
                 .Where(p => SessionConfig.Contains(names, p.Name) && p.Pid != Environment.ProcessId)
                 .Select(p => SessionNative.StartTime(p.Pid) is long st
                     ? new TouchedProc(p.Pid, p.Name, st) : null)
                 .OfType<TouchedProc>().ToList();
             // The entries are saved before suspending, so a crash leaves every frozen process on
             // record for Recover.
-            _state.Suspended.AddRange(now);
+            _state.Suspended.AddRange(targets);
             SaveState();
-            int n = now.Count(t => SessionNative.Suspend(t.Pid));
+            int n = targets.Count(t => SessionNative.Suspend(t.Pid));
             if (n > 0) Log($"froze {n} background app(s) while the game has focus");
         }
         else
@@ -733,7 +733,7 @@ public sealed class GameSession
         // The ten seconds count from the first tick on which the game owns a main window;
         // _launcherDone makes the close run once per game.
         DateTime seen = _windowSeen ??= DateTime.UtcNow;
-        if ((DateTime.UtcNow - seen).TotalSeconds < 10) return;
+        if ((DateTime.UtcNow - seen).TotalSeconds < LauncherCloser.BootSeconds) return;
         _launcherDone = true;
         _ = Task.Run(CloseLauncherNow);
     }

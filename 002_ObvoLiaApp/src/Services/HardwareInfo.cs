@@ -78,10 +78,10 @@ public static class SystemInfoService
         var cpu = One("select Name from Win32_Processor", "Name");
         var gpu = One("select Name from Win32_VideoController where VideoProcessor is not null", "Name");
         // With an NVIDIA GPU present, the installed driver line replaces the WMI adapter name.
-        var clean = CleanDriverGuide.DriverLine();
+        var driverLine = CleanDriverGuide.DriverLine();
         // The driver line is used unless it begins with "no NVIDIA", meaning an NVIDIA card was
         // found. GpuName later cuts the part after " · ".
-        if (!clean.StartsWith("no NVIDIA")) gpu = clean;
+        if (!driverLine.StartsWith("no NVIDIA")) gpu = driverLine;
         double ramBytes = 0;
         try
         {

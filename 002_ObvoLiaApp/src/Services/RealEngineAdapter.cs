@@ -37,7 +37,7 @@ public sealed class RealEngineAdapter : ICatalogEngine
     /// it may already be finished when it is handed out.
     /// </summary>
     private Task<IReadOnlyDictionary<string, string>>? _batch;
-    private System.DateTime _batchAt;
+    private DateTime _batchAt;
 
     /// <summary>Prefix of the per-probe progress ticks <see cref="ParallelScan"/>
     /// reports, one per tweak as it finishes. They carry a position
@@ -176,7 +176,7 @@ public sealed class RealEngineAdapter : ICatalogEngine
         // both the machine and the journal untouched.
         if (UcpdGuard.IsBlocked(tweak))
             return new UiResult { Blocked = true,
-                Message = $"blocked by Windows: {tweak.Id} · Windows UCPD protection blocks writes to this key · nothing written" };
+                Message = $"blocked by Windows: {tweak.Id} · {UcpdGuard.Reason} · nothing written" };
         if (GameGuardBlocks(tweak))
             return new UiResult { Message = tweak.Id + ": Fortnite is running. Close it first: patching a live config invites corruption. Nothing written." };
         if (RequiresRiskAck(tweak) && consent is null)
@@ -251,9 +251,9 @@ public sealed class RealEngineAdapter : ICatalogEngine
         if (ProRecipe.IsPublic(catalog) && !ProRecipe.Loaded) return RecipeMissing("Apply Competitive");
         UiResult? journalGuard = JournalGuard();
         if (journalGuard is not null) return journalGuard;
-        HashSet<string> consented0 = consented?.ToHashSet() ?? new HashSet<string>();
+        HashSet<string> consentedIds = consented?.ToHashSet() ?? new HashSet<string>();
         List<Tweak> todo = CompetitiveScope(catalog)
-            .Concat(CompetitiveReview(catalog).Where(t => consented0.Contains(t.Id)))
+            .Concat(CompetitiveReview(catalog).Where(t => consentedIds.Contains(t.Id)))
             .Where(t => section is null || TweakVm.UiSection(t.Section) == section)
             .ToList();
         // The Fortnite install is looked up once for the whole sweep, not once per tweak.
@@ -294,7 +294,7 @@ public sealed class RealEngineAdapter : ICatalogEngine
                 if (UcpdGuard.IsBlocked(t))
                 {
                     ucpdBlocked++; blocked.Add(t.Id);
-                    progress?.Report($"  BLOCKED {t.Id}: Windows UCPD protection blocks writes to this key · skipped");
+                    progress?.Report($"  BLOCKED {t.Id}: {UcpdGuard.Reason} · skipped");
                     continue;
                 }
                 progress?.Report($"applying {t.Id} ...");
@@ -343,8 +343,8 @@ public sealed class RealEngineAdapter : ICatalogEngine
                 progress?.Report($"  FAILED {t.Id}: {ex.GetType().Name}: {ex.Message} · skipped, sweep continues");
                 // Failures are logged to a fixed path. A failing log write is swallowed so it
                 // cannot end the sweep.
-                try { System.IO.File.AppendAllText(@"C:\ProgramData\ObvoLia\crash.log",
-                    $"[{System.DateTime.Now:yyyy-MM-dd HH:mm:ss}] sweep {t.Id}: {ex}\n"); } catch { }
+                try { File.AppendAllText(@"C:\ProgramData\ObvoLia\crash.log",
+                    $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] sweep {t.Id}: {ex}\n"); } catch { }
             }
         }
         // Reboot reflects what the sweep actually left applied, not what
@@ -373,10 +373,7 @@ public sealed class RealEngineAdapter : ICatalogEngine
             RestartRequired = reboot };
     });
 
-    public Task<UiResult> RevertAsync(Catalog catalog, Tweak tweak) => Task.Run(() =>
-    {
-        return RevertTweak(tweak);
-    });
+    public Task<UiResult> RevertAsync(Catalog catalog, Tweak tweak) => Task.Run(() => RevertTweak(tweak));
 
     /// <summary>
     /// Restore exactly what a tweak's journaled writes recorded. Shared by the
@@ -483,7 +480,7 @@ public sealed class RealEngineAdapter : ICatalogEngine
         if (groups.Count == 0)
             return new UiResult { Success = true, Message = "Nothing live in the journal to revert." };
         progress?.Report($"journal replay · newest first · {liveAll.Count} live writes · {groups.Count} owners");
-        int done = 0, fail = 0;
+        int done = 0;
         bool reboot = false;
         List<string> skipped = new(), failed = new();
         foreach (RevertGroup g in groups)
@@ -543,7 +540,6 @@ public sealed class RealEngineAdapter : ICatalogEngine
             }
             catch (Exception ex)
             {
-                fail++;
                 failed.Add(g.Label);
                 LogBlocked("revert-all:" + g.Key, ex);
                 progress?.Report($"FAILED: {g.Label} · {ex.GetType().Name}: {ex.Message} · skipped, still revertable on its card");
@@ -552,7 +548,7 @@ public sealed class RealEngineAdapter : ICatalogEngine
         string summary = $"Revert all: {done} restored";
         if (skipped.Count > 0) summary += $" · {skipped.Count} skipped [{string.Join(", ", skipped)}]";
         if (failed.Count > 0) summary += " · failed [" + string.Join(", ", failed) + "]";
-        return new UiResult { Success = fail == 0, Message = summary,
+        return new UiResult { Success = failed.Count == 0, Message = summary,
             RestartRequired = reboot };
     });
 
@@ -591,7 +587,7 @@ public sealed class RealEngineAdapter : ICatalogEngine
             // The window runs from when the batch started, not from when it finished. A slow batch
             // can be shared past three seconds of wall time, and a scan that starts after the
             // window starts a fresh batch.
-            if (_batch is not null && System.DateTime.UtcNow - _batchAt < TimeSpan.FromSeconds(3))
+            if (_batch is not null && DateTime.UtcNow - _batchAt < TimeSpan.FromSeconds(3))
                 return _batch;
             // The batch holds the raw catalog's expressions, not the path-resolved ones. A probe
             // whose expression changes on resolution misses the dictionary lookup and falls back
@@ -603,7 +599,7 @@ public sealed class RealEngineAdapter : ICatalogEngine
                 .ToList();
             // The timestamp is set inside the lock together with the task, so two racing scans
             // cannot both start a batch.
-            _batchAt = System.DateTime.UtcNow;
+            _batchAt = DateTime.UtcNow;
             return _batch = Task.Run<IReadOnlyDictionary<string, string>>(() => PsBatch.Run(exprs));
         }
     }
@@ -744,7 +740,7 @@ public sealed class RealEngineAdapter : ICatalogEngine
     });
 
     public Task<UiResult> RevertNvidiaProfileAsync() =>
-        RevertPrefixAsync("nvidia:base", "NVIDIA driver profile", false);
+        RevertPrefixAsync(NvidiaProfile.JournalKey, "NVIDIA driver profile", false);
 
     public Task<UiResult> ApplyCynovelAsync() => Task.Run(() =>
     {
@@ -766,7 +762,7 @@ public sealed class RealEngineAdapter : ICatalogEngine
     {
         if (CynovelConfig.GameRunning())
             return Task.FromResult(new UiResult { Message = "Cynovel: the game is running. Close it, then Revert: it rewrites its config on exit. Nothing changed." });
-        return RevertPrefixAsync("fortnite:cynovel", "Cynovel config", false);
+        return RevertPrefixAsync(CynovelConfig.JournalKey, "Cynovel config", false);
     }
 
     /// <summary>
@@ -841,10 +837,10 @@ public sealed class RealEngineAdapter : ICatalogEngine
     {
         if (!JournalWritable()) return false;
         // Any live shaper write means shaping is already on, so a second policy is never stacked.
-        if (LiveWritesWithPrefix("shaper:uploads") > 0) return true;
+        if (LiveWritesWithPrefix(TrafficShaper.JournalKey) > 0) return true;
         JournalEntry entry = new()
         {
-            Kind = "write", TweakId = "shaper:uploads", Action = "cmd",
+            Kind = "write", TweakId = TrafficShaper.JournalKey, Action = "cmd",
             Exe = "powershell.exe", Args = TrafficShaper.ApplyArgs(),
         };
         _journal.WriteThrough(entry, () =>
@@ -1021,11 +1017,11 @@ public sealed class RealEngineAdapter : ICatalogEngine
             Narrate = _ => { },
             Confirm = (_, _) => false,
         };
-        _executors["reg"].Apply("w32ps_consistency", new ActionSpec
+        _executors["reg"].Apply(Win32Priority.JournalKey, new ActionSpec
         {
             Type = "reg", Hive = "HKLM",
-            Path = @"SYSTEM\CurrentControlSet\Control\PriorityControl",
-            Name = "Win32PrioritySeparation", ValueType = "DWord",
+            Path = Win32Priority.Path,
+            Name = Win32Priority.Name, ValueType = "DWord",
             Value = JsonSerializer.SerializeToElement(p.Value),
         }, ctx);
         // The value is read back to verify, because the executor's own success does not prove the
@@ -1370,9 +1366,9 @@ public sealed class RealEngineAdapter : ICatalogEngine
         if (ProRecipe.Missing(catalog, repair)) return RecipeMissing(repair.Id);
         UiResult? journalGuard = JournalGuard();
         if (journalGuard is not null) return journalGuard;
-        bool ndu = repair.Fix.Any(a => a.Type == "fixpriorities");
+        bool priorityFix = repair.Fix.Any(a => a.Type == "fixpriorities");
         // The priority fix skips the prompt here. Its consent is left to the engine's own prompt.
-        if (!ndu && !_prompt.Confirm(repair.Name, repair.Explanation + "\n\n" + RepairUndoNote(repair)))
+        if (!priorityFix && !_prompt.Confirm(repair.Name, repair.Explanation + "\n\n" + RepairUndoNote(repair)))
             return new UiResult { Message = "skipped: " + repair.Id + " · nothing written" };
         List<string> log = new();
         Catalog single = new()
@@ -1386,7 +1382,7 @@ public sealed class RealEngineAdapter : ICatalogEngine
         try { new Engine(single, _journal, log.Add).Fix(_prompt); }
         catch (UnauthorizedAccessException ex)
         {
-            LogBlocked("repair:" + repair.Id, ex);
+            LogBlocked(RepairKey(repair), ex);
             return new UiResult { Blocked = true,
                 Message = "blocked on this machine: " + repair.Id + " · access denied even elevated" };
         }
@@ -1394,9 +1390,9 @@ public sealed class RealEngineAdapter : ICatalogEngine
         bool ok = !repair.DetectBad.All(Detector.Test);
         return new UiResult { Success = ok,
             Message = ok ? "repaired + verified: " + repair.Id
-                : (ndu ? repair.Id + ": some devices skipped, overrides remain"
+                : (priorityFix ? repair.Id + ": some devices skipped, overrides remain"
                        : "REPAIR NOT VERIFIED: " + repair.Id + " · " + string.Join(" | ", log.TakeLast(2))),
-            RestartRequired = ok && ndu };
+            RestartRequired = ok && priorityFix };
     });
 
     public static string RepairUndoNote(RepairDef r)
@@ -1466,7 +1462,7 @@ public sealed class RealEngineAdapter : ICatalogEngine
         try
         {
             // The lookup is always made in HKLM, whatever hive the action names.
-            using var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(a.Path);
+            using var key = Registry.LocalMachine.OpenSubKey(a.Path);
             return key?.GetValue(a.Name) is not null;
         }
         catch { return false; }

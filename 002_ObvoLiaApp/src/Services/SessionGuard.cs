@@ -40,7 +40,7 @@ public static class SessionGuard
         In(Critical, name) || In(ShellAndInput, name) || NetworkTool(name)
         || In(SessionGenerator.AlwaysRespect, name) || In(CynovelDetect.AntiCheatExes, name) || In(CynovelDetect.AleaExes, name)
         || In(cfg.Games, name) || In(cfg.RespectBackground, name)
-        || name.Equals("FortniteClient-Win64-Shipping.exe", StringComparison.OrdinalIgnoreCase);
+        || name.Equals(SessionGenerator.GameExe, StringComparison.OrdinalIgnoreCase);
 
     /// <summary>The final gate, applied to a configured suspend name. False for anything load bearing or this app itself.</summary>
     public static bool MaySuspend(string name, SessionConfig cfg) => !Respected(name, cfg) && !In(NeverSuspendExtra, name);

@@ -48,7 +48,7 @@ namespace ObvoLia.App.Services
             // workers), share one mask across all roles and report nothing as occupied.
             if ((topo.Cores <= 4 && cpus.Count <= 8) || groups.Count < 4)
             {
-                var idx = groups.SelectMany(c => (IEnumerable<int>)c).ToList();
+                var idx = groups.SelectMany(c => c).ToList();
                 var m = MaskOf(idx);
                 // With no groups this is 0, the default of FirstOrDefault.
                 int seed = idx.FirstOrDefault();
@@ -67,8 +67,8 @@ namespace ObvoLia.App.Services
                 if (!picks.Contains(c)) picks.Add(c);
             }
 
-            var occupied = picks.SelectMany(c => (IEnumerable<int>)c).OrderBy(i => i).ToList();
-            var workers = groups.Where(c => !picks.Contains(c)).SelectMany(c => (IEnumerable<int>)c).ToList();
+            var occupied = picks.SelectMany(c => c).OrderBy(i => i).ToList();
+            var workers = groups.Where(c => !picks.Contains(c)).SelectMany(c => c).ToList();
             // Picks go render, RHI, audio in order; the audio core gets no ideal processor.
             return new SessionLayout(topo, false, MaskOf(picks[0]), MaskOf(picks[1]), MaskOf(picks[2]), MaskOf(workers),
                                 bg, occupied, workers, picks[0][0], picks[1][0]);

@@ -4,7 +4,7 @@ using System.Text.Json;
 namespace ObvoLia.App.Services;
 
 /// <summary>Everything a session changed, written to disk before the first change. If the app dies before the restore pass,
-/// the next launch reads this file and puts the machine back (issue #1). The file lives at
+/// the next launch reads this file and puts the machine back. The file lives at
 /// C:\ProgramData\ObvoLia\session.json and its schema is internal.</summary>
 public sealed class SessionState
 {

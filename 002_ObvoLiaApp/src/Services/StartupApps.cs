@@ -75,19 +75,19 @@ public static class StartupApps
     public static string? ExePath(string? command)
     {
         if (string.IsNullOrWhiteSpace(command)) return null;
-        var parts = Environment.ExpandEnvironmentVariables(command.Trim());
-        if (parts.StartsWith('"'))
+        var expanded = Environment.ExpandEnvironmentVariables(command.Trim());
+        if (expanded.StartsWith('"'))
         {
             // The search starts at index 1 so the opening quote is not found again. A result of 1
-            // means an empty pair of quotes (""), so only quoted > 1 yields a path.
-            var quoted = parts.IndexOf('"', 1);
-            return quoted > 1 ? parts[1..quoted] : null;
+            // means an empty pair of quotes (""), so only closeQuote > 1 yields a path.
+            var closeQuote = expanded.IndexOf('"', 1);
+            return closeQuote > 1 ? expanded[1..closeQuote] : null;
         }
         // Without quotes, a path with spaces like C:\Program Files\App\app.exe -min is cut just
-        // after ".exe" (split + 4). A command with no ".exe" falls back to the first
+        // after ".exe" (exeAt + 4). A command with no ".exe" falls back to the first
         // space-separated token.
-        var split = parts.IndexOf(".exe", StringComparison.OrdinalIgnoreCase);
-        return split > 0 ? parts[..(split + 4)] : parts.Split(' ')[0];
+        var exeAt = expanded.IndexOf(".exe", StringComparison.OrdinalIgnoreCase);
+        return exeAt > 0 ? expanded[..(exeAt + 4)] : expanded.Split(' ')[0];
     }
 
     /// <summary>

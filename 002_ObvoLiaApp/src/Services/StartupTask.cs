@@ -10,10 +10,7 @@ namespace ObvoLia.App.Services;
 /// Installed builds only: a task must point at the installed exe or the login just fails.</summary>
 public static class StartupTask
 {
-    /// <summary>
-    /// Both schtasks calls that query and delete use this literal rather than the constant, so
-    /// renaming the task means changing those strings as well.
-    /// </summary>
+    /// <summary>The logon task's name, used by every schtasks call.</summary>
     public const string TaskName = "ObvoLia";
 
     /// <summary>The command-line switch the logon task passes to the app.</summary>
@@ -97,7 +94,7 @@ public static class StartupTask
         {
             // The exit code is what separates "no task" (non-zero, giving null) from "task with no
             // Command" (giving an empty string). Sync and Remove both depend on that difference.
-            var (code, xml) = CmdExecutor.Run("schtasks.exe", "/Query /TN \"ObvoLia\" /XML");
+            var (code, xml) = CmdExecutor.Run("schtasks.exe", $"/Query /TN \"{TaskName}\" /XML");
             if (code != 0) return null;
             var i = xml.IndexOf("<Command>", StringComparison.Ordinal);
             var j = xml.IndexOf("</Command>", StringComparison.Ordinal);
@@ -147,7 +144,7 @@ public static class StartupTask
             // RegisteredCommand returns null both when no task exists and when the query throws.
             // In either case nothing is deleted.
             if (RegisteredCommand() is not null)
-                CmdExecutor.Run("schtasks.exe", "/Delete /TN \"ObvoLia\" /F");
+                CmdExecutor.Run("schtasks.exe", $"/Delete /TN \"{TaskName}\" /F");
         }
         catch { }
     }
@@ -173,10 +170,10 @@ public static class StartupTask
         if (Wanted(s))
         {
             // Registers only when the task is missing or points at a different exe (compared
-            // without case, since Windows paths ignore case). When it already matches, the ternary
-            // gives false and nothing is written.
-            if (registered is null || !string.Equals(registered, exe, StringComparison.OrdinalIgnoreCase)
-                ? Register(exe) is { } err : false)
+            // without case, since Windows paths ignore case). When it already matches, nothing is
+            // written.
+            if ((registered is null || !string.Equals(registered, exe, StringComparison.OrdinalIgnoreCase))
+                && Register(exe) is { } err)
                 Log($"start with Windows not set: {err}");
         }
         else if (registered is not null)

@@ -63,16 +63,16 @@ public sealed record ThreadRule(string Kind, IReadOnlyList<string> Names, int Pr
         var names = fields[0].Split(';').Select(n => n.Trim()).Where(n => n.Length > 0).ToList();
         if (names.Count == 0 || ParsePriority(fields[1]) is not int priority) return null;
         string? mask = null, ideal = null;
-        bool boost = false;
+        bool disableBoost = false;
         // Extra fields in any order are accepted; an unrecognised field is dropped, and a repeated
         // mask or ideal keeps the last one.
         foreach (var extra in fields.Skip(2))
         {
             if (extra.StartsWith('[') && extra.EndsWith(']')) mask = extra[1..^1].Trim();
             else if (extra.StartsWith('(') && extra.EndsWith(')')) ideal = extra[1..^1].Trim();
-            else if (extra.Equals("disableboost", StringComparison.OrdinalIgnoreCase)) boost = true;
+            else if (extra.Equals("disableboost", StringComparison.OrdinalIgnoreCase)) disableBoost = true;
         }
-        return new ThreadRule(kind, names, priority, mask, ideal, boost);
+        return new ThreadRule(kind, names, priority, mask, ideal, disableBoost);
     }
 
     /// <summary>

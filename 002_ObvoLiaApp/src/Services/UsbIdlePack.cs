@@ -101,9 +101,8 @@ public static class UsbIdlePack
                 var id = o["DeviceID"].ToString()!;
                 var name = o["Name"]?.ToString() ?? id;
                 result.TryAdd(id, name);
-                var inst = 0u;
                 // A device that cfgmgr32 cannot locate keeps its own entry but gets no parents.
-                if (CM_Locate_DevNodeW(out inst, id, 0) != 0) continue;
+                if (CM_Locate_DevNodeW(out uint inst, id, 0) != 0) continue;
                 // At most 12 parents are visited, which bounds the walk if no root, ACPI or PCI
                 // node is reached.
                 for (int depth = 0; depth < 12 && CM_Get_Parent(out var p, inst, 0) == 0; depth++)
@@ -111,13 +110,13 @@ public static class UsbIdlePack
                     inst = p;
                     var buf = new char[512];
                     if (CM_Get_Device_IDW(inst, buf, buf.Length, 0) != 0) break;
-                    var pid = new string(buf).TrimEnd('\0');
+                    var parentId = new string(buf).TrimEnd('\0');
                     // Root and ACPI nodes are not added; the walk stops before them.
-                    if (pid.StartsWith("ROOT\\", StringComparison.OrdinalIgnoreCase)
-                        || pid.StartsWith("ACPI\\", StringComparison.OrdinalIgnoreCase)) break;
-                    result.TryAdd(pid, name + " (path)");
+                    if (parentId.StartsWith("ROOT\\", StringComparison.OrdinalIgnoreCase)
+                        || parentId.StartsWith("ACPI\\", StringComparison.OrdinalIgnoreCase)) break;
+                    result.TryAdd(parentId, name + " (path)");
                     // The PCI controller is added, then the walk stops there.
-                    if (pid.StartsWith("PCI\\", StringComparison.OrdinalIgnoreCase)) break;
+                    if (parentId.StartsWith("PCI\\", StringComparison.OrdinalIgnoreCase)) break;
                 }
             }
         }
