@@ -48,18 +48,7 @@ namespace ObvoLia.App
             Name = "NVIDIA driver profile",
             Desc = "Applies the ObvoLia competitive profile to your global NVIDIA settings. " +
                    "Your current profile is backed up first.",
-            Consent =
-                "Replaces your global NVIDIA settings (the Base Profile, used by every game) with the " +
-                "ObvoLia competitive profile.\n\n" +
-                "What you will notice:\n" +
-                "  • Ray tracing is turned OFF in every game (DirectX and Vulkan).\n" +
-                "  • Resizable BAR is forced ON for every game.\n" +
-                "  • Textures are sharper-for-speed: texture filtering off, quality set to High Performance.\n" +
-                "  • G-SYNC and V-Sync are forced OFF everywhere (never turned on).\n" +
-                "  • Maximum performance power mode, 1 pre-rendered frame, low-latency command buffers.\n\n" +
-                "Your current Base Profile is backed up first and journaled. Revert puts it back exactly, " +
-                "free, any time. A clean driver install also resets it, so apply this after the Clean " +
-                "driver install step.",
+            Consent = RealEngineAdapter.NvidiaDisclosure,
             Selected = true,
         };
 

@@ -22,9 +22,9 @@ public partial class MainWindow : Window
     public static readonly DependencyProperty OvShownProperty = DependencyProperty.Register("OvShown", typeof(double), typeof(MainWindow), new PropertyMetadata(0.0, delegate(DependencyObject d, DependencyPropertyChangedEventArgs e)
     {
         MainWindow mainWindow = (MainWindow)d;
-        double num = (double)e.NewValue;
-        mainWindow.OvBarScale.ScaleX = num;
-        mainWindow.OvPct.Text = $"{Math.Round(num * 100.0):0}%";
+        double progress = (double)e.NewValue;
+        mainWindow.OvBarScale.ScaleX = progress;
+        mainWindow.OvPct.Text = $"{Math.Round(progress * 100.0):0}%";
     }));
 
     private static readonly DependencyProperty ScrollAnimProperty = DependencyProperty.RegisterAttached("ScrollAnim", typeof(double), typeof(MainWindow), new PropertyMetadata(0.0, delegate(DependencyObject d, DependencyPropertyChangedEventArgs e)
@@ -65,7 +65,7 @@ public partial class MainWindow : Window
                 };
             }
         };
-        if (!(base.DataContext is MainVm vm))
+        if (base.DataContext is not MainVm vm)
         {
             return;
         }
@@ -123,26 +123,26 @@ public partial class MainWindow : Window
         {
             if (e.PropertyName == "IsOpen" && vm.Search.IsOpen)
             {
-                TimeSpan duration4 = TimeSpan.FromSeconds(0.28);
-                QuinticEase ease2 = new QuinticEase
+                TimeSpan duration = TimeSpan.FromSeconds(0.28);
+                QuinticEase ease = new QuinticEase
                 {
                     EasingMode = EasingMode.EaseOut
                 };
-                SearchCard.BeginAnimation(FrameworkElement.OpacityProperty, new DoubleAnimation(0.0, 1.0, duration4)
+                SearchCard.BeginAnimation(FrameworkElement.OpacityProperty, new DoubleAnimation(0.0, 1.0, duration)
                 {
-                    EasingFunction = ease2
+                    EasingFunction = ease
                 });
-                SearchMove.BeginAnimation(TranslateTransform.YProperty, new DoubleAnimation(-14.0, 0.0, duration4)
+                SearchMove.BeginAnimation(TranslateTransform.YProperty, new DoubleAnimation(-14.0, 0.0, duration)
                 {
-                    EasingFunction = ease2
+                    EasingFunction = ease
                 });
-                SearchScale.BeginAnimation(ScaleTransform.ScaleXProperty, new DoubleAnimation(0.97, 1.0, duration4)
+                SearchScale.BeginAnimation(ScaleTransform.ScaleXProperty, new DoubleAnimation(0.97, 1.0, duration)
                 {
-                    EasingFunction = ease2
+                    EasingFunction = ease
                 });
-                SearchScale.BeginAnimation(ScaleTransform.ScaleYProperty, new DoubleAnimation(0.97, 1.0, duration4)
+                SearchScale.BeginAnimation(ScaleTransform.ScaleYProperty, new DoubleAnimation(0.97, 1.0, duration)
                 {
-                    EasingFunction = ease2
+                    EasingFunction = ease
                 });
                 // Input priority lets the card become part of the visual tree before focus is
                 // moved, so focus isn't lost to an element not yet shown.
@@ -283,7 +283,7 @@ public partial class MainWindow : Window
             if (tour.IsOpen)
             {
                 TourLayer.UpdateLayout();
-                Size size = new Size(TourLayer.ActualWidth, TourLayer.ActualHeight);
+                Size layerSize = new Size(TourLayer.ActualWidth, TourLayer.ActualHeight);
                 TourStep current = tour.Current;
                 Rect rect;
                 if (current.Target != null && FindName(current.Target) is FrameworkElement frameworkElement && frameworkElement.IsVisible)
@@ -294,19 +294,19 @@ public partial class MainWindow : Window
                 }
                 else
                 {
-                    rect = new Rect(size.Width / 2.0, size.Height / 2.0, 0.0, 0.0);
+                    rect = new Rect(layerSize.Width / 2.0, layerSize.Height / 2.0, 0.0, 0.0);
                 }
                 // Measures with the fixed width and unbounded height to get the card's real height
                 // for placement.
                 TourCard.Measure(new Size(TourCard.Width, double.PositiveInfinity));
-                Size size2 = new Size(TourCard.Width, TourCard.DesiredSize.Height);
+                Size cardSize = new Size(TourCard.Width, TourCard.DesiredSize.Height);
                 // Spotlight with no area (no target, or the target is hidden) centers the card. A
                 // target whose right edge is under 260 puts the card to its right. One whose top
                 // is under 110 puts the card below it, right-aligned. Otherwise the card goes
                 // right of the target if it fits, else left of it, no nearer than 12 to the edge.
                 // Example: a 300x40 target at (400,50) gives a card at Right-width, Y = 90 + 16 =
                 // 106.
-                Point point = ((!(rect.Width <= 0.0)) ? ((rect.Right < 260.0) ? new Point(rect.Right + 18.0, Clamp(rect.Top + rect.Height / 2.0 - size2.Height / 2.0, 12.0, size.Height - size2.Height - 12.0)) : ((rect.Top < 110.0) ? new Point(Clamp(rect.Right - size2.Width, 12.0, size.Width - size2.Width - 12.0), rect.Bottom + 16.0) : new Point((rect.Right + 18.0 + size2.Width < size.Width) ? (rect.Right + 18.0) : Math.Max(12.0, rect.Left - size2.Width - 18.0), Clamp(rect.Top + rect.Height / 2.0 - size2.Height / 2.0, 12.0, size.Height - size2.Height - 12.0)))) : new Point((size.Width - size2.Width) / 2.0, (size.Height - size2.Height) / 2.0));
+                Point point = ((!(rect.Width <= 0.0)) ? ((rect.Right < 260.0) ? new Point(rect.Right + 18.0, Clamp(rect.Top + rect.Height / 2.0 - cardSize.Height / 2.0, 12.0, layerSize.Height - cardSize.Height - 12.0)) : ((rect.Top < 110.0) ? new Point(Clamp(rect.Right - cardSize.Width, 12.0, layerSize.Width - cardSize.Width - 12.0), rect.Bottom + 16.0) : new Point((rect.Right + 18.0 + cardSize.Width < layerSize.Width) ? (rect.Right + 18.0) : Math.Max(12.0, rect.Left - cardSize.Width - 18.0), Clamp(rect.Top + rect.Height / 2.0 - cardSize.Height / 2.0, 12.0, layerSize.Height - cardSize.Height - 12.0)))) : new Point((layerSize.Width - cardSize.Width) / 2.0, (layerSize.Height - cardSize.Height) / 2.0));
                 TimeSpan duration = TimeSpan.FromSeconds(instant ? 0.0 : 0.45);
                 QuinticEase ease = new QuinticEase
                 {
@@ -323,12 +323,12 @@ public partial class MainWindow : Window
                 TourRing.BeginAnimation(FrameworkElement.HeightProperty, EasedTo(Math.Max(0.0, rect.Height), duration, ease));
                 TourCard.BeginAnimation(Canvas.LeftProperty, EasedTo(point.X, duration, ease));
                 TourCard.BeginAnimation(Canvas.TopProperty, EasedTo(point.Y, duration, ease));
-                TimeSpan duration2 = TimeSpan.FromSeconds(0.35);
-                TourBody.BeginAnimation(UIElement.OpacityProperty, new DoubleAnimation(0.0, 1.0, duration2)
+                TimeSpan fadeDuration = TimeSpan.FromSeconds(0.35);
+                TourBody.BeginAnimation(UIElement.OpacityProperty, new DoubleAnimation(0.0, 1.0, fadeDuration)
                 {
                     EasingFunction = ease
                 });
-                TourBodyMove.BeginAnimation(TranslateTransform.YProperty, new DoubleAnimation(10.0, 0.0, duration2)
+                TourBodyMove.BeginAnimation(TranslateTransform.YProperty, new DoubleAnimation(10.0, 0.0, fadeDuration)
                 {
                     EasingFunction = ease
                 });
@@ -407,7 +407,7 @@ public partial class MainWindow : Window
     public void JumpTo(string target)
     {
         // Hidden targets are skipped, because their transform to the scroller is meaningless.
-        if (!(FindName(target) is FrameworkElement frameworkElement) || !frameworkElement.IsVisible)
+        if (FindName(target) is not FrameworkElement frameworkElement || !frameworkElement.IsVisible)
         {
             return;
         }
@@ -427,11 +427,10 @@ public partial class MainWindow : Window
         }
         // Offset of the element's top within the scroll content, 6 px above it, never negative.
         // The animation target is further capped at ScrollableHeight.
-        double num = Math.Max(0.0, el.TransformToVisual(scroller).Transform(default(Point)).Y + scroller.VerticalOffset - 6.0);
+        double targetOffset = Math.Max(0.0, el.TransformToVisual(scroller).Transform(default(Point)).Y + scroller.VerticalOffset - 6.0);
         if (target != null)
         {
-            MainVm mainVm = (MainVm)base.DataContext;
-            mainVm.ActiveAnchor = target;
+            ((MainVm)base.DataContext).ActiveAnchor = target;
         }
         // Stops OnViewScrolled from overwriting ActiveAnchor with each intermediate anchor while
         // the scroll animates.
@@ -439,7 +438,7 @@ public partial class MainWindow : Window
         // Seeds the attached property with the current offset. Without it the animation would
         // start from the property's last value instead of where the user scrolled.
         scroller.SetValue(ScrollAnimProperty, scroller.VerticalOffset);
-        DoubleAnimation doubleAnimation = new DoubleAnimation(scroller.VerticalOffset, Math.Min(num, scroller.ScrollableHeight), TimeSpan.FromSeconds(0.5))
+        DoubleAnimation doubleAnimation = new DoubleAnimation(scroller.VerticalOffset, Math.Min(targetOffset, scroller.ScrollableHeight), TimeSpan.FromSeconds(0.5))
         {
             EasingFunction = new QuinticEase
             {
@@ -464,7 +463,7 @@ public partial class MainWindow : Window
         // Ignores horizontal-only changes and scroll events during a programmatic jump.
         // OriginalSource is used because this handler is attached on Views and sees bubbled events
         // from nested scrollers.
-        if (_jumping || e.VerticalChange == 0.0 || !(e.OriginalSource is ScrollViewer scroller))
+        if (_jumping || e.VerticalChange == 0.0 || e.OriginalSource is not ScrollViewer scroller)
         {
             return;
         }
@@ -481,9 +480,9 @@ public partial class MainWindow : Window
         }
         // At the bottom (2 px tolerance) the last visible anchor wins, since short final sections
         // can never reach the 80 px line.
-        if (scroller.VerticalOffset >= scroller.ScrollableHeight - 2.0 && mainVm.Anchors.LastOrDefault((MainVm.Anchor a) => FindName(a.Target) is FrameworkElement { IsVisible: not false }) is MainVm.Anchor anchor2)
+        if (scroller.VerticalOffset >= scroller.ScrollableHeight - 2.0 && mainVm.Anchors.LastOrDefault((MainVm.Anchor a) => FindName(a.Target) is FrameworkElement { IsVisible: not false }) is MainVm.Anchor last)
         {
-            text = anchor2.Target;
+            text = last.Target;
         }
         if (text != null)
         {
@@ -495,7 +494,7 @@ public partial class MainWindow : Window
     {
         // Reuses an existing TranslateTransform and installs one only if another or no transform
         // is set.
-        if (!(Views.RenderTransform is TranslateTransform { } translate))
+        if (Views.RenderTransform is not TranslateTransform { } translate)
         {
             Views.RenderTransform = translate = new TranslateTransform();
         }

@@ -17,7 +17,7 @@ public partial class ReceiptWindow : Window
         TitleText.Text = b.Title;
         ChipText.Text = b.Status == "baseline" ? "BASELINE" : "RECEIPT";
         // Tuples are projected to k/v objects so XAML bindings can name the fields.
-        MethodRows.ItemsSource = b.Method.Select(m => new { k = m.Item1, v = m.Item2 }).ToList();
+        MethodRows.ItemsSource = b.Method.Select(m => new { k = m.Value, v = m.Label }).ToList();
         DeltaText.Text = b.DeltaLabel is null ? "" : $"{b.DeltaLabel}: {b.Was} → {b.Now}";
 
         // With no raw files the note explains why and no buttons are built; the wording depends on

@@ -1,6 +1,6 @@
 namespace ObvoLia.App.ViewModels;
 
-// One step line of the guided NetBoost baseline flow.
+// One step line of the guided baseline flow.
 public sealed class BaselineStep : VmBase
 {
     public string Title { get; }

@@ -56,10 +56,10 @@ public sealed class BoostVm : VmBase
 
     private ICommand? _selectRegion;
     public ICommand SelectRegionCmd => _selectRegion ??= new RelayCommand(p => {
-        string? b = p as string;
+        string? pool = p as string;
         // Any value that isn't a known pool, including the "auto" chip key, becomes null, which
         // means Auto.
-        _region = BoostRegions.Known(b) ? b : null;
+        _region = BoostRegions.Known(pool) ? pool : null;
         // A settings file that can't be read or written keeps the choice for this run only.
         try { var s = AppSettings.Load(); s.BoostRegion = _region; s.Save(); } catch { }
         // A new choice drops Auto's earlier pick, so the text doesn't explain a pick for the old
@@ -184,8 +184,6 @@ public sealed class BoostVm : VmBase
     public bool ShowNumbers => Phase != "idle";
     public bool Locked => !Entitlement.IsPro;
 
-    private const int BoostEngineSeconds = 20;
-
     private string _message = IdleHint;
     private string _directText = "·";
     private string _boostedText = "·";
@@ -210,9 +208,9 @@ public sealed class BoostVm : VmBase
 
     public string StepText => Phase switch
     {
-        "direct" => $"1 of 3 · measuring your normal route ({BoostEngineSeconds} s)",
+        "direct" => $"1 of 3 · measuring your normal route ({BoostEngine.TestSeconds} s)",
         "connecting" => _testing == null ? "2 of 3 · connecting to the relay" : "2 of 3 · connecting to the " + Which(_testing),
-        "boosted" => _testing == null ? $"3 of 3 · measuring through Boost ({BoostEngineSeconds} s)" : $"3 of 3 · measuring through each relay · now the {Which(_testing)} · {RoutePlan.MultiRelaySeconds} s",
+        "boosted" => _testing == null ? $"3 of 3 · measuring through Boost ({BoostEngine.TestSeconds} s)" : $"3 of 3 · measuring through each relay · now the {Which(_testing)} · {RoutePlan.MultiRelaySeconds} s",
         _ => "",
     };
 
@@ -542,7 +540,7 @@ public sealed class BoostVm : VmBase
         CanAnyway = s.Phase == "done" && s.Verdict == "direct_faster" && s.Target != null;
         AnywayText = AnywayLine(s);
         UpsellText = TestUpsell(s, Entitlement.IsPro);
-        Phase = s.Phase == "done" ? "done" : s.Phase;
+        Phase = s.Phase;
         Testing = s.Testing;
         // Only known regions replace the session region, so the disclosure never names an unknown
         // pool.

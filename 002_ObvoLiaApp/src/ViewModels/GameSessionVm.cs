@@ -202,8 +202,8 @@ public sealed class GameSessionVm : VmBase
         if (_cfg == null || !Entitlement.CynovelOpen) return;
         // Removing every case-insensitive match before adding keeps the game listed at most once,
         // even if the file held duplicates.
-        list.RemoveAll(x => x.Equals("FortniteClient-Win64-Shipping.exe", StringComparison.OrdinalIgnoreCase));
-        if (on) list.Add("FortniteClient-Win64-Shipping.exe");
+        list.RemoveAll(x => x.Equals(SessionGenerator.GameExe, StringComparison.OrdinalIgnoreCase));
+        if (on) list.Add(SessionGenerator.GameExe);
         SaveConfig();
     }
 
@@ -215,8 +215,8 @@ public sealed class GameSessionVm : VmBase
     /// These two read list membership rather than a flag, so they write through SetList instead of
     /// SetFlag.
     /// </summary>
-    public bool GameHigh { get => Entitlement.CynovelOpen && _cfg is not null && SessionConfig.Contains(_cfg.High, "FortniteClient-Win64-Shipping.exe"); set { if (_cfg is not null) SetList(_cfg.High, value); } }
-    public bool GpuHigh { get => Entitlement.CynovelOpen && _cfg is not null && SessionConfig.Contains(_cfg.GpuHigh, "FortniteClient-Win64-Shipping.exe"); set { if (_cfg is not null) SetList(_cfg.GpuHigh, value); } }
+    public bool GameHigh { get => Entitlement.CynovelOpen && _cfg is not null && SessionConfig.Contains(_cfg.High, SessionGenerator.GameExe); set { if (_cfg is not null) SetList(_cfg.High, value); } }
+    public bool GpuHigh { get => Entitlement.CynovelOpen && _cfg is not null && SessionConfig.Contains(_cfg.GpuHigh, SessionGenerator.GameExe); set { if (_cfg is not null) SetList(_cfg.GpuHigh, value); } }
     public bool GameRealtime { get => Get(nameof(GameRealtime)); set => SetFlag(nameof(GameRealtime), value); }
     public bool ThreadRules { get => Get("TuneGameThreads"); set => SetFlag("TuneGameThreads", value); }
     public bool Demote { get => Get("EnterBackgroundMode"); set => SetFlag("EnterBackgroundMode", value); }
@@ -244,13 +244,13 @@ public sealed class GameSessionVm : VmBase
         if (_cfg != null)
         {
             // Bring a config saved by an older build up to date and save it when anything changed.
-            var gateUpgrades = SessionGenerator.Migrate(_cfg);
-            if (gateUpgrades != null && gateUpgrades.Count > 0)
+            var changes = SessionGenerator.Migrate(_cfg);
+            if (changes != null && changes.Count > 0)
             {
                 try
                 {
                     SessionGenerator.Save(_cfg);
-                    foreach (var g in gateUpgrades) Note($"config updated: {g}");
+                    foreach (var g in changes) Note($"config updated: {g}");
                 }
                 catch (Exception ex) { Note($"config update not saved: {ex.Message}"); }
             }
@@ -288,16 +288,16 @@ public sealed class GameSessionVm : VmBase
         {
             var topo = AffinityService.ReadTopology();
             // Cores that devices are already pinned to (policy 4: specified processors).
-            var prev = new HashSet<int>();
+            var pinnedCpus = new HashSet<int>();
             try
             {
                 foreach (var d in AffinityService.ReadDevices())
                     if (d.DevicePolicy == 4 && d.Mask is { } m)
-                        foreach (var c in CoreMap.Bits(m)) prev.Add(c);
+                        foreach (var c in CoreMap.Bits(m)) pinnedCpus.Add(c);
             }
             catch { /* no numbers: ship the default layout */ }
 
-            var cfg = SessionGenerator.Generate(topo, prev, DateTime.Now);
+            var cfg = SessionGenerator.Generate(topo, pinnedCpus, DateTime.Now);
             // Carry over every setting the user has already chosen.
             if (_cfg != null) foreach (var kv in _cfg.Settings) cfg.Set(kv.Key, kv.Value);
             SessionGenerator.Save(cfg);
@@ -518,7 +518,7 @@ public sealed class GameSessionVm : VmBase
             const uint NoRepeat = 0x4000;
             // A failed registration, such as a key already taken elsewhere, leaves the id out of
             // _on, so it is never unregistered.
-            if (RegisterHotKey(_src.Handle, id, (uint)((ctrl ? MOD_CONTROL : 0) | NoRepeat), vk))
+            if (RegisterHotKey(_src.Handle, id, (ctrl ? MOD_CONTROL : 0) | NoRepeat, vk))
                 _on.Add(id);
         }
 

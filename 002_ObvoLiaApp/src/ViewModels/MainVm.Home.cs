@@ -38,7 +38,7 @@ public sealed partial class MainVm : VmBase
         foreach (var p in new[] { nameof(HeroShown), nameof(CompetitiveReady), nameof(HeroKicker), nameof(HeroTitle), nameof(HeroBody), nameof(HeroButton) }) Raise(p);
     }
 
-    // Section headers: an explanation plus the one capability click a category earns, counted for THIS machine (Measure-check 14).
+    // Section headers: an explanation plus the one capability click a category earns, counted for THIS machine.
     public static string SectionLabel(string key) => SectionNames.TryGetValue(key, out var n) ? n : key;
     public bool SectionBarShown => SectionNames.ContainsKey(Filter) || Filter == "highrisk";
     bool HighRiskView => Filter == "highrisk";
@@ -69,7 +69,7 @@ public sealed partial class MainVm : VmBase
     public ICommand SectionApplyCmd => new RelayCommand(async _ => { if (SectionBarShown && !HighRiskView) await ApplyCompetitiveAsync(Filter); });
     void RaiseSectionBar() { foreach (var p in new[] { nameof(SectionBarShown), nameof(SectionBarTitle), nameof(SectionBarBody), nameof(SectionCanApply), nameof(SectionApplyLabel) }) Raise(p); }
 
-    // Measure-check 17: the state filters are segment controls (All / On / Off) that
+    // The state filters are segment controls (All / On / Off) that
     // respond to clicks and show counts.
     public string StateFilter { get => _stateFilter; set { if (Set(ref _stateFilter, value)) ApplyFilter(); } }
     /// <summary>
@@ -97,7 +97,7 @@ public sealed partial class MainVm : VmBase
     /// </summary>
     void RaiseStateFilter() { foreach (var p in new[] { nameof(StateAllLabel), nameof(StateOnLabel), nameof(StateOffLabel), nameof(StateAllTag), nameof(StateOnTag), nameof(StateOffTag) }) Raise(p); RaiseSectionBar(); }
 
-    // The restart chip's truth (Measure-check 16): a literal count of what this session changed that
+    // The restart chip's truth: a literal count of what this session changed that
     // needs a restart: 0 means "No restart needed", never a scary "1 pending" while nothing's pending.
     public int RestartPending => _restartSet.Count;
     public bool RestartChipVisible => RestartPending > 0;
@@ -147,7 +147,7 @@ public sealed partial class MainVm : VmBase
             // A busy measurement marks every row busy, and the variation marking is then skipped
             // because it would add nothing.
             if (last.M.Busy) rows = Proof.MarkBusy(rows, last.M.BusyWhy ?? "background activity");
-            else if (vary is { Count: > 0 }) rows = Proof.MarkVaried(rows, vary, "Moved on one pass but not the other: normal run-to-run variation, not a real change.");
+            else if (vary is { Count: > 0 }) rows = Proof.MarkVaried(rows, vary);
             // With no baseline, changes are taken from the earliest possible time.
             var changes = ProofCauses.Between(baseline?.At ?? DateTimeOffset.MinValue, last.At, Catalog);
             var causedRows = Proof.WithBaseline(ProofCauses.Attribute(rows, changes), Proof.BaselineMeasurements(baseline));
@@ -161,7 +161,7 @@ public sealed partial class MainVm : VmBase
         Raise(nameof(HasReceipt));
     }
 
-    /// <summary>Measure-check 38: compare Game Session on vs off while the game stays open the whole time;
+    /// <summary>Compare Game Session on vs off while the game stays open the whole time;
     /// the session switches off and back on underneath while measuring.</summary>
     public ICommand CompareSessionCmd => new RelayCommand(async _ => await CompareSessionAsync());
     async Task CompareSessionAsync()
@@ -173,7 +173,7 @@ public sealed partial class MainVm : VmBase
         // GamePid is dereferenced without a check, so this relies on CompareBlocked returning a
         // reason whenever no game process is known.
         int pid = Gs.GamePid!.Value;
-        // The process start time is kept so YieldGame can tell the same game still running apart
+        // The process start time is kept so SameGameRunning can tell the same game still running apart
         // from a new process that reused the pid.
         long started = SessionNative.StartTime(pid) ?? 0;
         ProofBusy = true;
@@ -200,26 +200,26 @@ public sealed partial class MainVm : VmBase
                 Ov.Advance(i == 0 ? 0 : on ? 2 : 1);
                 // Pausing happens once, on the first off pass; the five-second wait lets the
                 // system settle before that pass is measured.
-                if (!on && !paused) { await Gs.PauseForCompareAsync(); paused = true; await Task.Delay(5000); }
+                if (!on && !paused) { await Gs.PauseForCompareAsync(); paused = true; await Task.Delay(TimeSpan.FromSeconds(CompareSettleSeconds)); }
                 else if (on && paused)
                 { if (!await Gs.ResumeForCompareAsync()) throw new CompareStopped("Game Session did not start again"); paused = false;
                   // Polls for up to 40 × 500 ms, about 20 s, for the session to pick the game up
                   // again, and stops early if the game goes away.
-                  for (int w = 0; w < 40 && !Gs.Running && YieldGame(ref started, pid); w++) await Task.Delay(500);
-                  if (!Gs.Running) throw new CompareStopped("the session did not switch back on for the game"); await Task.Delay(5000); }
+                  for (int w = 0; w < 40 && !Gs.Running && SameGameRunning(ref started, pid); w++) await Task.Delay(500);
+                  if (!Gs.Running) throw new CompareStopped("the session did not switch back on for the game"); await Task.Delay(TimeSpan.FromSeconds(CompareSettleSeconds)); }
                 // Every pass confirms the same game is still open first, so a restarted game is
                 // never measured as part of the same comparison.
-                if (!YieldGame(ref started, pid)) throw new CompareStopped("the game closed");
+                if (!SameGameRunning(ref started, pid)) throw new CompareStopped("the game closed");
                 int idx = i;
                 // Each pass reports elapsed seconds out of 15; progress is capped at 0.95 so the
                 // bar never looks finished before EndAsync. With four passes, pass 2 at 6 s gives
                 // (1 + 0.4) / 4 = 0.35.
                 var m = await Proof.MeasureSessionPassAsync(sec =>
                 {
-                    Ov.Summary = $"pass {idx + 1} of 4 · {name} · {sec}/15 s";
-                    Ov.Progress = Math.Min(.95, (idx + sec / 15d) / Proof.SessionPasses.Length);
+                    Ov.Summary = $"pass {idx + 1} of 4 · {name} · {sec}/{Proof.SessionPassSeconds} s";
+                    Ov.Progress = Math.Min(.95, (idx + (double)sec / Proof.SessionPassSeconds) / Proof.SessionPasses.Length);
                 });
-                if (!YieldGame(ref started, pid)) throw new CompareStopped("the game closed during a pass");
+                if (!SameGameRunning(ref started, pid)) throw new CompareStopped("the game closed during a pass");
                 // A pass is kept only if the session state at the end still matches what the pass
                 // was meant to measure, so a mixed pass never counts.
                 if (on != Gs.Running) throw new CompareStopped(on ? "the session stopped during a pass" : "the session switched on during a normal pass");

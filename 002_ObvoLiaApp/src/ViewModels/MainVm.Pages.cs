@@ -269,7 +269,7 @@ public sealed partial class MainVm : VmBase
     /// True while the game with this pid is still the process first seen; a pid reused by a new
     /// process has another start time. A start of 0 is taken from the process on first sight.
     /// </summary>
-    private static bool YieldGame(ref long started, int pid)
+    private static bool SameGameRunning(ref long started, int pid)
     {
         if (SessionNative.StartTime(pid) is not long now)
         {

@@ -1,6 +1,5 @@
 using ObvoLia.App.Services;
 using ObvoLia.Core.Models;
-using Path = System.IO.Path;
 
 namespace ObvoLia.App.ViewModels;
 

@@ -29,12 +29,12 @@ public sealed partial class MainVm : VmBase
 
         var progress = new Progress<string>(s =>
         {
-            if (s.StartsWith("scan-tick:", StringComparison.Ordinal))
+            if (s.StartsWith(RealEngineAdapter.ScanTick, StringComparison.Ordinal))
             {
                 if (!overlay) return;
-                // "scan-tick:" is ten characters, so the rest is "n/total"; "scan-tick:3/40" gives
-                // n 3, total 40 and a bar at 0.9 * 3 / 40 = 0.0675.
-                var rest = s[10..].Split('/');
+                // The rest is "n/total"; "scan-tick:3/40" gives n 3, total 40 and a bar at
+                // 0.9 * 3 / 40 = 0.0675.
+                var rest = s[RealEngineAdapter.ScanTick.Length..].Split('/');
                 // Malformed ticks and a zero total are dropped, so there is no division by zero;
                 // the bar stays below 0.9 until the results step sets it to 1.
                 if (int.TryParse(rest[0], out int n) && int.TryParse(rest[1], out int total) && total > 0)
@@ -263,7 +263,7 @@ public sealed partial class MainVm : VmBase
         vm.Busy = false;
     }
 
-    private static readonly Dictionary<string, (string Title, string Blurb)> Pending = new();
+    private static readonly Dictionary<string, (string Title, string Blurb)> Placeholders = new();
 
     // --------------------------------------------------- declared intent map
     // (view) -> the page's own sub-navigation anchors.

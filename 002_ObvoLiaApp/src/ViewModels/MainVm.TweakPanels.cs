@@ -105,8 +105,8 @@ public sealed partial class MainVm : VmBase
     }
     public ICommand NavCmd { get; }
 
-    public string PlaceholderTitle => Pending.TryGetValue(View, out var p) ? p.Title : "";
-    public string PlaceholderBlurb => Pending.TryGetValue(View, out var p) ? p.Blurb : "";
+    public string PlaceholderTitle => Placeholders.TryGetValue(View, out var p) ? p.Title : "";
+    public string PlaceholderBlurb => Placeholders.TryGetValue(View, out var p) ? p.Blurb : "";
 
     private bool _scannedOnce;
 
@@ -170,7 +170,7 @@ public sealed partial class MainVm : VmBase
     {
         // A clipboard held by another process throws; the label is left untouched then, so
         // "Copied" is never shown for a failed copy.
-        try { System.Windows.Clipboard.SetText("10378605"); } catch { return; }
+        try { System.Windows.Clipboard.SetText(ExitLagCode); } catch { return; }
         ExitLagCopyLabel = "Copied";
         // 1800 ms is long enough to read the confirmation before the label goes back to "Copy".
         await Task.Delay(1800);
@@ -184,7 +184,7 @@ public sealed partial class MainVm : VmBase
         // Adapter enumeration and planning run off the UI thread; the Nics collection is only
         // cleared and refilled back on it, after the list is complete.
         var built = await Task.Run(() => NicTuning.Adapters()
-            .Select(a => (a, rows: (IReadOnlyList<NicRow>)NicTuning.Plan(a))).ToList());
+            .Select(a => (a, rows: NicTuning.Plan(a))).ToList());
         Nics.Clear();
         foreach (var (a, rows) in built)
         {
@@ -295,7 +295,7 @@ public sealed partial class MainVm : VmBase
     private async Task RefreshNvidiaCoreAsync(bool verify)
     {
         _nvGpu = await Task.Run(NvidiaProfile.HasNvidiaGpu);
-        _nvLive = _engine is RealEngineAdapter re ? re.LiveWritesWithPrefix("nvidia:base") : 0;
+        _nvLive = _engine is RealEngineAdapter re ? re.LiveWritesWithPrefix(NvidiaProfile.JournalKey) : 0;
         // The reset flag only means something while our profile is live on an NVIDIA GPU;
         // otherwise it is cleared so an old verdict cannot reappear after Apply.
         if (!_nvGpu || _nvLive == 0)
@@ -318,7 +318,7 @@ public sealed partial class MainVm : VmBase
             if ((verify || !_nvChecked) && ProRecipe.NvidiaBaseNip is { } nip)
             {
                 _nvChecked = true;
-                var reset = await Task.Run(() =>
+                var inPlace = await Task.Run(() =>
                 {
                     try
                     {
@@ -328,7 +328,7 @@ public sealed partial class MainVm : VmBase
                 });
                 // InPlace false means the driver no longer holds our values, which is shown as
                 // RESET.
-                _nvReset = !reset;
+                _nvReset = !inPlace;
             }
 
             NvStatus = _nvReset
@@ -448,7 +448,7 @@ public sealed partial class MainVm : VmBase
     {
         var plan = await Task.Run(UsbIdlePack.Plan);
         _usbPending = plan.Count;
-        _usbLive = _engine is RealEngineAdapter re ? re.LiveWrites("usb_idle_pack") : 0;
+        _usbLive = _engine is RealEngineAdapter re ? re.LiveWrites(UsbIdlePack.JournalKey) : 0;
         // Plan rows for the USB chain carry a " (path)" suffix; stripping it counts each device
         // once for the status line.
         var devices = plan.Select(p => p.DeviceName.Replace(" (path)", "")).Distinct().Count();
@@ -472,11 +472,11 @@ public sealed partial class MainVm : VmBase
         // The dialog lists at most 12 values; with 20 planned it shows 12 and "… 8 more".
         var body = "Turns off idle power-saving on your mouse, keyboard and the USB chain they sit on (hub, root hub, host controller). Only values that already exist are changed; enumeration, latency-cap and DMA values are never touched.\n\n" +
                    string.Join("\n", plan.Take(12).Select(v => "  " + v.Name + " = 0 · " + v.DeviceName)) + (plan.Count > 12 ? $"\n  … {plan.Count - 12} more" : "");
-        var res = await real.ApplyPackAsync("usb_idle_pack", "USB idle pack", body, UsbIdlePack.Actions(plan), reboot: true);
+        var res = await real.ApplyPackAsync(UsbIdlePack.JournalKey, "USB idle pack", body, UsbIdlePack.Actions(plan), reboot: true);
         Feed.Insert(0, res.Message);
         if (res.Success && res.RestartRequired)
         {
-            MarkRestart("usb_idle_pack");
+            MarkRestart(UsbIdlePack.JournalKey);
         }
 
         await RefreshUsbIdleAsync();
@@ -489,13 +489,13 @@ public sealed partial class MainVm : VmBase
             return;
         }
 
-        var res = await real.RevertPackAsync("usb_idle_pack", "USB idle pack", reboot: true);
+        var res = await real.RevertPackAsync(UsbIdlePack.JournalKey, "USB idle pack", reboot: true);
         Feed.Insert(0, res.Message);
         if (res.Success)
         {
             // Every successful revert marks a restart, unlike apply, which only does so when the
             // result says a restart is required.
-            MarkRestart("usb_idle_pack");
+            MarkRestart(UsbIdlePack.JournalKey);
         }
 
         await RefreshUsbIdleAsync();
@@ -508,7 +508,7 @@ public sealed partial class MainVm : VmBase
     public string W32Now { get => _w32Now; set => Set(ref _w32Now, value); }
     private int? _w32Value;
     public int? W32Value { get => _w32Value; set => Set(ref _w32Value, value); }
-    public bool W32CanRevert => _engine is RealEngineAdapter && LiveWritesFor("w32ps_consistency") > 0;
+    public bool W32CanRevert => _engine is RealEngineAdapter && LiveWritesFor(Win32Priority.JournalKey) > 0;
     public ICommand W32ApplyCmd { get; }
     public ICommand W32RevertCmd { get; }
 
@@ -549,7 +549,7 @@ public sealed partial class MainVm : VmBase
     {
         // This revert goes through the tweak model in the catalog, so it does nothing when that
         // tweak is absent from Tweaks.
-        var vm = Tweaks.FirstOrDefault(t => t.Model.Id == "w32ps_consistency");
+        var vm = Tweaks.FirstOrDefault(t => t.Model.Id == Win32Priority.JournalKey);
         if (vm is null)
         {
             return;
@@ -571,7 +571,7 @@ public sealed partial class MainVm : VmBase
         }
 
         // The Win32 priority tweak is drawn by the selector, so it never becomes a card.
-        var queue = new Queue<TweakVm>(Tweaks.Where(t => t.Model.Id != "w32ps_consistency"));
+        var queue = new Queue<TweakVm>(Tweaks.Where(t => t.Model.Id != Win32Priority.JournalKey));
         // Six cards are wired before the first frame; the rest follow in background batches of 14
         // then all that remain, keeping input responsive.
         for (var i = 0; i < 6 && queue.Count > 0; i++)
@@ -599,8 +599,8 @@ public sealed partial class MainVm : VmBase
         }), System.Windows.Threading.DispatcherPriority.Background);
     }
 
-    public IEnumerable<TweakVm> FilteredTweaks => (Filter == "all" ? (IEnumerable<TweakVm>)Tweaks : Tweaks.Where(t => t.Section == Filter))
-        .Where(t => t.Model.Id != "w32ps_consistency");   // rendered by the selector, not as a card
+    public IEnumerable<TweakVm> FilteredTweaks => (Filter == "all" ? Tweaks : Tweaks.Where(t => t.Section == Filter))
+        .Where(t => t.Model.Id != Win32Priority.JournalKey);   // rendered by the selector, not as a card
 
     /// <summary>
     /// A card is shown only when both its section and its state filter match.

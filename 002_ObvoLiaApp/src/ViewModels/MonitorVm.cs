@@ -22,7 +22,7 @@ public sealed class MonitorVm : VmBase
     /// Presence of this process name is the only game detection; any other game leaves sampling
     /// live.
     /// </summary>
-    private const string GameProcess = "FortniteClient-Win64-Shipping";
+    private const string GameProcess = RealEngineAdapter.FortniteProcess;
     private const string DefaultDpcNote = "off by default: the probe itself costs cycles, so it never runs behind your game.";
     private string? _cpuTempSource;
 
@@ -344,8 +344,8 @@ public sealed class MonitorVm : VmBase
     private string _faults = "···";
     public string PageFaults { get => _faults; set => Set(ref _faults, value); }
 
-    private string _timer2 = "···";
-    public string TimerRes { get => _timer2; set => Set(ref _timer2, value); }
+    private string _timerRes = "···";
+    public string TimerRes { get => _timerRes; set => Set(ref _timerRes, value); }
 
     private string _uptime = "···";
     public string Uptime { get => _uptime; set => Set(ref _uptime, value); }

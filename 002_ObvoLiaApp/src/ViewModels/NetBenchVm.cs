@@ -174,7 +174,7 @@ public sealed class NetBenchVm : VmBase
     // ---- History ---------------------------------------------------------------
 
     public bool HasHistory => History.Count > 0;
-    public string HistoryHeader => $"History · last {History.Count} of up to {25} runs";
+    public string HistoryHeader => $"History · last {History.Count} of up to {NetBenchHistory.Keep} runs";
 
     public ObservableCollection<HistoryRow> History { get; } = [];
 
@@ -422,7 +422,7 @@ public sealed class NetBenchVm : VmBase
                     pings.ToDictionary(p => p.Code, p => p.MedianMs), NetBenchRecord.DatacentersOf(pings));
                 ShowHistory(NetBenchHistory.Add(record));
             }
-            catch (Exception hex) { Stage = Stage + " · history not saved: " + hex.Message; }
+            catch (Exception historyEx) { Stage = Stage + " · history not saved: " + historyEx.Message; }
 
             // Stopped on both paths before EndAsync so the timer cannot nudge Progress while the
             // overlay closes.

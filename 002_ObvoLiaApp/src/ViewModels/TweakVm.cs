@@ -29,7 +29,7 @@ public sealed class TweakVm : VmBase
         MoreDetail = !string.IsNullOrEmpty(notes) && notes != Description ? notes : "";
     }
 
-    /// <summary>Present in the current go plan (false = tweaks nothing here).</summary>
+    /// <summary>Shown under the current filters (false = filtered out).</summary>
     private bool _shown = true;
 
     // Lazy and cached: 1,396 rows at ~8 strings each would be the screen's whole
