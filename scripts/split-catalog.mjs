@@ -7,15 +7,15 @@
 //                           nvidia: { baseProfileNip } }, the Pro recipe that ProRecipe.Merge lays
 //                           over the public catalog; the .nip travels as base64.
 // Usage: node scripts/split-catalog.mjs [catalog.json] [outDir]
-// Defaults: 003_ObvoLiaCore/catalog/catalog.json and 003_ObvoLiaCore/obj/catalog.
+// Defaults: ObvoLia.Core/catalog/catalog.json and ObvoLia.Core/obj/catalog.
 import { mkdirSync, readFileSync, writeFileSync } from 'node:fs';
 import { dirname, join, resolve } from 'node:path';
 import { fileURLToPath } from 'node:url';
 import { gzipSync } from 'node:zlib';
 
 const root = resolve(dirname(fileURLToPath(import.meta.url)), '..');
-const source = process.argv[2] ?? join(root, '003_ObvoLiaCore', 'catalog', 'catalog.json');
-const outDir = process.argv[3] ?? join(root, '003_ObvoLiaCore', 'obj', 'catalog');
+const source = process.argv[2] ?? join(root, 'ObvoLia.Core', 'catalog', 'catalog.json');
+const outDir = process.argv[3] ?? join(root, 'ObvoLia.Core', 'obj', 'catalog');
 
 const { nvidia, ...full } = JSON.parse(readFileSync(source, 'utf8'));
 const recipe = { tweaks: {}, repairs: {}, nvidia: { baseProfileNip: Buffer.from(nvidia.baseProfile).toString('base64') } };

@@ -7,7 +7,7 @@ namespace ObvoLia.Stubs;
 public static class RecipeService
 {
     /// <summary>The recipe file (--recipe or STUBS_RECIPE); by default the one the script writes in this checkout.</summary>
-    public static string RecipePath { get; set; } = Environment.GetEnvironmentVariable("STUBS_RECIPE") ?? Path.Combine(RepoRoot(), "003_ObvoLiaCore", "obj", "catalog", "recipe.json");
+    public static string RecipePath { get; set; } = Environment.GetEnvironmentVariable("STUBS_RECIPE") ?? Path.Combine(RepoRoot(), "ObvoLia.Core", "obj", "catalog", "recipe.json");
 
     /// <summary>The checkout this program was built from: the first folder up from it that holds ObvoLia.sln.</summary>
     static string RepoRoot()
