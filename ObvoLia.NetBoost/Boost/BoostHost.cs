@@ -29,8 +29,8 @@ public static class BoostHost
     {
         // Owning the named mutex marks this process as the one boost host; Running() only checks
         // whether it can be opened.
-        using var mutex = new Mutex(true, MutexName, out var fresh);
-        if (!fresh) return 0; // A second instance exits quietly.
+        using var mutex = new Mutex(true, MutexName, out var createdNew);
+        if (!createdNew) return 0; // A second instance exits quietly.
 
         // Shared with the pipe loop and the tray, so a stop from any of them ends the engine run.
         var stop = new CancellationTokenSource();
