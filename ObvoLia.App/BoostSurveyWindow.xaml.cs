@@ -26,8 +26,8 @@ namespace ObvoLia.App
             var end = DateTimeOffset.FromUnixTimeSeconds(r.EndedAt).ToLocalTime().ToString("MMM d, h:mm tt");
             Summary.Text = $"{game} with Boost · {min} min · ended {end}. Measured at the start of the session:";
             // A missing measurement shows as a dot instead of a number.
-            DirectRun.Text = r.DirectMs is double d1 ? $"{d1:0}" : "·";
-            BoostedRun.Text = r.BoostedMs is double d2 ? $"{d2:0}" : "·";
+            DirectRun.Text = r.DirectMs is double direct ? $"{direct:0}" : "·";
+            BoostedRun.Text = r.BoostedMs is double boosted ? $"{boosted:0}" : "·";
             // Closing without an answer is refused, unless the app is shutting down.
             Closing += (_, e) => { if (!_done && !Dispatcher.HasShutdownStarted) e.Cancel = true; };
         }

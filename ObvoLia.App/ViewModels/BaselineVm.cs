@@ -169,7 +169,7 @@ public sealed class BaselineVm : VmBase
 
         // step 3: latency at idle
         BaselineLatency? lat = null;
-        string? latSkip = null;
+        string? latencyNote = null;
         double? spike = null;      // 90th percentile of the per-second DPC samples
         double? core0 = null;
         string? busyWhy = null;
@@ -179,7 +179,7 @@ public sealed class BaselineVm : VmBase
         if (!DpcProbe.CanRun)
         {
             Latency.State = "skipped";
-            Latency.Detail = latSkip = "skipped: the DPC probe needs administrator rights";
+            Latency.Detail = latencyNote = "skipped: the DPC probe needs administrator rights";
         }
         else
         {
@@ -218,13 +218,13 @@ public sealed class BaselineVm : VmBase
             catch (Exception ex)
             {
                 Latency.State = "failed";
-                Latency.Detail = latSkip = $"probe failed: {ex.GetType().Name}: {ex.Message}";
+                Latency.Detail = latencyNote = $"probe failed: {ex.GetType().Name}: {ex.Message}";
             }
         }
         Progress = 0.60;
 
         // step 4: network, run last
-        BaselineNet? net = null; string? netSkip = null;
+        BaselineNet? net = null; string? netNote = null;
         Net.State = "running";
         try
         {
@@ -259,7 +259,7 @@ public sealed class BaselineVm : VmBase
         catch (Exception ex)
         {
             Net.State = "failed";
-            Net.Detail = netSkip = $"no network result: {ex.GetType().Name}: {ex.Message} · rerun any time from Net Bench";
+            Net.Detail = netNote = $"no network result: {ex.GetType().Name}: {ex.Message} · rerun any time from Net Bench";
         }
 
         // step 5: save
@@ -274,9 +274,9 @@ public sealed class BaselineVm : VmBase
             Flags: m.Flags,
             RepairsFound: m.Repairs,
             Latency: lat,
-            LatencyNote: latSkip,
+            LatencyNote: latencyNote,
             Net: net,
-            NetNote: netSkip,
+            NetNote: netNote,
             Measured: idle with
             {
                 DpcFloorUs = lat?.MedianWindowMaxUs,
